@@ -1,0 +1,17 @@
+using DravaZo.Caching;
+using DravaZo.GlobalVariables;
+using DravaZo.Security;
+using DravaZo.Solution;
+using System;
+
+namespace DravaZo.Functions.Settings
+{
+    /// <summary>
+    /// Filters are referenced by a single setting Id, not held inline.
+    /// </summary>
+    public interface ISettingWithFilters
+    {
+        Guid Filters { get; set; }
+        bool FiltersNotAvailable { get; set; }
+    }
+}

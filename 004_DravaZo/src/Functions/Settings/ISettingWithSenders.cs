@@ -1,0 +1,16 @@
+using DravaZo.GlobalVariables;
+using DravaZo.Security;
+using DravaZo.Solution;
+using System;
+using System.Collections.Generic;
+
+namespace DravaZo.Functions.Settings
+{
+    /// <summary>
+    /// Senders are held as setting Ids in list order.
+    /// </summary>
+    public interface ISettingWithSenders
+    {
+        List<Guid> Senders { get; set; }
+    }
+}

@@ -1,0 +1,20 @@
+using DravaZo.Workflow;
+using Newtonsoft.Json;
+using System;
+using DravaZo.Caching;
+using DravaZo.Functions.Settings;
+using DravaZo.Functions.SourceProviders;
+using DravaZo.Functions.Transformers;
+using DravaZo.Workflow.Notifications;
+
+namespace DravaZo.Functions.Settings
+{
+    /// <summary>
+    /// Records which workflow pattern a receiver follows and when it was last changed.
+    /// </summary>
+    public interface IWorkflowPattern
+    {
+        string WorkflowPatternName { get; set; }
+        DateTime LastModified { get; set; }
+    }
+}

@@ -1,0 +1,5 @@
+namespace DravaZo.MessageUpdaters;
+public abstract class MessageUpdater
+{
+    public abstract Message Update(Message message);
+}

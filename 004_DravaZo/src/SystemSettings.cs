@@ -1,0 +1,180 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System;
+using DravaZo.Functions;
+using DravaZo.Integrations;
+using DravaZo.Functions.Settings;
+using DravaZo.Functions.Settings.Transformers;
+using System.IO;
+using System.Reflection;
+namespace DravaZo;
+public sealed class SystemSettings
+{
+    static volatile SystemSettings instance;
+    static readonly object syncRoot = new();
+
+    private SystemSettings()
+    {
+    }
+
+    public static SystemSettings Instance
+    {
+        get
+        {
+            if (instance == null)
+            {
+                lock (syncRoot)
+                {
+                    if (instance == null)
+                    {
+                        instance = new SystemSettings();
+                    }
+                    instance.WorkflowInstanceIdDictionary = new Dictionary<Guid, int>();
+                }
+            }
+            return instance;
+        }
+    }
+
+    public FunctionSettings FunctionSettings { get; set; }
+
+    public IAutomaticSendSetting GetAutomaticSendConnectionBySendConnection(IEditorSendingBehaviourSetting setting)
+    {
+        if (setting == null)
+        {
+            throw new ArgumentNullException(nameof(setting));
+        }
+
+        return GetAutomaticSendConnectionById(setting.AutomaticSendSettings);
+    }
+
+    public IAutomaticSendSetting GetAutomaticSendConnectionById(Guid id)
+    {
+        if (FunctionSettings != null && FunctionSettings.AutomaticSenderSettings is { Count: > 0 })
+        {
+            foreach (var automaticSendSetting in FunctionSettings.AutomaticSenderSettings)
+            {
+                if (id == automaticSendSetting.Id)
+                {
+                    return automaticSendSetting;
+                }
+            }
+            return FunctionSettings.AutomaticSenderSettings[0];
+        }
+        throw new Exception("Cannot continue without any Automatic Send connections");
+    }
+
+    public ISourceProviderSetting GetSourceProviderBySendConnection(IEditorSendingBehaviourSetting setting)
+    {
+        if (setting == null)
+        {
+            throw new ArgumentNullException(nameof(setting));
+        }
+
+        return GetSourceProviderById(setting.SourceProviderSettings);
+    }
+
+    public ISourceProviderSetting GetSourceProviderById(Guid id)
+    {
+        if (FunctionSettings != null && FunctionSettings.SourceProviderSettings is { Count: > 0 })
+        {
+            foreach (var automaticSendSetting in FunctionSettings.SourceProviderSettings)
+            {
+                if (id == automaticSendSetting.Id)
+                {
+                    return automaticSendSetting;
+                }
+            }
+            return FunctionSettings.SourceProviderSettings[0];
+        }
+        throw new Exception("Cannot continue without any Source Provider connections");
+    }
+
+    public bool ReadOnlyMode { get; set; }
+    public bool NotReadOnlyMode => !ReadOnlyMode;
+
+    public Dictionary<Guid, int> WorkflowInstanceIdDictionary { get; private set; }
+
+    public void SetWorkflowInstanceIdDictionary(Dictionary<Guid, int> settings)
+    {
+        WorkflowInstanceIdDictionary = settings;
+    }
+    List<TransformerType> customTransfomerTypes;
+    List<Type> customActivityTypes;
+
+    public IEnumerable<TransformerType> GetCustomTransformerTypes()
+    {
+        if (customTransfomerTypes != null)
+        {
+            return instance.customTransfomerTypes;
+        }
+        else
+        {
+            customTransfomerTypes = new List<TransformerType>();
+            foreach (var type in GetImpletmentationsOfInterfaceFromCustomLibs(typeof(ICustomTransformer)))
+            {
+                string name = type.Name;
+                var ctAttribute = type.GetCustomAttributes(typeof(DisplayNameAttribute), true).FirstOrDefault() as DisplayNameAttribute;
+                if (ctAttribute == null)
+                {
+                    name = type.Name;
+                }
+                else
+                {
+                    name = ctAttribute.DisplayName;
+                }
+                customTransfomerTypes.Add(new TransformerType(type, name));
+            }
+
+            return Instance.customTransfomerTypes;
+        }
+    }
+
+    internal IEnumerable<Type> GetCustomActivityTypes()
+    {
+        if (customActivityTypes != null)
+        {
+            return instance.customActivityTypes;
+        }
+
+        else
+        {
+            Instance.customActivityTypes = GetImpletmentationsOfInterfaceFromCustomLibs(typeof(ICustomActivity));
+            return Instance.customActivityTypes;
+        }
+    }
+
+    static List<Type> GetImpletmentationsOfInterfaceFromCustomLibs(Type interfaceType)
+    {
+        var transformerTypes = new List<Type>();
+        var dlls = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Custom Libraries\\";
+        Log.Instance.Debug("Searching for Custom Libraries in " + dlls);
+        var transformers = new DirectoryInfo(dlls);
+        foreach (var file in transformers.GetFiles("*.dll"))
+        {
+            try
+            {
+                Log.Instance.Debug("Custom Library dll found " + file.FullName);
+                foreach (var type in Assembly.LoadFrom(file.FullName).GetTypes())
+                {
+                    Log.Instance.Debug("Custom Library type found " + type.FullName);
+                    if (interfaceType.IsAssignableFrom(type) && !type.IsAbstract)
+                    {
+                        Log.Instance.Info("Custom Library found and loaded " + type.FullName);
+                        transformerTypes.Add(type);
+                    }
+                }
+            }
+            catch (BadImageFormatException)
+            {
+            }
+        }
+
+        return transformerTypes;
+    }
+    public static bool InterfaceFilter(Type typeObj, Object criteriaObj)
+    {
+        return typeObj.ToString() == criteriaObj.ToString();
+    }
+}

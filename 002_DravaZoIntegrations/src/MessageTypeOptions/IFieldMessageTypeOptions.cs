@@ -4,6 +4,13 @@ using DravaZo.MessageParsers;
 
 namespace DravaZo.Integrations.MessageTypeOptions
 {
+    /// <summary>
+    /// The options of one field for one message type.
+    /// </summary>
+    public interface IFieldMessageTypeOptions
+    {
+    }
+
     [Serializable]
     public class CsvFieldMessageTypeOptions : IFieldMessageTypeOptions
     {

@@ -67,9 +67,9 @@ namespace DravaZo.LookupTables
             var lookupTables = new List<LookupTable>();
             foreach (var filename in Directory.GetFiles(settingPath, "*.csv"))
             {
-                // Takes the name between the last backslash and the ".csv" extension, e.g.
+                // Takes the name between the last directory separator and the ".csv" extension, e.g.
                 // "C:\x\Codes.csv" gives "Codes".
-                var start = filename.LastIndexOf('\\') + 1;
+                var start = filename.LastIndexOf(Path.DirectorySeparatorChar) + 1;
                 lookupTables.Add(new LookupTable(filename.Substring(start, filename.Length - start - 4)));
             }
             return lookupTables;

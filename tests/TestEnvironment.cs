@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using DravaZo.Functions;
+using Xunit;
+
+// The engine keeps its state in singletons, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace DravaZo.Tests
 {

@@ -1,6 +1,6 @@
 using DravaZo;
 using DravaZo.GlobalVariables;
-using DravaZo.GlobalVariables.StorageLocations;
+using DravaZo.GlobalVariables;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

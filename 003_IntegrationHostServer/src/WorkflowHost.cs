@@ -6,6 +6,7 @@ using DravaZo.MessageLog;
 using DravaZo.Workflow;
 using IntegrationHost.Server.LicenseService;
 using IntegrationHost.Types;
+using Workflow = IntegrationHost.Types.Workflow;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -1500,8 +1501,8 @@ namespace IntegrationHost.Server
                 }
                 message.From = new MailAddress(alert.FromEmailAddress);
 
-                message.Subject = GlobalVariables.Instance.ReplaceVariablePlaceHoldersWitGlobalVaraibleValues(subject);
-                message.Body = GlobalVariables.Instance.ReplaceVariablePlaceHoldersWitGlobalVaraibleValues(alert.EmailBody);
+                message.Subject = GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(subject);
+                message.Body = GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(alert.EmailBody);
                 message.IsBodyHtml = alert.IsEmailBodyHTML;
                 sc.Send(message);
                 Log.Instance.Info("Alert sent successfully: " + subject);
@@ -1554,6 +1555,7 @@ namespace IntegrationHost.Server
               logSetting.IncludedVariables,
               logSetting.ExcludedVariables
               , logSetting.MaxMessageSize
+              , logSetting.RecordVariablesPerActivity
               );
         }
 

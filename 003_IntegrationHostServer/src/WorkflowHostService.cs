@@ -76,7 +76,7 @@ namespace IntegrationHost.Server
 
             LoadAndUpdateSettings();
 
-            WorkflowHost.Instance.ProcessAlert(AlertReason.ApplicationStarted);
+            WorkflowHost.Instance.ProcessAlert(AlertReason.ApplicationStarted, Guid.Empty);
 
             scheduleTimer = new System.Timers.Timer(1000); //every second
             scheduleTimer.Elapsed += ScheduleTimer_Elapsed;
@@ -129,7 +129,7 @@ namespace IntegrationHost.Server
                 }
             }
             
-            SystemSettings.Instance.FunctionSettings = FunctionSettings.Load("DravaZoIntegrationServer");
+            SystemSettings.Instance.FunctionSettings = DravaZo.Functions.FunctionSettings.Load("DravaZoIntegrationServer");
 
             if (Settings.Default.UpgradeRequired)
             {
@@ -276,7 +276,7 @@ namespace IntegrationHost.Server
                     }
 
                     //Overwrite the function settings with blank functions, this will write the current version of the functions as the core functions
-                    SystemSettings.Instance.FunctionSettings = new FunctionSettings();
+                    SystemSettings.Instance.FunctionSettings = new DravaZo.Functions.FunctionSettings();
                     SystemSettings.Instance.FunctionSettings.Save();
 
                     SharedSettings.UserSettingsHaveBeenUpgradedForCore = true;

@@ -912,7 +912,7 @@ namespace DravaZo
 
             var pathSegmentSpan = path.Segment.AsSpan();
 
-            if (path.PathTerminationPoint == PathTypes.unknown)
+            if (path.PathTerminationPoint == PathTypes.None)
             {
                 return null;
             }

@@ -531,7 +531,7 @@ namespace DravaZo
 				// With the ReceivedMessage priority, the reply is built before transformers and
 				// filters run. Activities are left to the activity queue, so the reply never waits
 				// on them.
-				if (((IReceiverWithResponseSetting)ReceiveConnection).ReponsePriority == ReturnResponsePriority.ReceivedMessage)
+				if (((IReceiverWithResponseSetting)ReceiveConnection).ReponsePriority == ReturnResponsePriority.UponArrival)
 				{
 					GetResponseMessage(workflowInstance, ReceiveConnection as IReceiverWithResponseSetting);
 					QueueProcessingActivities(workflowInstance);
@@ -842,7 +842,7 @@ namespace DravaZo
 					throw new Exception("Cannot find filter " + filterId.ToString());
 				}
 
-				IFilterProvider filterInstance = FunctionHelpers.GetFilterInstance(settings, this, workflowInstance);
+				IFilter filterInstance = FunctionHelpers.GetFilterInstance(settings, this, workflowInstance);
 
 				return filterInstance.FilterMessage(workflowInstance);
 			}
@@ -914,7 +914,7 @@ namespace DravaZo
 
 		public void SendMessage(ISenderSetting senderSetting, WorkflowInstance workflowInstance)
 		{
-			ISenderProvider instance = FunctionHelpers.GetSenderInstance(senderSetting, this, workflowInstance);
+			ISender instance = FunctionHelpers.GetSenderInstance(senderSetting, this, workflowInstance);
 			instance.Send(workflowInstance);
 		}
 

@@ -4,8 +4,6 @@ using DravaZo.Functions;
 using DravaZo.Functions.WCF;
 using System.IO;
 using DravaZo.Functions.Settings.Senders;
-using DravaZo.Functions.IO;
-using DravaZo.Functions.Logging;
 using System.Security.Cryptography.X509Certificates;
 using System.Collections.Generic;
 using System.Text;

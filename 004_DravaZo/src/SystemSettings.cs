@@ -37,7 +37,7 @@ public sealed class SystemSettings
         }
     }
 
-    public FunctionSettings FunctionSettings { get; set; }
+    public Functions.FunctionSettings FunctionSettings { get; set; }
 
     public IAutomaticSendSetting GetAutomaticSendConnectionBySendConnection(IEditorSendingBehaviourSetting setting)
     {

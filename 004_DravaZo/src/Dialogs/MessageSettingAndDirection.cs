@@ -36,7 +36,7 @@ namespace DravaZo.Dialogs
             {
                 // For senders, In means the response received and any other direction means the
                 // message sent.
-                if (MessageSourceDirection == MessageSourceDirection.In)
+                if (MessageSourceDirection == MessageSourceDirection.inbound)
                 {
                     return Setting.Name + " Response";
                 }

@@ -2,7 +2,6 @@ using System;
 using System.Security.Permissions;
 using DravaZo.Functions.Settings;
 using DravaZo.Integrations;
-using DravaZo.NexxThing.Parser;
 using DravaZo.Workflow.MessageTypeOptions;
 
 namespace DravaZo.Functions

@@ -6,7 +6,6 @@ using System.Security.Permissions;
 using System.Text.RegularExpressions;
 using DravaZo.Functions.Settings;
 using DravaZo.Integrations;
-using DravaZo.NexxThing.Parser;
 using DravaZo.Workflow.MessageTypeOptions;
 using NotVisualBasic.FileIO;
 

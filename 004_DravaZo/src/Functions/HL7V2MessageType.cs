@@ -17,7 +17,7 @@ namespace DravaZo.Functions
     /// </summary>
     [DebuggerDisplay("{DebuggerDisplay,nq}")]
     [DebuggerTypeProxy(typeof(HL7MessageDebuggingProxy))]
-    public class HL7V2MessageType : FunctionMessage
+    public class HL7V2MessageType : FunctionMessage, IHL7Message
     {
         public HL7V2MessageType(string text, IMessageTypeOptions messageTypeOptions) : base(text, messageTypeOptions)
         { }
@@ -228,7 +228,7 @@ namespace DravaZo.Functions
         {
             // Values are HL7-decoded on read and encoded on write; the structure methods work on
             // raw escaped text.
-            return Functions.Helpers.HL7Decode(GetStructureAtPath(path));
+            return Helpers.HL7Decode(GetStructureAtPath(path));
         }
 
         public string GetStructureAtPath(string path)
@@ -239,7 +239,7 @@ namespace DravaZo.Functions
 
         public override void SetValueAtPath(string toPath, string fromValue)
         {
-            fromValue = Functions.Helpers.HL7Encode(fromValue);
+            fromValue = Helpers.HL7Encode(fromValue);
 
             SetStructureAtPath(toPath, fromValue);
         }

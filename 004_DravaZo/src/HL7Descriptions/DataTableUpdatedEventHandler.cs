@@ -1,5 +1,4 @@
 using System;
-using DravaZo.MessageProcessing;
 
 namespace DravaZo.HL7Descriptions
 {

@@ -539,11 +539,11 @@ namespace DravaZo.HL7Descriptions
             if (!Directory.Exists(directory))
                 Directory.CreateDirectory(directory);
 
-            directory = Path.Combine(EnvironmentFunctions.Instance.ApplicationDataPath, "DravaZo{Path.DirectorySeparatorChar}CustomSchema");
+            directory = Path.Combine(EnvironmentFunctions.Instance.ApplicationDataPath, $"DravaZo{Path.DirectorySeparatorChar}CustomSchema");
             if (!Directory.Exists(directory))
                 Directory.CreateDirectory(directory);
 
-            directory = Path.Combine(EnvironmentFunctions.Instance.LocalApplicationDataPath, "Landario{Path.DirectorySeparatorChar}DravaZo.exe_Url_6ydf2bfls3ryzlcurixpdffg1v4tenpui");
+            directory = Path.Combine(EnvironmentFunctions.Instance.LocalApplicationDataPath, $"Landario{Path.DirectorySeparatorChar}DravaZo.exe_Url_6ydf2bfls3ryzlcurixpdffg1v4tenpui");
             if (!Directory.Exists(directory))
                 Directory.CreateDirectory(directory);
 

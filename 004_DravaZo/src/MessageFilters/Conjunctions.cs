@@ -1,4 +1,3 @@
-using DravaZo.MessageProcessing;
 using DravaZo.LookupTables;
 using System.ComponentModel;
 

@@ -162,7 +162,7 @@ namespace DravaZo.MessageFilters
             pathSplitter = null;
             // Only HL7 v2 style paths are checked by the splitter; other source types leave
             // IsValid untouched.
-            if (this.FromType == MessageTypes.None || this.FromType == MessageTypes.HL7V2Path || this.FromType == MessageTypes.HL7V2)
+            if (this.FromType == MessageTypes.Unknown || this.FromType == MessageTypes.HL7V2Path || this.FromType == MessageTypes.HL7V2)
             {
                 this.IsValid = PathSplitter.IsValid;
             }

@@ -412,6 +412,19 @@ namespace DravaZo.MessageFilters
         }
 
         /// <summary>
+        /// A text carries no validation results, so a value found at the path counts as a valid
+        /// message and a missing one as invalid, as in Compare(BasePart).
+        /// </summary>
+        public override bool Compare(string valueText)
+        {
+            if (valueText == null)
+            {
+                return Comparer == ValidMessageFilterComparers.Invalid;
+            }
+            return Comparer == ValidMessageFilterComparers.Valid;
+        }
+
+        /// <summary>
         /// Intentionally empty so the path check in the base class does not run.
         /// </summary>
         public override void Validate()

@@ -1,4 +1,3 @@
-using DravaZo.MessageProcessing;
 using System;
 using System.Collections.Generic;
 

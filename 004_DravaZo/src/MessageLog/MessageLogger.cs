@@ -10,7 +10,6 @@ using System.Data;
 using DravaZo.MessageLog;
 using System.Data.SqlTypes;
 using DravaZo.Notifications;
-using DravaZo.Utility;
 
 namespace DravaZo.MessageLog
 {
@@ -253,7 +252,7 @@ namespace DravaZo.MessageLog
             }
             catch (Exception ex)
             {
-                Functions.Logging.Log.Instance.Warn(ex, "Failed to Purge the database logs");
+                Log.Instance.Warn(ex, "Failed to Purge the database logs");
 
             }
 
@@ -300,7 +299,7 @@ namespace DravaZo.MessageLog
                             if (this.throttlingLevel != 100)
                             {
 
-                                Functions.Logging.Log.Instance.Debug(string.Format("Logging database throttling turned to level 3 {0}, {1}, {2}, {3}", timer.ElapsedMilliseconds,
+                                Log.Instance.Debug(string.Format("Logging database throttling turned to level 3 {0}, {1}, {2}, {3}", timer.ElapsedMilliseconds,
                                 ((DataTable)cmd.Parameters[0].Value).Rows.Count,
                                 ((DataTable)cmd.Parameters[1].Value).Rows.Count,
                                 ((DataTable)cmd.Parameters[2].Value).Rows.Count));
@@ -313,7 +312,7 @@ namespace DravaZo.MessageLog
                             if (this.throttlingLevel != 10)
                             {
 
-                                Functions.Logging.Log.Instance.Debug(string.Format("Logging database throttling turned to level 2 {0}, {1}, {2}, {3}", timer.ElapsedMilliseconds,
+                                Log.Instance.Debug(string.Format("Logging database throttling turned to level 2 {0}, {1}, {2}, {3}", timer.ElapsedMilliseconds,
                                 ((DataTable)cmd.Parameters[0].Value).Rows.Count,
                                 ((DataTable)cmd.Parameters[1].Value).Rows.Count,
                                 ((DataTable)cmd.Parameters[2].Value).Rows.Count));
@@ -326,7 +325,7 @@ namespace DravaZo.MessageLog
                         {
                             if (this.throttlingLevel != 1)
                             {
-                                Functions.Logging.Log.Instance.Debug(string.Format("Logging database throttling turned to level 1 {0}, {1}, {2}, {3}", timer.ElapsedMilliseconds,
+                                Log.Instance.Debug(string.Format("Logging database throttling turned to level 1 {0}, {1}, {2}, {3}", timer.ElapsedMilliseconds,
                                 ((DataTable)cmd.Parameters[0].Value).Rows.Count,
                                 ((DataTable)cmd.Parameters[1].Value).Rows.Count,
                                 ((DataTable)cmd.Parameters[2].Value).Rows.Count));
@@ -337,7 +336,7 @@ namespace DravaZo.MessageLog
                         {
                             if (this.throttlingLevel != 0)
                             {
-                                Functions.Logging.Log.Instance.Debug(string.Format("Logging database throttling turned off {0}, {1}, {2}, {3}", timer.ElapsedMilliseconds,
+                                Log.Instance.Debug(string.Format("Logging database throttling turned off {0}, {1}, {2}, {3}", timer.ElapsedMilliseconds,
                                 ((DataTable)cmd.Parameters[0].Value).Rows.Count,
                                 ((DataTable)cmd.Parameters[1].Value).Rows.Count,
                                 ((DataTable)cmd.Parameters[2].Value).Rows.Count));
@@ -351,7 +350,7 @@ namespace DravaZo.MessageLog
                     }
                     catch (System.Data.SqlClient.SqlException ex)
                     {
-                        Functions.Logging.Log.Instance.Error(ex);
+                        Log.Instance.Error(ex);
 
                         var footer = "<br><br>Although this prevents log records from being added, the workflow will continue processing.";
 
@@ -360,12 +359,12 @@ namespace DravaZo.MessageLog
                             if (errors < 1)
                             {
                                 errors++;
-                                Functions.Logging.Log.Instance.Debug(string.Format("Logging to database failed due to SQL timeout. Retrying attempt {0} out of 1...", errors));
+                                Log.Instance.Debug(string.Format("Logging to database failed due to SQL timeout. Retrying attempt {0} out of 1...", errors));
                                 continue;
                             }
                             else
                             {
-                                Functions.Logging.Log.Instance.Error(string.Format("Timeout recordeds per table {0}, {1}, {2}",
+                                Log.Instance.Error(string.Format("Timeout recordeds per table {0}, {1}, {2}",
                                     ((DataTable)cmd.Parameters[0].Value).Rows.Count,
                                     ((DataTable)cmd.Parameters[1].Value).Rows.Count,
                                     ((DataTable)cmd.Parameters[2].Value).Rows.Count));
@@ -417,7 +416,7 @@ namespace DravaZo.MessageLog
                     }
                     catch (System.Exception ex)
                     {
-                        Functions.Logging.Log.Instance.Error(ex);
+                        Log.Instance.Error(ex);
                         break;
                     }
                     finally
@@ -453,7 +452,7 @@ namespace DravaZo.MessageLog
             var filename = Path.Combine(DravaZo.Functions.EnvironmentFunctions.Instance.ProgramDataPath, "Landario" + Path.DirectorySeparatorChar + "DravaZoIntegrationServer" + Path.DirectorySeparatorChar + "ServerLogs.json");
             if (File.Exists(filename))
             {
-                MessageLogger.Instance.Logs = DravaZo.Utility.Helpers.DeserializeNewtonSoftJSON<ConcurrentDictionary<Guid, ConcurrentDictionary<int, ILogItem>>>(filename);
+                MessageLogger.Instance.Logs = Helpers.DeserializeNewtonSoftJSON<ConcurrentDictionary<Guid, ConcurrentDictionary<int, ILogItem>>>(filename);
             }
             else
             {
@@ -550,7 +549,7 @@ namespace DravaZo.MessageLog
                             logItem.Variables = new List<Variable>();
                             logItem.Instance = result.GetInt32(0);
                             logItem.Id = result.GetGuid(1);
-                            logItem.Status = (DravaZo.Functions.Logging.LogItemStatus)result.GetInt32(2);
+                            logItem.Status = (LogItemStatus)result.GetInt32(2);
                             logItem.StartDate = result.GetDateTime(3);
                             if (!result.IsDBNull(4))
                             {
@@ -581,7 +580,7 @@ namespace DravaZo.MessageLog
                                 activity.Variables = new List<Variable>();
                                 activity.Instance = result.GetInt32(0);
                                 activity.Id = result.GetGuid(1);
-                                activity.Status = (DravaZo.Functions.Logging.LogItemStatus)result.GetInt32(3);
+                                activity.Status = (LogItemStatus)result.GetInt32(3);
                                 activity.StartDate = result.GetDateTime(4);
                                 if (!result.IsDBNull(5))
                                 {
@@ -746,11 +745,11 @@ namespace DravaZo.MessageLog
 
         private bool ErrorsOnly(bool errorsOnly, ILogItem logItem)
         {
-            return !errorsOnly || logItem.Status == Functions.Logging.LogItemStatus.Errored;
+            return !errorsOnly || logItem.Status == LogItemStatus.Errored;
         }
         private bool NonErrorsOnly(bool nonErrorsOnly, ILogItem logItem)
         {
-            return !nonErrorsOnly || logItem.Status == Functions.Logging.LogItemStatus.Completed;
+            return !nonErrorsOnly || logItem.Status == LogItemStatus.Completed;
         }
 
         private bool ContainsSearchText(bool searchActivities, bool searchResponse, string searchText, Dictionary<Guid, ActivityLogItem>.ValueCollection values)
@@ -854,7 +853,7 @@ namespace DravaZo.MessageLog
                 }
                 catch (Exception ex)
                 {
-                    Functions.Logging.Log.Instance.Warn(ex, "Failed to Purge the database logs");
+                    Log.Instance.Warn(ex, "Failed to Purge the database logs");
                 }
             }
 
@@ -1227,7 +1226,7 @@ namespace DravaZo.MessageLog
 
         private static void UpdateInstanceValues(MessageEvent messageEvent, ILogItem existingVal, LogItem logItem, int maxMessageSize)
         {
-            if (messageEvent.DataType == Functions.Logging.LogItemDataType.Error && !string.IsNullOrEmpty(messageEvent.Message))
+            if (messageEvent.DataType == LogItemDataType.Error && !string.IsNullOrEmpty(messageEvent.Message))
             {
                 existingVal.ErrorMessage = messageEvent.Message;
             }
@@ -1238,13 +1237,13 @@ namespace DravaZo.MessageLog
             {
                 existingVal.Status = logItem.Status;
 
-                if (messageEvent.Status == Functions.Logging.LogItemStatus.Completed)
+                if (messageEvent.Status == LogItemStatus.Completed)
                 {
                     existingVal.CompletedDate = messageEvent.Date;
                 }
 
-                if (messageEvent.DataType == Functions.Logging.LogItemDataType.None ||
-                   messageEvent.DataType == Functions.Logging.LogItemDataType.Received)
+                if (messageEvent.DataType == LogItemDataType.None ||
+                   messageEvent.DataType == LogItemDataType.Received)
                 {
                     if (!string.IsNullOrEmpty(messageEvent.Message))
                     {
@@ -1259,7 +1258,7 @@ namespace DravaZo.MessageLog
                     }
                 }
 
-                if (messageEvent.DataType == Functions.Logging.LogItemDataType.Response)
+                if (messageEvent.DataType == LogItemDataType.Response)
                 {
                     if (!string.IsNullOrEmpty(messageEvent.Message))
                     {
@@ -1283,7 +1282,7 @@ namespace DravaZo.MessageLog
             logItem.StartDate = messageEvent.Date;
             logItem.Variables = messageEvent.Variables;
 
-            if (messageEvent.DataType == Functions.Logging.LogItemDataType.None || messageEvent.DataType == Functions.Logging.LogItemDataType.Received)
+            if (messageEvent.DataType == LogItemDataType.None || messageEvent.DataType == LogItemDataType.Received)
             {
                 if (messageEvent.Message == null || maxMessageSize > messageEvent.Message.Length)
                 {
@@ -2109,7 +2108,7 @@ GO
                 cmd.Connection = conn;
                 conn.Open();
 
-                var commands = command.Split(new string[] { "GO\r\n", "GO " , "GO\t"}, StringSplitOptions.RemoveEmptyEntries);
+                var commands = command.Split(new string[] { "GO\r\n", "GO\n", "GO " , "GO\t"}, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (var cmd1 in commands)
                 {

@@ -333,6 +333,16 @@ namespace DravaZo
             }
         }
 
+        /// <summary>
+        /// Settings files hold collections typed by interface, so objects whose type differs from the
+        /// declared one carry their type name, written and read as WorkflowFile does.
+        /// </summary>
+        private static JsonSerializerSettings NewtonSoftJSONSettings => new JsonSerializerSettings
+        {
+            TypeNameHandling = TypeNameHandling.Auto,
+            SerializationBinder = new DravaZo.Workflow.NetCoreSerializationBinder()
+        };
+
         public static void SerializeNewtonSoftJSON(string filename, object objectToSerialize)
         {
             MemoryStream stream1 = new MemoryStream();
@@ -340,7 +350,7 @@ namespace DravaZo
             {
                 using (Newtonsoft.Json.JsonWriter jsonwriter = new Newtonsoft.Json.JsonTextWriter(streamwriter))
                 {
-                    new JsonSerializer_NewtonSoft().Serialize(jsonwriter, objectToSerialize);
+                    JsonSerializer_NewtonSoft.Create(NewtonSoftJSONSettings).Serialize(jsonwriter, objectToSerialize);
                 }
             }
 
@@ -360,7 +370,7 @@ namespace DravaZo
                 {
                     using (JsonReader jsonReader = new Newtonsoft.Json.JsonTextReader(streamReader))
                     {
-                        var returnval = new JsonSerializer_NewtonSoft().Deserialize<T>(jsonReader);
+                        var returnval = JsonSerializer_NewtonSoft.Create(NewtonSoftJSONSettings).Deserialize<T>(jsonReader);
                         return returnval;
                     }
                 }

@@ -7,7 +7,6 @@ using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
-using WorkflowHostClientWorkflowHost.Client;
 
 namespace WorkflowHost.Client
 {

@@ -133,11 +133,11 @@ namespace DravaZo.Functions.Activities
             {
                 if (Setting.ResponseMessageType == MessageTypes.Unknown)
                 {
-                    workflowInstance.CurrentActivityInstance.ResponseMessage = FunctionHelpers.GetFunctionMessageDeterminedFromText(Setting.ResponseMessageTemplate, Setting.MessageTypeOptions);
+                    ((ActivityInstance)workflowInstance.CurrentActivityInstance).ResponseMessage = FunctionHelpers.GetFunctionMessageDeterminedFromText(Setting.ResponseMessageTemplate, Setting.MessageTypeOptions);
                 }
                 else
                 {
-                    workflowInstance.CurrentActivityInstance.ResponseMessage = FunctionHelpers.GetFunctionMessage(Setting.ResponseMessageTemplate, Setting.ResponseMessageType, Setting.MessageTypeOptions);
+                    ((ActivityInstance)workflowInstance.CurrentActivityInstance).ResponseMessage = FunctionHelpers.GetFunctionMessage(Setting.ResponseMessageTemplate, Setting.ResponseMessageType, Setting.MessageTypeOptions);
                 }
             }
 

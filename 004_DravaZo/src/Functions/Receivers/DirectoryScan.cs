@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using DravaZo.Functions.Settings;
-using DravaZo.Functions.WorkflowEditor.Events;
 using DravaZo.GlobalVariables;
 using DravaZo.MessageLog;
 using DravaZo.Integrations;
@@ -35,11 +34,11 @@ namespace DravaZo.Functions.Receivers
 		{
 		}
 
-		public IDirectoryScanSetting Setting
+		public Settings.Receivers.IDirectoryScanReceiverSetting Setting
 		{
 			get
 			{
-				return (IDirectoryScanSetting)base.baseSetting;
+				return (Settings.Receivers.IDirectoryScanReceiverSetting)base.baseSetting;
 			}
 		}
 

@@ -40,7 +40,7 @@ namespace DravaZo.Functions.Senders
         /// Implementation of DravaZo.Functions.Sender
         /// </summary>
         /// <param name="workflowInstance"></param>
-        protected override void FunctionPrepare(Workflow.Models.WorkflowInstance workflowInstance)
+        protected override void FunctionPrepare(WorkflowInstance workflowInstance)
         {
 
         }   /// <summary>
@@ -54,7 +54,7 @@ namespace DravaZo.Functions.Senders
         /// Implementation of DravaZo.Functions.Sender
         /// </summary>
         /// <param name="workflowInstance"></param>
-        protected override void FunctionSend(Workflow.Models.WorkflowInstance workflowInstance)
+        protected override void FunctionSend(WorkflowInstance workflowInstance)
         {
             this.SendAndReturnResponse(workflowInstance);
         }
@@ -129,7 +129,7 @@ namespace DravaZo.Functions.Senders
         /// This method is the same as Send(), except it returns the response from the receiving server.
         /// </summary>
         /// <param name="workflowInstance"></param>
-        protected void SendAndReturnResponse(Workflow.Models.WorkflowInstance workflowInstance)
+        protected void SendAndReturnResponse(WorkflowInstance workflowInstance)
         {
             // This check sits outside the try block, so a missing setting reaches the caller
             // instead of Errored.
@@ -170,7 +170,7 @@ namespace DravaZo.Functions.Senders
 
                                 // Resolves the parameter value from the message, a setting or a
                                 // fixed value. Formatting is then applied to that resolved text.
-                                string newvalue = Settings.TransformerAction.GetTheValue(workflowInstance, parameter.Value, parameter.FromSetting, parameter.FromDirection);
+                                string newvalue = Settings.TransformerAction.GetTheValue(workflowInstance, parameter.Value, parameter.FromSetting, parameter.FromDirection, parameter.FromNamespaces);
                                 newvalue = Variable.ProcessFormat(newvalue, parameter);
 
                                 // Parameter values are always passed as strings, so the database
@@ -242,7 +242,7 @@ namespace DravaZo.Functions.Senders
                             // The response is logged and then stored as a CSV message for later
                             // activities.
                             MessageLogger.Instance.AddMessage(new MessageEvent(strRecordset.ToString(), workflowInstance, Setting.Id, LogItemStatus.Processing, LogItemDataType.Response));
-                            ((Manager.ActivityInstance)workflowInstance.CurrentActivityInstance).ResponseMessage = FunctionHelpers.GetFunctionMessage(strRecordset.ToString(), MessageTypes.CSV);
+                            ((ActivityInstance)workflowInstance.CurrentActivityInstance).ResponseMessage = FunctionHelpers.GetFunctionMessage(strRecordset.ToString(), MessageTypes.CSV);
                         }
                     }
 

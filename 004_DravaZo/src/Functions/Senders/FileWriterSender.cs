@@ -1,4 +1,3 @@
-using DravaZo.Workflow.Models;
 using System;
 using System.IO;
 using System.IO.Compression;

@@ -1,6 +1,5 @@
 using DravaZo.Functions.Settings.Senders;
 using DravaZo.MessageLog;
-using DravaZo.Workflow.Models;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -51,7 +50,7 @@ namespace DravaZo.Functions.Senders
         /// Implementation of DravaZo.Functions.Sender
         /// </summary>
         /// <param name="workflowInstance"></param>
-        protected override void FunctionSend(Workflow.Models.WorkflowInstance workflowInstance)
+        protected override void FunctionSend(WorkflowInstance workflowInstance)
         {
             this.SendAndReturnResponse(workflowInstance);
         }
@@ -62,7 +61,7 @@ namespace DravaZo.Functions.Senders
         /// This method is the same as Send(), except it returns the response from the receiving server.
         /// </summary>
         /// <param name="workflowInstance"></param>
-        protected void SendAndReturnResponse(Workflow.Models.WorkflowInstance workflowInstance)
+        protected void SendAndReturnResponse(WorkflowInstance workflowInstance)
         {
             // This check sits outside the try block, so it is not routed through Errored.
             if (Setting == null)
@@ -107,7 +106,7 @@ namespace DravaZo.Functions.Senders
                         foreach (DatabaseSettingParameter parameter in Setting.Headers)
                         {
                             string headername = parameter.Name;
-                            string headervalue = Settings.TransformerAction.GetTheValue(workflowInstance, parameter.Value, parameter.FromSetting, parameter.FromDirection);
+                            string headervalue = Settings.TransformerAction.GetTheValue(workflowInstance, parameter.Value, parameter.FromSetting, parameter.FromDirection, parameter.FromNamespaces);
                             // Headers with a blank name are skipped. The value may be empty.
                             if (!string.IsNullOrWhiteSpace(headername))
                             {
@@ -217,7 +216,7 @@ namespace DravaZo.Functions.Senders
                 }
                 else
                 {
-                    ((Manager.ActivityInstance)workflowInstance.CurrentActivityInstance).ResponseMessage = FunctionHelpers.GetFunctionMessage(responseString, Setting.MessageType, Setting.MessageTypeOptions);
+                    ((ActivityInstance)workflowInstance.CurrentActivityInstance).ResponseMessage = FunctionHelpers.GetFunctionMessage(responseString, Setting.MessageType, Setting.MessageTypeOptions);
                 }
 
                 // Checked again under the lock, so only one thread raises the notification and

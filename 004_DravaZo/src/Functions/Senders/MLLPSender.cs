@@ -36,7 +36,7 @@ namespace DravaZo.Functions.Senders
         /// Rather creating this on every message, we could keep the connection alive between sends, which should speed up sending really fast.
         /// </summary>
         /// <param name="workflowInstance"></param>
-        protected override void FunctionPrepare(Workflow.Models.WorkflowInstance workflowInstance)
+        protected override void FunctionPrepare(WorkflowInstance workflowInstance)
         {
             if (Setting.KeepConnectionOpen)
             {
@@ -67,7 +67,7 @@ namespace DravaZo.Functions.Senders
         /// Implementation of DravaZo.Functions.Sender
         /// </summary>
         /// <param name="workflowInstance"></param>
-        protected override void FunctionSend(Workflow.Models.WorkflowInstance workflowInstance)
+        protected override void FunctionSend(WorkflowInstance workflowInstance)
         {
             this.SendAndReturnResponse(workflowInstance);
         }
@@ -76,7 +76,7 @@ namespace DravaZo.Functions.Senders
         /// This method is the same as Send(), except it returns the response from the receiving server.
         /// </summary>
         /// <param name="workflowInstance"></param>
-        protected void SendAndReturnResponse(Workflow.Models.WorkflowInstance workflowInstance)
+        protected void SendAndReturnResponse(WorkflowInstance workflowInstance)
         {
             if (Setting == null)
             {
@@ -229,7 +229,7 @@ namespace DravaZo.Functions.Senders
                 }
                 else
                 {
-                    ((Manager.ActivityInstance)workflowInstance.CurrentActivityInstance).ResponseMessage = FunctionHelpers.GetFunctionMessage(responseMessage, Setting.MessageType, Setting.MessageTypeOptions);
+                    ((ActivityInstance)workflowInstance.CurrentActivityInstance).ResponseMessage = FunctionHelpers.GetFunctionMessage(responseMessage, Setting.MessageType, Setting.MessageTypeOptions);
                 }
 
             }

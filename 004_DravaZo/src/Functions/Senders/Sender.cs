@@ -1,6 +1,5 @@
 using DravaZo.Functions.Activities;
 using DravaZo.MessageLog;
-using DravaZo.Workflow.Models;
 using System;
 
 namespace DravaZo.Functions.Senders

@@ -1,6 +1,4 @@
-using DravaZo.Utilities.FormatForDataStorage;
 using DravaZo.Functions.Settings;
-using DravaZo.Workflow.Conditions;
 using Newtonsoft.Json;
 using System;
 

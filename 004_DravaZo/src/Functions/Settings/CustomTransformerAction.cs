@@ -1,5 +1,4 @@
 using DravaZo.Dialogs;
-using DravaZo.Functions.GlobalVariables;
 using DravaZo.Functions.Settings;
 using System;
 using System.Collections.Generic;

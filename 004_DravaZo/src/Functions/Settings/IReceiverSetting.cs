@@ -1,15 +1,10 @@
-using DravaZo.Functions.Templates.Webs;
 using DravaZo.GlobalVariables;
-using DravaZo.MessageProcessing;
-using DravaZo.Security;
 using DravaZo.Workflow;
-using DravaZo.Caching;
 using DravaZo.Functions.Settings;
 using DravaZo.Functions.SourceProviders;
 using DravaZo.Functions.Transformers;
 using System.Security.Cryptography.X509Certificates;
 using Newtonsoft.Json;
-using DravaZo.Workflow.Notifications;
 
 namespace DravaZo.Functions.Settings
 {

@@ -1,5 +1,4 @@
 using DravaZo.Functions.SourceProviders;
-using DravaZo.Functions.Templates.Webs;
 using DravaZo.Functions.Transformers;
 using DravaZo.Workflow;
 

@@ -1,6 +1,4 @@
-using DravaZo.Caching;
 using DravaZo.GlobalVariables;
-using DravaZo.Security;
 using DravaZo.Workflow;
 using Newtonsoft.Json;
 using System;

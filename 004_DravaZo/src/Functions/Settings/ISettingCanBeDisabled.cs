@@ -1,7 +1,4 @@
-using DravaZo.Caching;
 using DravaZo.GlobalVariables;
-using DravaZo.Security;
-using DravaZo.Solution;
 
 namespace DravaZo.Functions.Settings
 {

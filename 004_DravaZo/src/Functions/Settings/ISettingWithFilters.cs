@@ -1,7 +1,4 @@
-using DravaZo.Caching;
 using DravaZo.GlobalVariables;
-using DravaZo.Security;
-using DravaZo.Solution;
 using System;
 
 namespace DravaZo.Functions.Settings

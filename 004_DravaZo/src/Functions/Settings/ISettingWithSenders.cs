@@ -1,6 +1,4 @@
 using DravaZo.GlobalVariables;
-using DravaZo.Security;
-using DravaZo.Solution;
 using System;
 using System.Collections.Generic;
 

@@ -1,6 +1,4 @@
-using DravaZo.Functions.Providers;
 using DravaZo.GlobalVariables;
-using DravaZo.Security;
 using DravaZo.Workflow;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

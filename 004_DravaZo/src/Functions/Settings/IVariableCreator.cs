@@ -1,5 +1,4 @@
 using DravaZo.GlobalVariables;
-using DravaZo.Security;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Scripting;

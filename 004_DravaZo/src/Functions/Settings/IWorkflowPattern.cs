@@ -1,11 +1,9 @@
 using DravaZo.Workflow;
 using Newtonsoft.Json;
 using System;
-using DravaZo.Caching;
 using DravaZo.Functions.Settings;
 using DravaZo.Functions.SourceProviders;
 using DravaZo.Functions.Transformers;
-using DravaZo.Workflow.Notifications;
 
 namespace DravaZo.Functions.Settings
 {

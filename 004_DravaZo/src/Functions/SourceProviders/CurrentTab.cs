@@ -27,12 +27,12 @@ namespace DravaZo.Functions.SourceProviders
         {
             MyMessageBoxResult result = MyMessageBoxResult.None;
             int useLocation = int.MinValue;
-            if (Setting.StartLocation == StartAtLocationOption.CurrentIndex)
+            if (Setting.StartLocation == StartLocation.CurrentItem)
             {
                 EnvironmentFunctions.Instance.Invoke(() =>
                 {
                     useLocation = DocumentManager.CurrentDocumentIndex;
-                    if (useLocation == 0 && !Setting.ReverseOrder && Setting.StartLocation == StartAtLocationOption.CurrentIndex)
+                    if (useLocation == 0 && !Setting.ReverseOrder && Setting.StartLocation == StartLocation.CurrentItem)
                     {
                         result  = EnvironmentFunctions.Instance.MessageBoxShow("The currently selected item is the last message.  Auto sending this message isn't going to get you very far.  Would you like to start at the first message instead?", "Should I start at the begining?", MyMessageBoxButton.YesNo, MyMessageBoxImage.Question);
                     }

@@ -1,6 +1,5 @@
 using DravaZo.Functions.Settings.SourceProviders;
 using DravaZo.Workflow;
-using DravaZo.Functions.Providers;
 using DravaZo.Functions;
 
 namespace DravaZo.Functions.SourceProviders

@@ -20,7 +20,7 @@ namespace DravaZo.Functions.SourceProviders
             }
             catch (Exception ex)
             {
-                Errored(workflowInstance, "Error getting next." + ex.Message, exception: ex);
+                Errored(workflowInstance, "Error getting next." + ex.Message, ex: ex);
             }
         }
         public void GetFirst(WorkflowInstance workflowInstance)
@@ -35,7 +35,7 @@ namespace DravaZo.Functions.SourceProviders
             }
             catch (Exception ex)
             {
-                Errored(workflowInstance, "Error getting first.", exception: ex);
+                Errored(workflowInstance, "Error getting first.", ex: ex);
             }
         }
     }

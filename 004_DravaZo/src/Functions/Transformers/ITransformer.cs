@@ -2,9 +2,6 @@ using DravaZo.Functions.Settings.Transformers;
 using DravaZo.Functions.Transformers;
 using DravaZo.GlobalVariables;
 using DravaZo.MessageFilters;
-using DravaZo.MessageProcessing;
-using DravaZo.Security;
-using DravaZo.Utilities;
 using DravaZo.Workflow;
 
 namespace DravaZo.Functions.Transformers

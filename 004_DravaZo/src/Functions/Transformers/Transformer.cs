@@ -24,7 +24,7 @@ namespace DravaZo.Functions.Transformers
                 {
                     transformerThatErrored = "(" + d.GetTransformerThatErrored() + ")";
                 }
-                Errored(workflowInstance, "Transformer Error " + transformerThatErrored + ":  " + ex.Message, exception: ex);
+                Errored(workflowInstance, "Transformer Error " + transformerThatErrored + ":  " + ex.Message, ex: ex);
                 return false;
             }
         }

@@ -1,5 +1,4 @@
 using DravaZo.Dialogs;
-using DravaZo.Dialogs.EditorSendingBehaviors;
 using DravaZo.Functions;
 using DravaZo.Functions.EditorSendingBehaviours;
 using DravaZo.Functions.Settings.Senders;

@@ -3,7 +3,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
 
-namespace DravaZo.Functions.Settings.MessageTypes
+namespace DravaZo.Functions.Settings.MessageTypeSettings
 {
     /// <summary>
     /// Settings define the behavior of an activity, these settings are set via the UI and saved. 
@@ -64,7 +64,7 @@ namespace DravaZo.Functions.Settings.MessageTypes
         public override string FunctionProviderType
         {
             // Provider type name as a string; it must match the provider class exactly.
-            get { return "DravaZo.Functions.MessageTypes.DynamicMessageType"; }
+            get { return "DravaZo.Functions.DynamicMessageType"; }
         }
     }
 }

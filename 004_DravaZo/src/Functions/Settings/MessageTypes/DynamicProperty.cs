@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 
-namespace DravaZo.Functions.Settings.MessageTypes
+namespace DravaZo.Functions.Settings.MessageTypeSettings
 {
 #pragma warning disable IDE1006 // Naming Styles
     /// <summary>

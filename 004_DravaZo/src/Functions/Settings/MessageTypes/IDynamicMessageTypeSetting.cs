@@ -1,8 +1,7 @@
 using DravaZo.GlobalVariables;
-using DravaZo.Security;
 using System.Collections.ObjectModel;
 
-namespace DravaZo.Functions.Settings.MessageTypes
+namespace DravaZo.Functions.Settings.MessageTypeSettings
 {
     /// <summary>
     /// Message type defined by a base message plus editable dynamic properties.

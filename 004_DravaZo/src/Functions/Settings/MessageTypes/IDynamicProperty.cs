@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace DravaZo.Functions.Settings.MessageTypes
+namespace DravaZo.Functions.Settings.MessageTypeSettings
 {
     /// <summary>
     /// One named value in a dynamic message, with the text around it and the positions where it

@@ -1,7 +1,5 @@
-using DravaZo.Functions.Providers.Senders;
 using DravaZo.Functions.Settings.SourceProviders;
 using DravaZo.Functions.Settings.Transformers;
-using DravaZo.MessageProcessing;
 using DravaZo.Workflow;
 using DravaZo.Functions.Settings.Receivers;
 using DravaZo.Functions.Settings.Senders;

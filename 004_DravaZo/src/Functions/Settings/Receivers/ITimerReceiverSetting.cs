@@ -1,10 +1,6 @@
-using DravaZo.Caching;
-using DravaZo.Functions.Providers.Senders;
 using DravaZo.Functions.Settings.SourceProviders;
-using DravaZo.Functions.Settings.SourceProviders.Handlers;
 using DravaZo.Functions.Settings.Transformers;
 using DravaZo.GlobalVariables;
-using DravaZo.Security;
 using DravaZo.Workflow;
 using System;
 using System.ComponentModel;

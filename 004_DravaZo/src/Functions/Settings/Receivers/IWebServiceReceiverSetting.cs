@@ -1,10 +1,8 @@
-using DravaZo.Functions.Providers.Senders;
 using DravaZo.Functions.Settings.SourceProviders;
 using DravaZo.Functions.Settings.Transformers;
 using DravaZo.Workflow;
 using DravaZo.Functions.Settings.Receivers;
 using System.Security.Cryptography.X509Certificates;
-using DravaZo.Functions.Settings.Security;
 using DravaZo.Functions.Settings.Senders;
 using DravaZo.Functions.Settings;
 

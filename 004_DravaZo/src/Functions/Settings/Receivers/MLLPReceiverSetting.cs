@@ -1,7 +1,7 @@
 using DravaZo;
 using DravaZo.Functions;
 using DravaZo.Functions.Settings.Filters;
-using DravaZo.Functions.Settings.MessageTypes;
+using DravaZo.Functions.Settings.MessageTypeSettings;
 using DravaZo.Functions.Settings.Senders;
 using Newtonsoft.Json;
 using System;

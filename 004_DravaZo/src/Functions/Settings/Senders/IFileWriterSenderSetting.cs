@@ -1,6 +1,5 @@
 using DravaZo.Functions.Settings.SourceProviders;
 using DravaZo.Functions.Settings.Transformers;
-using DravaZo.MessageProcessing;
 using DravaZo.Workflow;
 
 namespace DravaZo.Functions.Settings.Senders

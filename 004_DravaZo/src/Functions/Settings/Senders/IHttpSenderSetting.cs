@@ -1,13 +1,10 @@
-using DravaZo.Functions.Templates.Databases;
 using DravaZo.GlobalVariables;
 using DravaZo.Functions.Settings.SourceProviders;
 using DravaZo.Functions.Settings.Transformers;
 using DravaZo.Workflow;
 using System.Collections.Generic;
-using DravaZo.Functions.Settings.Security;
 using DravaZo.Functions.Settings;
 using DravaZo.Functions;
-using DravaZo.Workflow.Notifications;
 
 namespace DravaZo.Functions.Settings.Senders
 {

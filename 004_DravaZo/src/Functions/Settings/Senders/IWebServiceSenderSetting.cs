@@ -3,7 +3,6 @@ using DravaZo.Functions.Settings.Transformers;
 using DravaZo.Functions.WCF;
 using DravaZo.Workflow;
 using System;
-using DravaZo.Functions.Settings.Security;
 using DravaZo.Functions.Settings;
 using DravaZo.Functions;
 

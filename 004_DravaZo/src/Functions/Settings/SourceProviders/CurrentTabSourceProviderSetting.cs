@@ -10,9 +10,9 @@ namespace DravaZo.Functions.Settings.SourceProviders
 
         public override string Details
         {
-            // With SelectedMessage, ReverseOrder reads "down" and its absence reads "up". From the
+            // With CurrentItem, ReverseOrder reads "down" and its absence reads "up". From the
             // ends, ReverseOrder means top down and otherwise bottom up.
-            get { return "Current Tab " + (StartLocation == StartLocation.SelectedMessage ? 
+            get { return "Current Tab " + (StartLocation == StartLocation.CurrentItem ? 
                     "from selected" + (ReverseOrder ? " down":" up"): ReverseOrder?"from top down":"from bottom up"); }
         }
 

@@ -1,4 +1,3 @@
-using DravaZo.MessageProcessing;
 using DravaZo.Workflow;
 using DravaZo.Functions.Settings;
 

@@ -1,0 +1,9 @@
+namespace DravaZo.Functions.Settings
+{
+    /// <summary>
+    /// A user-defined message type.
+    /// </summary>
+    public interface IMessageTypeSetting : ISetting
+    {
+    }
+}

@@ -76,7 +76,7 @@ namespace IntegrationHost.Server
 
             LoadAndUpdateSettings();
 
-            WorkflowHost.Instance.ProcessAlert(AlertReason.ApplicationStarted, Guid.Empty);
+            WorkflowHost.Instance.ProcessAlert(AlertReason.HostServiceStarted, Guid.Empty);
 
             scheduleTimer = new System.Timers.Timer(1000); //every second
             scheduleTimer.Elapsed += ScheduleTimer_Elapsed;

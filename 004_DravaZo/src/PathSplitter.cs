@@ -1,3 +1,4 @@
+using System;
 using System.Text.RegularExpressions;
 
 namespace DravaZo
@@ -6,6 +7,7 @@ namespace DravaZo
     /// Splits a path to a part of an HL7 message into its parts, e.g. "PID-3[2].1.2" is segment PID, field 3,
     /// repeat [2], component 1, sub component 2, and "OBX[2]-5" is field 5 of the second OBX segment.
     /// </summary>
+    [Serializable]
     public class PathSplitter
     {
         private static readonly Regex pathExpression = new Regex(@"^(?<segment>[A-Za-z0-9]{3})(?<segmentIndex>\[\d+\])?(?<hyphen>-(?:(?<field>\d+)(?<fieldRepeatIndex>\[\d+\])?(?<dot>\.(?:(?<component>\d+)(?<subDot>\.(?<subComponent>\d+)?)?)?)?)?)?$");

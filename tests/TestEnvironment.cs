@@ -31,6 +31,8 @@ namespace DravaZo.Tests
                             ProgramDataPath = programDataPath,
                             ApplicationDataPath = Path.Combine(programDataPath, "AppData"),
                             LocalApplicationDataPath = Path.Combine(programDataPath, "LocalAppData"),
+                            // As the host program sets it: the host does not migrate the editor's older settings.
+                            IsStandAlone = false,
                         });
                     }
                     return programDataPath;

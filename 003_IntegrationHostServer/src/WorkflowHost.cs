@@ -779,6 +779,8 @@ namespace IntegrationHost.Server
             {
                 Directory.CreateDirectory(AppDataFolder);
             }
+            // The folder of the licence record; where case counts, it is not the "landario" one.
+            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Landario\DravaZoIntegrationServer"));
         }
 
         /// <summary>

@@ -205,7 +205,7 @@ public class WorkflowInstance : IDisposable, IWorkflowInstance
             var setting = FunctionHelpers.GetSettingById(settingId);
             if (setting is IReceiverSetting)
             {
-                if (direction == MessageSourceDirection.variable)
+                if (direction != MessageSourceDirection.outbound)
                 {
                     return instance.Message;
                 }

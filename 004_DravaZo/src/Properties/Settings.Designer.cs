@@ -13,6 +13,16 @@ namespace DravaZo.Workflow.Properties {
             }
         }
         
+        /// <summary>
+        /// Mono's settings provider saves the settings that were not changed as blanks, so each is set to its value first.
+        /// </summary>
+        public override void Save() {
+            foreach (global::System.Configuration.SettingsProperty property in this.Properties) {
+                this[property.Name] = this[property.Name];
+            }
+            base.Save();
+        }
+        
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("Default")]

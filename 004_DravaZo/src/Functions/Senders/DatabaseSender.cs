@@ -126,6 +126,33 @@ namespace DravaZo.Functions.Senders
         }
 
         /// <summary>
+        /// The reader's current row as one CSV line, every value in quotes. The receiver makes its
+        /// messages the same way.
+        /// </summary>
+        public static string GetCsvRecord(DbDataReader dataReader)
+        {
+            StringBuilder strRecordset = new StringBuilder();
+            for (int i = 0; i < dataReader.FieldCount; i++)
+            {
+                Type t = dataReader.GetFieldType(i);
+                // Binary columns are Base64 encoded inside quotes, so the CSV line stays text.
+                if (typeof(byte[]).IsAssignableFrom(t))
+                {
+                    // The comma is added only between fields, so the last field has no trailing
+                    // comma.
+                    strRecordset.Append("\"" + Convert.ToBase64String((byte[])dataReader.GetValue(i)) + "\"" + ((i == dataReader.FieldCount - 1) ? "" : ","));
+                }
+                else
+                {
+                    // Quotes inside values are doubled per CSV rules. For example, a"b becomes
+                    // "a""b". A DBNull value writes as "".
+                    strRecordset.Append("\"" + dataReader.GetValue(i).ToString().Replace("\"", "\"\"") + "\"" + ((i == dataReader.FieldCount - 1) ? "" : ","));
+                }
+            }
+            return strRecordset.ToString();
+        }
+
+        /// <summary>
         /// This method is the same as Send(), except it returns the response from the receiving server.
         /// </summary>
         /// <param name="workflowInstance"></param>
@@ -214,25 +241,7 @@ namespace DravaZo.Functions.Senders
                                 // ignored, and no row gives an empty response.
                                 if (dataReader.Read())
                                 {
-                                    for (int i = 0; i < dataReader.FieldCount; i++)
-                                    {
-                                        Type t = dataReader.GetFieldType(i);
-                                        // Binary columns are Base64 encoded inside quotes, so the
-                                        // CSV line stays text.
-                                        if (typeof(byte[]).IsAssignableFrom(t))
-                                        {
-                                            // The comma is added only between fields, so the last
-                                            // field has no trailing comma.
-                                            strRecordset.Append("\"" + Convert.ToBase64String((byte[])dataReader.GetValue(i)) + "\"" + ((i == dataReader.FieldCount - 1) ? "" : ","));
-                                        }
-                                        else
-                                        {
-                                            // Quotes inside values are doubled per CSV rules. For
-                                            // example, a"b becomes "a""b". A DBNull value writes
-                                            // as "".
-                                            strRecordset.Append("\"" + dataReader.GetValue(i).ToString().Replace("\"", "\"\"") + "\"" + ((i == dataReader.FieldCount - 1) ? "" : ","));
-                                        }
-                                    }
+                                    strRecordset.Append(GetCsvRecord(dataReader));
                                 }
                                 dataReader.Close();
                             }

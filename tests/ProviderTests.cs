@@ -169,7 +169,7 @@ namespace DravaZo.Tests
                         }
                     }
                 }
-                catch (SocketException)
+                catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
                 {
                     // The listener was stopped.
                 }

@@ -16,7 +16,16 @@ public sealed class SystemSettings
 
     private SystemSettings()
     {
+        // Custom activities and transformers are named by assembly-qualified type names, and
+        // their assemblies are in the Custom Libraries folder, where the runtime does not look.
+        AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
+        {
+            var file = CustomLibrariesDirectory + new AssemblyName(args.Name).Name + ".dll";
+            return File.Exists(file) ? Assembly.LoadFrom(file) : null;
+        };
     }
+
+    static string CustomLibrariesDirectory => Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Custom Libraries\\";
 
     public static SystemSettings Instance
     {
@@ -148,7 +157,7 @@ public sealed class SystemSettings
     static List<Type> GetImpletmentationsOfInterfaceFromCustomLibs(Type interfaceType)
     {
         var transformerTypes = new List<Type>();
-        var dlls = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Custom Libraries\\";
+        var dlls = CustomLibrariesDirectory;
         Log.Instance.Debug("Searching for Custom Libraries in " + dlls);
         var transformers = new DirectoryInfo(dlls);
         foreach (var file in transformers.GetFiles("*.dll"))

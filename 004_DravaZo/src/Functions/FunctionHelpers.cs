@@ -129,7 +129,8 @@ namespace DravaZo.Functions
 
         public static ITransformerSetting GetTransformerSettingById(Guid id)
         {
-            return Settings.TransformerSettings.FirstOrDefault(s => s.Id == id);
+            return Settings.TransformerSettings.FirstOrDefault(s => s.Id == id)
+                ?? Settings.FilterSettings.FirstOrDefault(s => s.Id == id);
         }
 
         public static IFilterSetting GetFilterSettingById(Guid id)

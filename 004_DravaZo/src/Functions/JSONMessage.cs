@@ -293,7 +293,8 @@ namespace DravaZo.Functions
                 }
                 else
                 {
-                    return node.ToString();
+                    // As JSON text, so a string value keeps its quotes and can be set back.
+                    return node.ToString(Formatting.Indented);
                 }
             }
             catch (Exception ex)

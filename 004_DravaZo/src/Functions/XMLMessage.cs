@@ -330,14 +330,12 @@ namespace DravaZo.Functions
                     string wrappedXML = "<Wrapper>" + value + "</Wrapper>";//we've got to wrap this up to get this multiline string to parse into xmlnodes
                     tempDoc.LoadXml(wrappedXML);
 
-                    // The new nodes are appended at the end of the parent, not at the target's
-                    // position, so sibling order can change.
                     foreach (XmlNode childNode in tempDoc.FirstChild.ChildNodes)
                     {
                         // Nodes must be imported into the owning document before they can be
-                        // appended there.
+                        // inserted there.
                         XmlNode newChild = targetNode.OwnerDocument.ImportNode(childNode, true);
-                        targetNode.ParentNode.AppendChild(newChild);
+                        targetNode.ParentNode.InsertBefore(newChild, targetNode);
                     }
                     targetNode.ParentNode.RemoveChild(targetNode);
                 }

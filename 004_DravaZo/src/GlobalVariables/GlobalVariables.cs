@@ -119,6 +119,7 @@ namespace DravaZo.GlobalVariables
             // The whole definition list is rewritten on every change; values are stored separately
             // and are not part of this file.
             var list = this.ListGlobalVariableDefinitions();
+            Directory.CreateDirectory(Path.GetDirectoryName(settingPath));
             Helpers.SerializeNewtonSoftJSON(settingPath, list);
         }
 
@@ -234,7 +235,8 @@ namespace DravaZo.GlobalVariables
             switch (global.StorageLocation)
             {
                 case StorageLocations.File:
-                    var value = GetSettingFromFile(variableName);
+                    // The file is named as the definition is, whatever the case of the name asked for.
+                    var value = GetSettingFromFile(global.Name);
                     InMemoryValues[variableName] = value;
                     return value;
                 case StorageLocations.Database:
@@ -285,7 +287,7 @@ namespace DravaZo.GlobalVariables
                             // Nothing to do
                             break;
                         case StorageLocations.File:
-                            SetSetting(variableName, value);
+                            SetSetting(global.Name, value);
                             break;
                         case StorageLocations.Database:
                             MessageLogger.Instance.GlobalVariableSet(variableName, value);

@@ -1243,7 +1243,7 @@ namespace DravaZo.MessageLog
                 }
 
                 if (messageEvent.DataType == LogItemDataType.None ||
-                   messageEvent.DataType == LogItemDataType.Received)
+                   messageEvent.DataType == LogItemDataType.Received || messageEvent.DataType == LogItemDataType.Sent)
                 {
                     if (!string.IsNullOrEmpty(messageEvent.Message))
                     {
@@ -1282,7 +1282,7 @@ namespace DravaZo.MessageLog
             logItem.StartDate = messageEvent.Date;
             logItem.Variables = messageEvent.Variables;
 
-            if (messageEvent.DataType == LogItemDataType.None || messageEvent.DataType == LogItemDataType.Received)
+            if (messageEvent.DataType == LogItemDataType.None || messageEvent.DataType == LogItemDataType.Received || messageEvent.DataType == LogItemDataType.Sent)
             {
                 if (messageEvent.Message == null || maxMessageSize > messageEvent.Message.Length)
                 {

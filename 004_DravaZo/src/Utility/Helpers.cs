@@ -119,7 +119,8 @@ namespace DravaZo
         /// </summary>
         public static string FormatString(string value, string format)
         {
-            if (decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal number))
+            // A date of a day or more, such as the HL7 19800229, is formatted as a date, not as a number.
+            if (decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal number) && (value.Length < 8 || ParseISO8601String(value) == DateTime.MinValue))
             {
                 return number.ToString(format);
             }

@@ -60,9 +60,9 @@ namespace DravaZo.Functions.Settings
         public override void Process(WorkflowInstance workflowInstance)
         {
 
-            // Repeats are only gathered when the iterator is zero, so the list is captured once
-            // for each run of the loop.
-            if (Iterator == 0)
+            // Repeats are gathered when a run of the loop starts: the iterator is zero on the
+            // first run and -1 when an outer loop comes back to this one.
+            if (Iterator <= 0)
             {
 
                 var message = workflowInstance.GetMessage(FromSetting, FromDirection);
@@ -166,9 +166,7 @@ namespace DravaZo.Functions.Settings
                 }
             }
 
-            // After the loop ends the iterator is -1, and this step moves it straight to 1. On
-            // that pass no repeats are gathered again, so the cleared list makes the loop finish
-            // at once.
+            // After a run of the loop ends the iterator is -1, and the next run starts at 1.
             Iterator = Iterator == -1 ? 1 : Iterator + 1;
             workflowInstance.SetVariable("ForEachIterator", Iterator.ToString());
 

@@ -24,7 +24,8 @@ namespace DravaZo.Functions.Settings
         public int ForEachLocation { get; internal set; }
         public override void PrepareItteration(WorkflowInstance workflowInstance)
         {
-            ForEachLocation = 0;
+            // -1 until a For Each finds this Next, so a Next without one is reported.
+            ForEachLocation = -1;
         }
 
         public int PairId { get; set; }

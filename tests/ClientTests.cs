@@ -99,7 +99,8 @@ namespace DravaZo.Tests
 
             Assert.False((await client.Ping()).IsLicenseValid);
             Assert.False(await client.SetLicenseNumber(Guid.NewGuid()));
-            Assert.Contains("error", await client.TestConnectionString("Server=127.0.0.1,1;Database=HostLog;User Id=sa;Password=secret;Connect Timeout=2"));
+            // Enlist=false: Mono's WCF can leave a completed TransactionScope on pool threads, which SqlClient would enlist in.
+            Assert.Contains("error", await client.TestConnectionString("Server=127.0.0.1,1;Database=HostLog;User Id=sa;Password=secret;Connect Timeout=2;Enlist=false"));
 
             await AssertRefused("Invalid License",
                 () => client.SetInstanceName("Ward 7"),
@@ -116,7 +117,7 @@ namespace DravaZo.Tests
                 () => client.GetLogs(id, 0), () => client.ClearLogs(id), () => client.ReprocessMessage(id, Adt));
 
             // Other errors reach the caller with their own text: the database's, and Web API's where no route serves a call.
-            Assert.Contains("error", (await Assert.ThrowsAsync<HttpRequestException>(() => client.CreateLoggingDatabase("Server=127.0.0.1,1;Database=HostLog;User Id=sa;Password=secret;Connect Timeout=2"))).Message);
+            Assert.Contains("error", (await Assert.ThrowsAsync<HttpRequestException>(() => client.CreateLoggingDatabase("Server=127.0.0.1,1;Database=HostLog;User Id=sa;Password=secret;Connect Timeout=2;Enlist=false"))).Message);
             Assert.StartsWith("No HTTP resource was found", (await Assert.ThrowsAsync<HttpRequestException>(() => client.GetNotifications())).Message);
         }
 

@@ -79,43 +79,6 @@ namespace DravaZo.Tests
             }
         }
 
-        private static string SendMllp(int port, string text)
-        {
-            // The host's Start returns once the receive loop is queued, before the receiver listens.
-            TcpClient client = null;
-            SpinWait.SpinUntil(() =>
-            {
-                try
-                {
-                    client = new TcpClient(IPAddress.Loopback.ToString(), port);
-                    return true;
-                }
-                catch (SocketException)
-                {
-                    return false;
-                }
-            }, 10000);
-            using (client)
-            {
-                client.ReceiveTimeout = 10000;
-                var stream = client.GetStream();
-                var bytes = Encoding.UTF8.GetBytes("\x0b" + text + "\x1c\r");
-                stream.Write(bytes, 0, bytes.Length);
-                var reply = "";
-                var buffer = new byte[1000];
-                while (!reply.EndsWith("\x1c\r"))
-                {
-                    var read = stream.Read(buffer, 0, buffer.Length);
-                    if (read == 0)
-                    {
-                        break;
-                    }
-                    reply += Encoding.UTF8.GetString(buffer, 0, read);
-                }
-                return reply;
-            }
-        }
-
         /// <summary>
         /// A small SMTP server on 127.0.0.1 that takes one message and returns its text.
         /// </summary>
@@ -174,7 +137,7 @@ namespace DravaZo.Tests
             var service = new WorkflowHostService();
             try
             {
-                Assert.Contains("|ACK^A01^ACK|", SendMllp(receiver.Port, Adt));
+                Assert.Contains("|ACK^A01^ACK|", TestHost.SendMllp(receiver.Port, Adt));
                 Assert.True(SpinWait.SpinUntil(() => WorkflowHost.Instance.GetWorkflow(receiver.Id).MessagesCount == 1, 10000));
 
                 SharedSettings.HostUrl = url;
@@ -228,7 +191,7 @@ namespace DravaZo.Tests
                 Assert.False(host.GetWorkflow(receiver.Id).IsRunning);
 
                 Assert.True(host.Start(receiver.Id).IsRunning);
-                SendMllp(receiver.Port, Adt);
+                TestHost.SendMllp(receiver.Port, Adt);
                 var workflow = host.GetWorkflow(receiver.Id);
                 Assert.True(SpinWait.SpinUntil(() => workflow.MessagesCount == 1 && workflow.FailedMessagesCount == 1, 10000));
                 host.ClearReceivedCount(receiver.Id);
@@ -404,7 +367,7 @@ namespace DravaZo.Tests
             var host = WorkflowHost.Instance;
             try
             {
-                SendMllp(receiver.Port, Adt);
+                TestHost.SendMllp(receiver.Port, Adt);
                 Assert.True(SpinWait.SpinUntil(() => MessageLogger.Instance.GetLog(receiver.Id).Count == 1, 10000));
 
                 host.ReprocessMessage(receiver.Id, Adt.Replace("MSG00001", "MSG00002"));

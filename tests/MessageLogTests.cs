@@ -22,7 +22,7 @@ namespace DravaZo.Tests
         [Fact]
         public void RunsAreClearedAndSavedThenLoadedBackWithTheirActivities()
         {
-            var receiver = new HttpReceiverSetting { Name = "E18", Port = RunningWorkflow.FreePort(), ServiceName = "Log", MessageType = MessageTypes.Text };
+            var receiver = new HttpReceiverSetting { Name = "E18", Port = TestHost.FreePort(), ServiceName = "Log", MessageType = MessageTypes.Text };
             receiver.ResponseMessageTemplate = "ok ${" + receiver.Id + "}";
             var writer = new FileWriterSenderSetting { Name = "E18 writer", MessageType = MessageTypes.Text, MessageTemplate = "${" + receiver.Id + "}", FilePathToWrite = Path.Combine(TestEnvironment.ProgramDataPath, "E18", "out.txt"), MaxRecordsPerFile = 10 };
             using (var workflow = new RunningWorkflow(receiver, writer))

@@ -32,15 +32,6 @@ namespace DravaZo.Tests
             Assert.NotNull(TestEnvironment.ProgramDataPath);
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         /// <summary>
         /// An MLLP receiver whose reply is the reply of the given activity; the messages are
         /// injected, so it opens no port.
@@ -63,7 +54,7 @@ namespace DravaZo.Tests
         [Fact]
         public void WebServiceSenderCallsTheWebServiceReceiverAndKeepsItsReply()
         {
-            int port = FreePort();
+            int port = TestHost.FreePort();
             var sender = new WebServiceSenderSetting
             {
                 Name = "Call",
@@ -169,7 +160,7 @@ namespace DravaZo.Tests
                         }
                     }
                 }
-                catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+                catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)
                 {
                     // The listener was stopped.
                 }

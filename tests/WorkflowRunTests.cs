@@ -83,14 +83,6 @@ namespace DravaZo.Tests
             return new WebClientSupportingCertificates(10000, false, null, false);
         }
 
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
     }
 
     public class WorkflowRunTests
@@ -98,30 +90,6 @@ namespace DravaZo.Tests
         private static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
         private static readonly XNamespace Service = "http://DravaZo/WebServiceReceiver";
         private const string Adt = "MSH|^~\\&|SENDAPP|SENDFAC|RECVAPP|RECVFAC|20240101120000||ADT^A01^ADT_A01|MSG00001|P|2.5.1\rPID|1||12345^^^HOSP^MR||Smith^John";
-
-        private static string SendMllp(int port, string text)
-        {
-            using (var client = new TcpClient())
-            {
-                client.ReceiveTimeout = 10000;
-                client.Connect(IPAddress.Loopback, port);
-                var stream = client.GetStream();
-                var bytes = Encoding.UTF8.GetBytes("\x0b" + text + "\x1c\r");
-                stream.Write(bytes, 0, bytes.Length);
-                var reply = new StringBuilder();
-                var buffer = new byte[1000];
-                while (!reply.ToString().EndsWith("\x1c\r"))
-                {
-                    var read = stream.Read(buffer, 0, buffer.Length);
-                    if (read == 0)
-                    {
-                        break;
-                    }
-                    reply.Append(Encoding.UTF8.GetString(buffer, 0, read));
-                }
-                return reply.ToString();
-            }
-        }
 
         /// <summary>
         /// A peer that takes one framed message and answers with the reply given.
@@ -159,10 +127,10 @@ namespace DravaZo.Tests
         [Fact]
         public void MllpReceiverAnswersWithAnAck()
         {
-            var receiver = new MLLPReceiverSetting { Name = "E1", Server = "127.0.0.1", Port = RunningWorkflow.FreePort(), MessageType = MessageTypes.HL7V2, ReturnApplicationAccept = true };
+            var receiver = new MLLPReceiverSetting { Name = "E1", Server = "127.0.0.1", Port = TestHost.FreePort(), MessageType = MessageTypes.HL7V2, ReturnApplicationAccept = true };
             using (var workflow = new RunningWorkflow(receiver))
             {
-                var reply = SendMllp(receiver.Port, Adt);
+                var reply = TestHost.SendMllp(receiver.Port, Adt);
 
                 Assert.StartsWith("\x0bMSH|^~\\&|RECVAPP|RECVFAC|SENDAPP|SENDFAC|", reply);
                 Assert.Contains("|ACK^A01^ACK|", reply);
@@ -182,7 +150,7 @@ namespace DravaZo.Tests
         {
             var receiver = new HttpReceiverSetting
             {
-                Name = "E2", Port = RunningWorkflow.FreePort(), ServiceName = "Patients", MessageType = MessageTypes.Text,
+                Name = "E2", Port = TestHost.FreePort(), ServiceName = "Patients", MessageType = MessageTypes.Text,
                 ExtractParameters = true, ExtractUrlSections = true,
                 ResponseMessageTemplate = "${HttpMethod} ward=${Ward} section=${Section} id=${Id}",
             };
@@ -205,7 +173,7 @@ namespace DravaZo.Tests
         [Fact]
         public void WebServiceReceiverAnswersASoap11Call()
         {
-            var receiver = new WebServiceReceiverSetting { Name = "E3", Port = RunningWorkflow.FreePort(), ServiceName = "Results", MessageType = MessageTypes.HL7V2, ReturnCustomResponse = false, ReturnApplicationAccept = true };
+            var receiver = new WebServiceReceiverSetting { Name = "E3", Port = TestHost.FreePort(), ServiceName = "Results", MessageType = MessageTypes.HL7V2, ReturnCustomResponse = false, ReturnApplicationAccept = true };
             using (var workflow = new RunningWorkflow(receiver))
             using (var client = RunningWorkflow.Client())
             {
@@ -264,12 +232,12 @@ namespace DravaZo.Tests
         {
             const string peerAck = "MSH|^~\\&|PEER|PEERFAC|SENDAPP|SENDFAC|20240101120001||ACK^A01^ACK|P1|P|2.5.1\rMSA|AA|MSG00001";
             var peer = MllpPeer(out int peerPort, peerAck);
-            var receiver = new MLLPReceiverSetting { Name = "E7", Server = "127.0.0.1", Port = RunningWorkflow.FreePort(), MessageType = MessageTypes.HL7V2, ReturnResponseFromActivity = true };
+            var receiver = new MLLPReceiverSetting { Name = "E7", Server = "127.0.0.1", Port = TestHost.FreePort(), MessageType = MessageTypes.HL7V2, ReturnResponseFromActivity = true };
             var sender = new MLLPSenderSetting { Name = "E7 sender", Port = peerPort, MessageType = MessageTypes.HL7V2, MessageTemplate = "${" + receiver.Id + "}", UseResponse = true };
             receiver.ReturnResponseFromActivityId = sender.Id;
             using (var workflow = new RunningWorkflow(receiver, sender))
             {
-                var reply = SendMllp(receiver.Port, Adt);
+                var reply = TestHost.SendMllp(receiver.Port, Adt);
 
                 Assert.True(peer.Wait(10000));
                 Assert.Equal("\x0b" + Adt + "\x1c\r", peer.Result);
@@ -283,7 +251,7 @@ namespace DravaZo.Tests
         [Fact]
         public void HttpSenderPostsToThePeerAndKeepsItsReply()
         {
-            var port = RunningWorkflow.FreePort();
+            var port = TestHost.FreePort();
             var receiver = new TimerReceiverSetting { Name = "E8", Interval = TimeSpan.Zero, Iterations = 1, EndAfterProcessing = true };
             var sender = new HttpSenderSetting
             {
@@ -354,7 +322,7 @@ namespace DravaZo.Tests
             upperCase.Parameters["Path"] = new CreateParameterTransformerAction { ParameterName = "Path", FromPath = "PID-5.1" };
             upperCase.Parameters["Suffix"] = new CreateParameterTransformerAction { ParameterName = "Suffix", FromPath = "-${WorkflowInstanceId}" };
             var transformer = new TransformerSetting { Name = "E13 transformer", Transformers = new List<ITransformerAction> { upperCase } };
-            var receiver = new MLLPReceiverSetting { Name = "E13", Server = "127.0.0.1", Port = RunningWorkflow.FreePort(), MessageType = MessageTypes.HL7V2, ReturnResponseFromActivity = true };
+            var receiver = new MLLPReceiverSetting { Name = "E13", Server = "127.0.0.1", Port = TestHost.FreePort(), MessageType = MessageTypes.HL7V2, ReturnResponseFromActivity = true };
             var activity = new CustomActivityContainerSetting
             {
                 Name = "E13 activity", CustomActivityTypeName = "SamplePlugin.CopyFieldActivity, SamplePlugin", OutMessage = new OutMessageAttribute(),
@@ -365,7 +333,7 @@ namespace DravaZo.Tests
             receiver.ReturnResponseFromActivityId = activity.Id;
             using (var workflow = new RunningWorkflow(receiver, transformer, activity))
             {
-                var reply = SendMllp(receiver.Port, Adt);
+                var reply = TestHost.SendMllp(receiver.Port, Adt);
 
                 var log = workflow.WaitForLog(1)[0];
                 var copied = "SMITH-" + log.Instance;
@@ -381,7 +349,7 @@ namespace DravaZo.Tests
         {
             var file = Path.Combine(TestEnvironment.ProgramDataPath, "E20", "out.hl7");
             var second = Adt.Replace("MSG00001", "MSG00002");
-            var receiver = new MLLPReceiverSetting { Name = "E20", Server = "127.0.0.1", Port = RunningWorkflow.FreePort(), MessageType = MessageTypes.HL7V2, ReturnApplicationAccept = true };
+            var receiver = new MLLPReceiverSetting { Name = "E20", Server = "127.0.0.1", Port = TestHost.FreePort(), MessageType = MessageTypes.HL7V2, ReturnApplicationAccept = true };
             var writer = new FileWriterSenderSetting { Name = "E20 writer", MessageType = MessageTypes.HL7V2, MessageTemplate = "${" + receiver.Id + "}", FilePathToWrite = file, MaxRecordsPerFile = 10 };
             using (var workflow = new RunningWorkflow(receiver, writer))
             {

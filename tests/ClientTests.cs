@@ -50,7 +50,17 @@ namespace DravaZo.Tests
         /// </summary>
         private static X509Certificate2 AddCertificate(string keyPurpose, DateTime notAfter, bool withPrivateKey)
         {
-            var key = new RSACryptoServiceProvider(1024);
+            // A key whose D, DP, DQ or InverseQ starts with a zero byte is drawn again: Mono keeps that
+            // byte when it hands the key to the certificate, which may then refuse it and list the
+            // certificate without its private key.
+            RSACryptoServiceProvider key;
+            RSAParameters parameters;
+            do
+            {
+                key = new RSACryptoServiceProvider(1024);
+                parameters = key.ExportParameters(true);
+            }
+            while (new[] { parameters.D, parameters.DP, parameters.DQ, parameters.InverseQ }.Any(p => p[0] == 0));
             var builder = new Mono.Security.X509.X509CertificateBuilder(3)
             {
                 SerialNumber = Guid.NewGuid().ToByteArray(),
@@ -70,7 +80,7 @@ namespace DravaZo.Tests
             if (withPrivateKey)
             {
                 var stored = new RSACryptoServiceProvider(KeyContainer(certificate));
-                stored.ImportParameters(key.ExportParameters(true));
+                stored.ImportParameters(parameters);
                 stored.PersistKeyInCsp = true;
             }
             using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))

@@ -207,8 +207,10 @@ namespace DravaZo.Tests
                 Assert.Equal(new[] { "MSG00001", "MSG00002" }, logs.Select(l => l.SourceMessage.Split('|')[9]));
                 Assert.All(logs, l => Assert.Equal(LogItemStatus.Completed, l.Status));
                 Assert.All(logs, l => Assert.Contains(l.Variables, v => v.Name == "DIRECTORYSCANNERFILENAME" && v.Value == "in.hl7"));
-                Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(directory, "done", "in.hl7")), 10000));
-                Assert.False(File.Exists(Path.Combine(directory, "in.hl7")));
+                // Mono moves a file by linking it into place and then unlinking the original, so the
+                // original's going is waited for: by then the moved file is in place.
+                Assert.True(SpinWait.SpinUntil(() => !File.Exists(Path.Combine(directory, "in.hl7")), 10000));
+                Assert.True(File.Exists(Path.Combine(directory, "done", "in.hl7")));
             }
         }
 

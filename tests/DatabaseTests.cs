@@ -134,11 +134,11 @@ namespace DravaZo.Tests
             Assert.Equal(new[] { "1|Smith" }, Query("SELECT id || '|' || family FROM sender_queue"));
         }
 
-        [Fact]
-        public void DatabaseReceiverStartsAWorkflowPerRowAndMarksEachRowAfterIt()
+        /// <summary>
+        /// Starts the receiver's workflow, waits until it stops and returns the error it raised, if any.
+        /// </summary>
+        private static string RunUntilStopped(DatabaseReceiverSetting receiver, string notStopped)
         {
-            CreateTables("receiver_queue", "receiver_copies", "Smith", "Nobody", "Brown");
-            var receiver = CreateCopyWorkflow("receiver_queue", "receiver_copies", true);
             var manager = new SendReceiveManager();
             var stopped = new ManualResetEventSlim();
             string error = null;
@@ -147,8 +147,16 @@ namespace DravaZo.Tests
 
             manager.StartReceiving(receiver);
 
-            Assert.True(stopped.Wait(TimeSpan.FromSeconds(30)), "the receiver did not end after processing");
-            Assert.Null(error);
+            Assert.True(stopped.Wait(TimeSpan.FromSeconds(30)), notStopped);
+            return error;
+        }
+
+        [Fact]
+        public void DatabaseReceiverStartsAWorkflowPerRowAndMarksEachRowAfterIt()
+        {
+            CreateTables("receiver_queue", "receiver_copies", "Smith", "Nobody", "Brown");
+            var receiver = CreateCopyWorkflow("receiver_queue", "receiver_copies", true);
+            Assert.Null(RunUntilStopped(receiver, "the receiver did not end after processing"));
             Assert.Equal(new[] { "Smith", "Brown" }, Query("SELECT family FROM receiver_copies"));
             Assert.Equal(new[] { "Nobody" }, Query("SELECT family FROM receiver_queue WHERE NOT processed"));
         }
@@ -158,16 +166,7 @@ namespace DravaZo.Tests
         {
             CreateTables("failing_queue", "failing_copies", "Smith", "Jones", "Brown");
             var receiver = CreateCopyWorkflow("failing_queue", "failing_copies", false);
-            var manager = new SendReceiveManager();
-            var stopped = new ManualResetEventSlim();
-            string error = null;
-            manager.RaiseError += (sender, text) => error = text;
-            manager.ReceivingStopped += (sender, id) => stopped.Set();
-
-            manager.StartReceiving(receiver);
-
-            Assert.True(stopped.Wait(TimeSpan.FromSeconds(30)), "the receiver did not stop on the error");
-            Assert.Contains("failing_copies_family_check", error);
+            Assert.Contains("failing_copies_family_check", RunUntilStopped(receiver, "the receiver did not stop on the error"));
             Assert.Equal(new[] { "Smith" }, Query("SELECT family FROM failing_copies"));
             Assert.Equal(new[] { "Jones", "Brown" }, Query("SELECT family FROM failing_queue WHERE NOT processed ORDER BY id"));
         }

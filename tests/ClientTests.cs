@@ -107,7 +107,9 @@ namespace DravaZo.Tests
             var client = new WorkflowHostClient(TestHost.Url);
             var id = Guid.NewGuid();
 
-            Assert.False((await client.Ping()).IsLicenseValid);
+            var ping = await client.Ping();
+            Assert.False(ping.IsLicenseValid);
+            Assert.False(ping.IsDevelopmentLicense);
             Assert.False(await client.SetLicenseNumber(Guid.NewGuid()));
             // Enlist=false: Mono's WCF can leave a completed TransactionScope on pool threads, which SqlClient would enlist in.
             Assert.Contains("error", await client.TestConnectionString("Server=127.0.0.1,1;Database=HostLog;User Id=sa;Password=secret;Connect Timeout=2;Enlist=false"));

@@ -12,15 +12,11 @@ using DravaZo.Functions;
 using DravaZo.Functions.Settings;
 using DravaZo.Functions.Settings.Receivers;
 using DravaZo.Functions.Settings.Senders;
-using DravaZo.GlobalVariables;
 using DravaZo.MessageLog;
 using DravaZo.Workflow;
 using DravaZo.Workflow.MessageTypeOptions;
 using IntegrationHost.Server;
 using IntegrationHost.Types;
-using IntegrationHost.Types.LookupTable;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace DravaZo.Tests
@@ -28,8 +24,9 @@ namespace DravaZo.Tests
     using WorkflowHost = IntegrationHost.Server.WorkflowHost;
 
     /// <summary>
-    /// The host program's jobs (S1–S11). Unlicensed, the routes refuse; past the licence check the
-    /// tests call what the controllers call, on the host that TestHost started.
+    /// The host program's jobs (S1–S11; S2 and S3 are C1's, through the client). Unlicensed, the
+    /// routes refuse; past the licence check the tests call what the controllers call, on the host
+    /// that TestHost started. S8 and S9 run as VariableTests and LookupTablesTests call them.
     /// </summary>
     public class HostServerTests
     {
@@ -153,30 +150,6 @@ namespace DravaZo.Tests
                 SharedSettings.HostUrl = TestHost.Url;
                 RemoveWorkflow(receiver.Id);
             }
-        }
-
-        [Fact]
-        public void S2_PingReportsTheHostUnlicensedAndGuardedRoutesRefuse()
-        {
-            var ping = JObject.Parse(Client.GetAsync(TestHost.Url + "WorkflowHost/Ping").Result.Content.ReadAsStringAsync().Result);
-            Assert.False((bool)ping["IsLicenseValid"]);
-            Assert.False((bool)ping["IsDevelopmentLicense"]);
-
-            var workflows = Client.GetAsync(TestHost.Url + "Workflow").Result;
-            Assert.Equal(HttpStatusCode.InternalServerError, workflows.StatusCode);
-            Assert.Contains("Invalid License", workflows.Content.ReadAsStringAsync().Result);
-        }
-
-        [Fact]
-        public void S3_ALicenceNumberIsRefusedAndTheInstanceNameStaysGuarded()
-        {
-            var licence = Client.PostAsync(TestHost.Url + "WorkflowHost/LicenseNumber/" + Guid.NewGuid(), null).Result;
-            Assert.Equal("false", licence.Content.ReadAsStringAsync().Result);
-            Assert.False(WorkflowHost.Instance.IsLicenseValid);
-
-            var name = Client.PutAsync(TestHost.Url + "WorkflowHost/InstanceName/Ward", null).Result;
-            Assert.Equal(HttpStatusCode.InternalServerError, name.StatusCode);
-            Assert.Contains("Invalid License", name.Content.ReadAsStringAsync().Result);
         }
 
         [Fact]
@@ -313,51 +286,6 @@ namespace DravaZo.Tests
             }
             Assert.Equal(1000, MessageLogger.Instance.MaxRecords);
             Assert.Null(host.GetLogSetting(activity));
-        }
-
-        [Fact]
-        public void S8_GlobalVariablesAreKeptInTheirFiles()
-        {
-            Assert.NotNull(TestHost.Url);
-            var variables = GlobalVariables.GlobalVariables.Instance;
-            variables.AddOrEditGlobalVariableDefinition("HostWard", StorageLocations.File, false, "Ward 1");
-            try
-            {
-                var definition = variables.GetVariableDefinition("HostWard");
-                var setting = new GlobalVariableSetting(definition.Name, definition.StorageLocation, definition.Cache, variables.GetValue(definition.Name));
-                Assert.Equal("Ward 1", setting.Value);
-                Assert.Contains("HostWard", variables.ListGlobalVariableDefinitions().Select(v => v.Name));
-
-                var file = Path.Combine(TestEnvironment.ProgramDataPath, "Landario", "GlobalVariables", "HostWard.txt");
-                File.WriteAllText(file, "Ward 2");
-                Assert.Equal("Ward 2", variables.GetValue("HostWard"));
-            }
-            finally
-            {
-                variables.RemoveGlobalVariableDefinition("HostWard");
-            }
-            Assert.Null(variables.GetVariableDefinition("HostWard"));
-        }
-
-        [Fact]
-        public void S9_LookupTablesComeAndGoAsTheirControllerPassesThem()
-        {
-            Assert.NotNull(TestHost.Url);
-            var tables = LookupTables.LookupTables.Instance;
-            var put = JsonConvert.DeserializeObject<LookupTableSetting>("{\"Name\":\"HostSexes\",\"Table\":[{\"X\":\"M\",\"Y\":\"Male\"},{\"X\":\"F\",\"Y\":\"Female\"}]}");
-            tables.AddLookupTable(put.Name, put.Table.ToDictionary(r => r.X, r => r.Y));
-            try
-            {
-                var table = tables.GetLookupTable("HostSexes");
-                var got = new LookupTableSetting("HostSexes", table.Table.Select(x => new Row(x.Key, x.Value)).ToList());
-                Assert.Equal(new[] { "M=Male", "F=Female" }, got.Table.Select(r => r.X + "=" + r.Y));
-                Assert.Contains("HostSexes", tables.GetLookupTables().Select(t => t.Name));
-            }
-            finally
-            {
-                tables.RemoveLookupTable("HostSexes");
-            }
-            Assert.DoesNotContain("HostSexes", tables.GetLookupTables().Select(t => t.Name));
         }
 
         [Fact]

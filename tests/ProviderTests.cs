@@ -193,9 +193,11 @@ namespace DravaZo.Tests
 
                 var manager = new SendReceiveManager();
                 var acknowledgements = new List<string>();
+                var sent = new List<string>();
                 string error = null;
                 var stopped = new ManualResetEventSlim();
                 manager.MessageReceived += (s, message) => { lock (acknowledgements) acknowledgements.Add(message.ToString()); };
+                manager.MessageSentAutomatically += (s, message) => { lock (sent) sent.Add(message.ToString()); };
                 manager.RaiseError += (s, text) => error = text;
                 manager.SendAutomaticallyStopped += (s, e) => stopped.Set();
 
@@ -204,6 +206,9 @@ namespace DravaZo.Tests
                 Assert.True(stopped.Wait(TimeSpan.FromSeconds(30)), "automatic sending did not end with the folder");
                 Assert.Null(error);
                 Assert.Equal(new[] { "1", "2" }, peer.Received.Select(m => m.Split('\r')[0].Split('|')[9]));
+                // Each message that went out is told once, on the worker's progress.
+                Assert.True(SpinWait.SpinUntil(() => { lock (sent) return sent.Count >= 2; }, 10000), "the messages sent were not told");
+                Assert.Equal(new[] { "1", "2" }, sent.Select(m => m.Split('\r')[0].Split('|')[9]).OrderBy(id => id));
                 // The reject for message 2 is not loaded, as LoadApplicationReject is off.
                 Assert.Equal(new[] { "MSA|AA|1" }, acknowledgements.Select(a => a.Split('\r')[1]));
 

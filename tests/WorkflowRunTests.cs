@@ -230,6 +230,23 @@ namespace DravaZo.Tests
         }
 
         [Fact]
+        public void ATimersLastRunThatFailsIsLoggedErroredAndRaised()
+        {
+            var peer = new TcpListener(IPAddress.Loopback, 0);
+            peer.Start();
+            var receiver = new TimerReceiverSetting { Name = "E5 failing", Interval = TimeSpan.Zero, Iterations = 1, EndAfterProcessing = true };
+            var sender = new HttpSenderSetting { Name = "E5 sender", Server = "http://127.0.0.1:" + ((IPEndPoint)peer.LocalEndpoint).Port + "/", ContentType = "text/plain", MessageType = MessageTypes.Text, MessageTemplate = "hello" };
+            using (var workflow = new RunningWorkflow(receiver, sender))
+            {
+                // Closed once the workflow has started, the port refuses the send or resets it.
+                peer.Stop();
+
+                Assert.True(SpinWait.SpinUntil(() => { lock (workflow.Errors) return workflow.Errors.Count > 0; }, 10000), "the error was not raised");
+                Assert.Equal(LogItemStatus.Errored, workflow.WaitForLog(1)[0].Status);
+            }
+        }
+
+        [Fact]
         public void MllpSenderRelaysTheMessageAndReturnsThePeersReply()
         {
             const string peerAck = "MSH|^~\\&|PEER|PEERFAC|SENDAPP|SENDFAC|20240101120001||ACK^A01^ACK|P1|P|2.5.1\rMSA|AA|MSG00001";

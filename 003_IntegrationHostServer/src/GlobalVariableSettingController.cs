@@ -1,6 +1,5 @@
 using DravaZo;
 using DravaZo.GlobalVariables;
-using DravaZo.GlobalVariables;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

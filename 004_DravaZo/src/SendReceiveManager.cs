@@ -178,6 +178,11 @@ namespace DravaZo
 						if (!CurrentSourceProvider.Pending)
 						{
 							RootFunctionFinishedProcessing(workflowInstance, CurrentSourceProvider);
+
+							if (!hasErrored && workflowInstance.Message != null)
+							{
+								autoSenderWorker.ReportProgress(0, workflowInstance.Message.Text);
+							}
 						}
 
 						// A finished source ends the loop unless InfinateLoop is set, in which
@@ -285,8 +290,8 @@ namespace DravaZo
 					}
 				};
 
-				receiverWorker.RunWorkerAsync();
 				IsReceiving = true;
+				receiverWorker.RunWorkerAsync();
 
 				if (ReceivingStarted != null)
 				{
@@ -425,12 +430,6 @@ namespace DravaZo
 						}
 					}
 
-					if (CurrentReceiver.Finished)
-					{
-						workflowInstance.Dispose();
-						return;
-					}
-
 					if (hasErrored)
 					{
 						MessageLogger.Instance.AddMessage(new MessageEvent(ErroredFunction.ErrorMessage, workflowInstance, receiverSetting.Id, LogItemStatus.Errored, LogItemDataType.Error));
@@ -438,6 +437,12 @@ namespace DravaZo
 						{
 							RaiseError(this, ErroredFunction.ErrorMessage);
 						}
+						workflowInstance.Dispose();
+						return;
+					}
+
+					if (CurrentReceiver.Finished)
+					{
 						workflowInstance.Dispose();
 						return;
 					}
@@ -528,7 +533,7 @@ namespace DravaZo
 
 			if (ReceiveConnection as IReceiverWithResponseSetting != null)
 			{
-				// With the ReceivedMessage priority, the reply is built before transformers and
+				// With the UponArrival priority, the reply is built before transformers and
 				// filters run. Activities are left to the activity queue, so the reply never waits
 				// on them.
 				if (((IReceiverWithResponseSetting)ReceiveConnection).ReponsePriority == ReturnResponsePriority.UponArrival)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -134,6 +135,43 @@ namespace DravaZo.Tests
         }
 
         [Fact]
+        public async Task C1_TheSearchTextReachesTheHostWhole()
+        {
+            var url = "http://localhost:" + TestHost.FreePort() + "/";
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            try
+            {
+                var search = new WorkflowHostClient(url).GetLogs(Guid.NewGuid(), 0, 20, null, null, null, null, null, null, true, 0, "Smith & Co #7 = A");
+                var context = await listener.GetContextAsync();
+                Assert.Equal("Smith & Co #7 = A", context.Request.QueryString["searchText"]);
+                context.Response.Close();
+                await search;
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
+        [Fact]
+        public void C2_TheOverrideFileSaysTheHostIsRunningWithNoServiceInstalled()
+        {
+            // Mono lists no services on this platform; the override is read before they are listed.
+            var overrideFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Landario", "SharedSettings", "ForceIsIntegrationHostServiceRunning.txt");
+            File.WriteAllText(overrideFile, "true");
+            try
+            {
+                Assert.True(WorkflowHost.Client.SharedSettings.IsIntegrationHostServiceRunning());
+            }
+            finally
+            {
+                File.Delete(overrideFile);
+            }
+        }
+
+        [Fact]
         public async Task C2_APingedServerIsRememberedWithTheCertificateThatReachedIt()
         {
             var history = IntegrationHostClientSettings.ServerHistory;
@@ -146,14 +184,12 @@ namespace DravaZo.Tests
                 await new WorkflowHostClient(TestHost.Url.ToUpperInvariant().TrimEnd('/')).Ping();
                 Assert.Single(IntegrationHostClientSettings.ServerHistory, TestHost.Url);
 
-                // A client for the URL takes the remembered certificate, or the global one in its place.
+                // A client for the URL takes the remembered certificate, or the global one when none is remembered.
                 RemoveCertificate(certificate);
-                Assert.Contains("'" + certificate.Thumbprint + "' was not found", Assert.Throws<Exception>(() => new WorkflowHostClient(TestHost.Url)).Message);
                 IntegrationHostClientSettings.ClientCertificate = "00";
-                Assert.Contains("'00' was not found", Assert.Throws<Exception>(() => new WorkflowHostClient(TestHost.Url)).Message);
-                // With none remembered for the URL, the global certificate is not used.
+                Assert.Contains("'" + certificate.Thumbprint + "' was not found", Assert.Throws<Exception>(() => new WorkflowHostClient(TestHost.Url)).Message);
                 IntegrationHostClientSettings.ServerClientCertificateHistoryRemove(TestHost.Url);
-                await new WorkflowHostClient(TestHost.Url).Ping();
+                Assert.Contains("'00' was not found", Assert.Throws<Exception>(() => new WorkflowHostClient(TestHost.Url)).Message);
             }
             finally
             {

@@ -27,8 +27,7 @@ namespace IntegrationHost.Client.MessageLog
     public partial class MessageLogActivityViewer : UserControl
     {
         /// <summary>
-        /// Starts at -1 so the first expander Loaded event yields index 0. This assumes containers
-        /// load in item order, and since it is never reset it matches indices only on first load.
+        /// The index of the row whose expander loaded last, -1 before any has.
         /// </summary>
         private int expandedCounter = -1;
 
@@ -228,7 +227,7 @@ namespace IntegrationHost.Client.MessageLog
 
         private void DocumentItemExpander_Loaded(object sender, RoutedEventArgs e)
         {
-            this.expandedCounter++;
+            this.expandedCounter = this.MessageLogActivityViewerListBox.Items.IndexOf(((FrameworkElement)sender).DataContext);
             Expander docExpander = sender as Expander;
 
             // Re-expands only the row whose load index equals the one last saved on the parent. It
@@ -252,8 +251,8 @@ namespace IntegrationHost.Client.MessageLog
 
                 if (activityLogItem != null)
                 {
-                    // Takes the first detail viewer found anywhere in this control's tree.
-                    MessageLogDetailViewer detailViewer = MessageLogViewer.FindDescendant<MessageLogDetailViewer>(this);
+                    // Takes the detail viewer of the row that holds this activity.
+                    MessageLogDetailViewer detailViewer = MessageLogViewer.FindDescendant<MessageLogDetailViewer>(MessageLogActivityViewerListBox.ItemContainerGenerator.ContainerFromItem(activityLogItem));
 
                     if (detailViewer == null)
                         throw new Exception("Couldn't find MessageLogDetailViewer");

@@ -129,6 +129,10 @@ namespace IntegrationHost.Client.MessageLog
                 errorTextbox.Text = logItem.ErrorMessage;
                 ParentLogViewer.OnLogItemSelected(new LogData() { Text = logItem.ErrorMessage, DataType = IntegrationHost.Types.LogItemDataType.Error, Variables = logItem.Variables, ActivityName = logItem.Name, StartDate = logItem.StartDateString });
             }
+            else if (this.ParentLogViewer.DetailTabShown == IntegrationHost.Types.LogItemDataType.Variables && logItem.Variables != null && logItem.Variables.Count > 0)
+            {
+                ShowVariablesMessageButton_Click(this, null);
+            }
             else
             {
                 ShowTheSource();
@@ -239,10 +243,8 @@ namespace IntegrationHost.Client.MessageLog
             errorTextbox.Visibility = Visibility.Collapsed;
             variablesGrid.Visibility = Visibility.Collapsed;
             editor.Visibility = Visibility.Visible;
-            // Unlike the load path, the button handlers do not call SetMessagType. The
-            // highlighting set when the control loaded stays in place after switching between
-            // source and response.
             SetEditorText(logItem.SourceMessage);
+            SetMessagType();
             // Storing the chosen tab on the parent lets the next loaded detail viewer open on the
             // same kind of content.
             ParentLogViewer.DetailTabShown = IntegrationHost.Types.LogItemDataType.Source;
@@ -255,6 +257,7 @@ namespace IntegrationHost.Client.MessageLog
             variablesGrid.Visibility = Visibility.Collapsed;
             editor.Visibility = Visibility.Visible;
             SetEditorText(logItem.ResponseMessage);
+            SetMessagType();
             ParentLogViewer.DetailTabShown = IntegrationHost.Types.LogItemDataType.Response;
             ParentLogViewer.OnLogItemSelected(new LogData() { Text = logItem.ResponseMessage, DataType = IntegrationHost.Types.LogItemDataType.Response, Variables = logItem.Variables, ActivityName = logItem.Name, StartDate = logItem.StartDateString });
         }

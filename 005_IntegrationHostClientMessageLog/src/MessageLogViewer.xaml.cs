@@ -165,7 +165,7 @@ namespace IntegrationHost.Client.MessageLog
                     // ran while this one was awaited, the shared counter has moved past it. This
                     // result is then dropped so an older, slower response cannot overwrite a newer
                     // list.
-                    if (logRequestCounter < logs.Counter)
+                    if (logs.Counter < logRequestCounter)
                         return;
                 }
                 // Pads the list to the server's total (capped at maxTake) so the scrollbar
@@ -284,7 +284,7 @@ namespace IntegrationHost.Client.MessageLog
             await LoadLogs();
             if (isExpanded)
             {
-                for (int i = 0; i < MessageLogViewerListBox.Items.Count - 1; i++)
+                for (int i = 0; i < MessageLogViewerListBox.Items.Count; i++)
                 {
                     var logItem = (LogItem)MessageLogViewerListBox.Items[i];
                     if (logItem.Instance == expandedItem)
@@ -629,7 +629,7 @@ namespace IntegrationHost.Client.MessageLog
                     // re-expanded if it was open, or just re-selected if not.
                     if (oldSelectedItem != null)
                     {
-                        for (int i = 0; i < MessageLogViewerListBox.Items.Count - 1; i++)
+                        for (int i = 0; i < MessageLogViewerListBox.Items.Count; i++)
                         {
                             var logItem = (LogItem)MessageLogViewerListBox.Items[i];
                             if (logItem.Instance == expandedItem)

@@ -97,9 +97,9 @@ namespace WorkflowHost.Client
 
         public static bool IsIntegrationHostServiceRunning()
         {
-            // The status query throws when no matching service exists. It runs before both the
-            // override and the process check, so neither can prevent that.
-            if (IntegrationHostServiceStatus() == ServiceControllerStatus.Running || ForceIsIntegrationHostServiceRunning)
+            // The override is checked before the services are listed; no matching service counts as
+            // not running.
+            if (ForceIsIntegrationHostServiceRunning || ServiceController.GetServices().FirstOrDefault(s => s.ServiceName.StartsWith("DravaZoIntegrationHost", StringComparison.Ordinal))?.Status == ServiceControllerStatus.Running)
             {
                 return true;
             }

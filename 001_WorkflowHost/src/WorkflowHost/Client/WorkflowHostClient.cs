@@ -47,10 +47,9 @@ namespace WorkflowHost.Client
         //no cert provided so find one to use. Or try to find one based on the last cert used for the URL
         clientCertificate = IntegrationHostClientSettings.ServerClientCertificateHistoryGet(baseUrl);
 
-        // When a certificate was remembered for this URL and a global client certificate is also
-        // configured, the global one wins. With no remembered certificate, no certificate is used
-        // even if a global one is set.
-        if (!string.IsNullOrEmpty(clientCertificate) && !string.IsNullOrEmpty(IntegrationHostClientSettings.ClientCertificate))
+        // With no certificate remembered for this URL, the global client certificate is used when
+        // one is configured.
+        if (string.IsNullOrEmpty(clientCertificate) && !string.IsNullOrEmpty(IntegrationHostClientSettings.ClientCertificate))
         {
           clientCertificate = IntegrationHostClientSettings.ClientCertificate;
         }
@@ -560,7 +559,7 @@ namespace WorkflowHost.Client
       // string when there is no search.
       if (searchText != null)
       {
-        searchTextValue = queryString + "searchText=" + searchText;
+        searchTextValue = queryString + "searchText=" + Uri.EscapeDataString(searchText);
         queryString = "&";
       }
 

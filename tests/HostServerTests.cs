@@ -191,6 +191,34 @@ namespace DravaZo.Tests
         }
 
         [Fact]
+        public void S4_AReimportThatTheLicenceStepsRefuseKeepsTheExistingWorkflow()
+        {
+            var receiver = SaveWorkflowAndReloadHost(true);
+            var host = WorkflowHost.Instance;
+            try
+            {
+                byte[] file;
+                using (var export = new MemoryStream())
+                {
+                    host.ExportWorkflowPattern(receiver.Id).CopyTo(export);
+                    file = export.ToArray();
+                }
+                // Unlicensed, the release and the request of the licence slot fail.
+                Assert.ThrowsAny<Exception>(() => host.ImportWorkflow(file));
+
+                Assert.True(host.GetWorkflow(receiver.Id).IsRunning);
+                Assert.NotNull(host.GetReceiverSetting(receiver.Id));
+                Assert.Contains("|ACK^A01^ACK|", TestHost.SendMllp(receiver.Port, Adt));
+                Assert.True(WorkflowRuntimeSettings2.Load("DravaZoIntegrationServer").Workflows[receiver.Id].IsRunning);
+                Assert.Contains(receiver.Id, DravaZo.Functions.FunctionSettings.Load("DravaZoIntegrationServer").ReceiverSettings.Select(s => s.Id));
+            }
+            finally
+            {
+                RemoveWorkflow(receiver.Id);
+            }
+        }
+
+        [Fact]
         public void S5_ASchedulerStartsAStoppedWorkflowAtItsTime()
         {
             var receiver = SaveWorkflowAndReloadHost(false);
@@ -222,6 +250,39 @@ namespace DravaZo.Tests
             }
             finally
             {
+                RemoveWorkflow(receiver.Id);
+            }
+        }
+
+        [Fact]
+        public void S5_AWorkflowThatFailsToStartLeavesTheOtherSchedulesDue()
+        {
+            var broken = SaveWorkflowAndReloadHost(false);
+            var receiver = SaveWorkflowAndReloadHost(false);
+            var host = WorkflowHost.Instance;
+            // Without its receiver setting the broken workflow cannot start.
+            SystemSettings.Instance.FunctionSettings.ReceiverSettings.Remove(host.GetReceiverSetting(broken.Id));
+            try
+            {
+                if (DateTime.Now.Second > 55)
+                {
+                    Thread.Sleep(6000);
+                }
+                var now = DateTime.Now;
+                host.AddSchedule(broken.Id, new Schedule { WorkflowId = broken.Id, IsEnabled = true, Days = { now.DayOfWeek }, StartTime = now.TimeOfDay });
+                host.AddSchedule(receiver.Id, new Schedule { WorkflowId = receiver.Id, IsEnabled = true, Days = { now.DayOfWeek }, StartTime = now.TimeOfDay });
+
+                host.ProcessSchedules();
+                Assert.False(host.GetWorkflow(broken.Id).IsRunning);
+                Assert.True(host.GetWorkflow(receiver.Id).IsRunning);
+                var minute = now.Date.AddHours(now.Hour).AddMinutes(now.Minute);
+                Assert.Equal(minute, WorkflowRuntimeSettings2.Load("DravaZoIntegrationServer").Schedules[receiver.Id].LastStarted);
+            }
+            finally
+            {
+                host.RemoveSchedule(broken.Id);
+                host.RemoveSchedule(receiver.Id);
+                RemoveWorkflow(broken.Id);
                 RemoveWorkflow(receiver.Id);
             }
         }

@@ -96,7 +96,7 @@ namespace IntegrationHost.Server
                 {
                     table[row.X] = row.Y;
                 }
-                LookupTables.Instance.AddLookupTable(setting.Name, table);
+                LookupTables.Instance.AddLookupTable(name, table);
             }
             catch (Exception exception)
             {

@@ -52,6 +52,10 @@ namespace IntegrationHost.Server
                         {
                             instance = new WorkflowHost();
                         }
+                        else
+                        {
+                            return instance;
+                        }
                         // Function settings must be loaded before any workflow starts, because
                         // Start looks up the receiver setting in them.
                         if (SystemSettings.Instance.FunctionSettings == null)
@@ -59,9 +63,8 @@ namespace IntegrationHost.Server
                             SystemSettings.Instance.FunctionSettings = DravaZo.Functions.FunctionSettings.Load("DravaZoIntegrationServer");
                         }
 
-                        // Runtime settings are reloaded on this path only. The null check above
-                        // does not guard this line, so it runs while the instance is being
-                        // created.
+                        // Runtime settings are loaded on this path only, by the caller that
+                        // created the instance.
                         WorkflowRuntimeSettings = WorkflowRuntimeSettings2.Load("DravaZoIntegrationServer");
                         if (WorkflowRuntimeSettings.UpgradeRequired)
                         {
@@ -630,36 +633,60 @@ namespace IntegrationHost.Server
 
                 Workflow existingWorkflow = null;
                 bool wfisrunning = false;
+                List<DravaZo.Functions.Settings.ISetting> existingSettings = new List<DravaZo.Functions.Settings.ISetting>();
                 if (WorkflowRuntimeSettings.Workflows.ContainsKey(mainSetting.Id))
                 {
                     existingWorkflow = WorkflowRuntimeSettings.Workflows[mainSetting.Id];
                     wfisrunning = existingWorkflow.IsRunning;
+                    if (GetReceiverSetting(mainSetting.Id) != null)
+                    {
+                        existingSettings = DravaZo.Functions.Settings.Setting.GetAllSettingInstances(GetReceiverSetting(mainSetting.Id));
+                    }
                 }
 
-                // Any existing workflow with the same id is stopped and removed first, including
-                // its license registration. The license slot is then requested again below.
-                RemoveWorkflow(mainSetting.Id);
+                try
+                {
+                    // Any existing workflow with the same id is stopped and removed first, including
+                    // its license registration. The license slot is then requested again below. If
+                    // either step fails, the existing workflow and its settings are put back.
+                    RemoveWorkflow(mainSetting.Id);
 
-                IntegrationHost.Server.LicenseService.Workflow wf = new LicenseService.Workflow();
-                wf.Name = mainSetting.Name;
-                wf.WorkflowId = mainSetting.Id.ToString();
-                wf.InstanceId = InstanceId;
-                int added = LicenseProxy.AddWorkflowToWorkflowHost(CurrentLicenseNumber.ToString(), wf);
-                // The license service reports failure through the return value. -1000 means no
-                // valid license, values below -1 give the number of workflows to remove as a
-                // negative count, and -1 means one must be removed. Zero or above is accepted.
-                if (added == -1000)
-                {
-                    throw new Exception("No valid license found.  Please get a license to create workflows.");
+                    IntegrationHost.Server.LicenseService.Workflow wf = new LicenseService.Workflow();
+                    wf.Name = mainSetting.Name;
+                    wf.WorkflowId = mainSetting.Id.ToString();
+                    wf.InstanceId = InstanceId;
+                    int added = LicenseProxy.AddWorkflowToWorkflowHost(CurrentLicenseNumber.ToString(), wf);
+                    // The license service reports failure through the return value. -1000 means no
+                    // valid license, values below -1 give the number of workflows to remove as a
+                    // negative count, and -1 means one must be removed. Zero or above is accepted.
+                    if (added == -1000)
+                    {
+                        throw new Exception("No valid license found.  Please get a license to create workflows.");
+                    }
+                    // For example, added = -3 produces "remove 3 workflows".
+                    if (added < -1)
+                    {
+                        throw new Exception(string.Format("No more workflows available on this license.  Please either upgrade your license to include more workflows, or remove {0} workflows before importing this one.", Math.Abs(added)));
+                    }
+                    if (added < 0)
+                    {
+                        throw new Exception("No more workflows available on this license.  Please either upgrade your license to include more workflows, or remove an existing workflow before importing this one.");
+                    }
                 }
-                // For example, added = -3 produces "remove 3 workflows".
-                if (added < -1)
+                catch
                 {
-                    throw new Exception(string.Format("No more workflows available on this license.  Please either upgrade your license to include more workflows, or remove {0} workflows before importing this one.", Math.Abs(added)));
-                }
-                if (added < 0)
-                {
-                    throw new Exception("No more workflows available on this license.  Please either upgrade your license to include more workflows, or remove an existing workflow before importing this one.");
+                    if (existingWorkflow != null)
+                    {
+                        SaveImportedSetting(existingSettings);
+                        WorkflowRuntimeSettings.Workflows[existingWorkflow.Id] = existingWorkflow;
+                        WorkflowRuntimeSettings.Save();
+                        SystemSettings.Instance.FunctionSettings.Save();
+                        if (wfisrunning)
+                        {
+                            Start(existingWorkflow.Id);
+                        }
+                    }
+                    throw;
                 }
                 SaveImportedSetting(workflowFile.WorkflowPattern);
                 workflow.Name = ((DravaZo.Functions.Settings.IWorkflowPattern)mainSetting).WorkflowPatternName;
@@ -1222,7 +1249,8 @@ namespace IntegrationHost.Server
                     Helpers.SerializeNewtonSoftJSON(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Landario\DravaZoIntegrationServer\WorkflowInstanceCounters.json"), currenttimers);
                     // Only a successful write advances the snapshot. Later calls then skip the
                     // write until a counter actually changes.
-                    lastSavedWorkflowInstanceCounters = new List<int>(currenttimers.Values);
+                    lastSavedWorkflowInstanceCounters.Clear();
+                    lastSavedWorkflowInstanceCounters.AddRange(currenttimers.Values);
                 }
             }
         }
@@ -1323,13 +1351,20 @@ namespace IntegrationHost.Server
                                         schedule.LastStarted = dt;
                                         save = true;
                                         Log.Instance.Info("Workflow '" + workflow.Name + "' is going to be started by the scheduler.");
-                                        Start(workflow.Id);
+                                        try
+                                        {
+                                            Start(workflow.Id);
+                                        }
+                                        catch (Exception ex)
+                                        {
+                                            Log.Instance.Error(ex, string.Format("The scheduler couldn't start the workflow {0}.  Continuing with the other schedules.", workflow.Id));
+                                        }
                                     }
                                 }
                             }
                         }
                     }
-                    // LastStarted changes are persisted only when something started.
+                    // LastStarted changes are persisted only when a schedule fired.
                     if (save)
                     {
                         // Settings are written once per pass, and only if at least one schedule

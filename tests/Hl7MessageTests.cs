@@ -124,6 +124,10 @@ namespace DravaZo.Tests
             Assert.Equal("CTRL123", ack.GetValueAtPath("MSA-2"));
             // the inbound message is left as it was
             Assert.Equal("SENDAPP", message.GetValueAtPath("MSH-3"));
+            // a second reply to the same message is addressed the same way
+            var again = message.GenerateErrorMessage("again");
+            Assert.Equal("RECVAPP", again.GetValueAtPath("MSH-3"));
+            Assert.Equal("SENDAPP", again.GetValueAtPath("MSH-5"));
 
             var nak = Parse(Adt).GenerateRejectMessage("rejected");
             Assert.Equal("AR", nak.GetValueAtPath("MSA-1"));
@@ -151,6 +155,48 @@ namespace DravaZo.Tests
 
             Assert.Equal(Adt.Replace("SMITH^JOHN", "SMITH^JANE").Replace("||second", "||changed"), message.Text);
             Assert.Equal("JANE", message.GetPartText(new PathSplitter("PID-5.2")));
+        }
+
+        [Fact]
+        public void FieldsGiveBackTheirText()
+        {
+            var message = new Message(Adt.Replace("SMITH^JOHN", "SMITH^JOHN^"), false);
+
+            var sex = (Field)message.GetPart(new PathSplitter("PID-8"));
+            sex.Load();
+            Assert.Equal("M", sex.ToString());
+            Assert.Equal("SMITH^JOHN^", message.GetPart(new PathSplitter("PID-5")).ToString());
+        }
+
+        [Fact]
+        public void ValuesAreReadFromTheRawTextByRepeat()
+        {
+            const string obx = "MSH|^~\\&|A\rOBX|1||a^1~b^2\rOBX|2||c^3~d^4\r";
+
+            Assert.Equal("H1", Message.GetValueWithoutIndexing(Adt, new PathSplitter("PID-3.4")));
+            Assert.Equal("H1", Message.GetValueWithoutIndexing(Adt, new PathSplitter("PID-3[1].4")));
+            Assert.Equal("111^^^H1", Message.GetValueWithoutIndexing(Adt, new PathSplitter("PID-3[1]")));
+            Assert.Null(Message.GetValueWithoutIndexing(Adt, new PathSplitter("PID-5[2]")));
+            Assert.Equal(new[] { "b^2", "d^4" }, Message.GetValueWithoutIndexingIncludeRepeats(obx, new PathSplitter("OBX-3[2]")));
+            Assert.Equal(new[] { "2", "4" }, Message.GetValueWithoutIndexingIncludeRepeats(obx, new PathSplitter("OBX-3[2].2")));
+            // a short line padded with spaces is no segment
+            Assert.Equal("X", Message.GetValueWithoutIndexing("MSH|^~\\&|A\rAB   \rPID|1||X", new PathSplitter("PID-3")));
+        }
+
+        [Fact]
+        public void PartsArePlacedInTheTextWhateverTheLineBreaks()
+        {
+            const string text = "MSH|^~\\&|A\r\n\r\nPID|1||X^Y\r\n";
+            var message = new Message(text, false);
+
+            Assert.Equal(text.IndexOf("Y"), message.GetPart(new PathSplitter("PID-3.2")).PositionInTheDocument.Start);
+            Assert.Equal(text.IndexOf("X"), message.SetCurrentPath(new PathSplitter("PID-3")).Start);
+        }
+
+        [Fact]
+        public void AMessageNeverLoadedIsDisposed()
+        {
+            new Message(0, null).Dispose();
         }
 
         [Fact]

@@ -368,7 +368,7 @@ namespace DravaZo
         {
             string text = "";
             // Without built components the stored text is returned unchanged.
-            if (Components != null) //text only fields wont have subfields
+            if (Components != null && Components.Count > 0) //text only fields wont have subfields
             {
                 foreach (var part in ChildParts)
                 {
@@ -381,7 +381,7 @@ namespace DravaZo
                 }
             }
             else
-                text = Text;
+                return Text;
 
             // Removes the trailing separator added after the last part; the check is ordinal so
             // culture rules cannot affect the match.
@@ -483,8 +483,7 @@ namespace DravaZo
         /// <inheritdoc/>
         public override string ToString()
         {
-            // Items are joined with the literal "I", not the field separator.
-            return string.Join("I", this.Items);
+            return string.Join("|", this.Items);
         }
     }
 

@@ -804,6 +804,10 @@ namespace DravaZo
 
             foreach (LineSplitEntry lineSplitEntry in textLines)
             {
+                // The offset is advanced by the raw line length plus the break that ended it, for
+                // every line, so the start positions match the text whatever the breaks are.
+                var unmodifiedLength = lineSplitEntry.Line.Length + lineSplitEntry.Separator.Length;
+
                 if (lineSplitEntry.Line.Length > 2)
                 {
                     noOfSegments++;
@@ -815,10 +819,6 @@ namespace DravaZo
                         throw new Exception("The HL7 message has " + noOfSegments.ToString() + " segments and we think that\'s a bit extreme.  We think you might have a faulty HL7 message, so this message is designed to help you find the problem.  If you are pasting multiple messages into the editor, use the paste button instead (It\'s on the tabs or Messages list). This will split up the messages. Otherwise, load it up in notepad++, turn on go to the menu View\\Show Symbol\\Show all characters, then make sure that you have a <cr> between each line.  If you\'re happy and just want this error to go away, then add a file called \'AllowHL7FilesWithMoreThan1000Lines.txt\' into the directory \'C:\\ProgramData\\Landario\\SharedSettings\' and set the text in the file to say \'true\'.  This warning won\'t show after that.");
 
                     }
-                    // The offset is advanced by the raw line length plus one separator character,
-                    // so the start positions assume exactly one break character per line. Lines of
-                    // two characters or fewer do not advance it.
-                    var unmodifiedLength = lineSplitEntry.Line.Length + this.ActualSegmentSeperator.Length;
 
                     var trimStartedLine = lineSplitEntry.Line.TrimStart();
                     var leadingWhitespace = lineSplitEntry.Line.Length - trimStartedLine.Length;
@@ -860,8 +860,8 @@ namespace DravaZo
                             returnme.Add(segmentKey, s);
                         }
                     }
-                    startat += unmodifiedLength;
                 }
+                startat += unmodifiedLength;
             }
 
             return returnme;
@@ -936,7 +936,7 @@ namespace DravaZo
                 var trimStartedLine = lineSplitEntry.Line.TrimStart();
                 var taggedLine = trimStartedLine.TrimEnd();
 
-                if (!taggedLine.IsWhiteSpace() && unmodifiedLength > 2 && taggedLine.Slice(0, 3).StartsWith(pathSegmentSpan))
+                if (!taggedLine.IsWhiteSpace() && taggedLine.Length > 2 && taggedLine.Slice(0, 3).StartsWith(pathSegmentSpan))
                 {
                     // Segment Information
                     segmentCounter++;
@@ -991,20 +991,21 @@ namespace DravaZo
                                         break;
                                     }
 
-                                    // fieldRepeatCounter is not reset between segments, so a later
-                                    // segment's repeat count starts from where the last one
-                                    // stopped.
+                                    // The repeats are counted afresh in each segment, and the field is
+                                    // split even when the first repeat is wanted, so that the later
+                                    // repeats are left out.
+                                    fieldRepeatCounter = 0;
                                     if (fieldRepeatCounter != path.FieldRepeatIndexInt || (path.FieldRepeatIndex == null && repeatResults != null))
                                     {
                                         foreach (var fieldRepeatSplit in positionInField.SplitWithReadonlySpan('~'))
                                         {
+                                            fieldRepeatCounter++;
+
                                             if (fieldRepeatCounter == path.FieldRepeatIndexInt)
                                             {
                                                 positionInField = fieldRepeatSplit.Line;
                                                 break;
                                             }
-
-                                            fieldRepeatCounter++;
                                         }
 
                                         // Requested repeat not found: in collect mode the loop
@@ -1773,7 +1774,9 @@ namespace DravaZo
         /// </summary>
         public void Dispose()
         {
-            DescriptionManager.DataTableUpdated -= DescriptionManager_DataTableUpdated;
+            // A message made from a pointer and never loaded has no description manager yet.
+            if (DescriptionManager != null)
+                DescriptionManager.DataTableUpdated -= DescriptionManager_DataTableUpdated;
         }
 
         /// <summary>

@@ -214,6 +214,8 @@ namespace DravaZo.Functions
             part = msh.GetPart(new PathSplitter("MSH", 9, 3));
             if (part != null) part.Text = "ACK";
 
+            // The swapped copy serves one reply only; the next reply copies the inbound header again.
+            _ackmsh = null;
             return msh;
         }
 

@@ -518,8 +518,11 @@ namespace DravaZo.HL7Descriptions
             }
 
             System.Runtime.Serialization.IFormatter formatter = new BinaryFormatter();
-            DataTables = (XDataTables)formatter.Deserialize(stream);
-            stream.Close();
+            using (stream)
+            {
+                DataTables = (XDataTables)formatter.Deserialize(stream);
+                stream.Close();
+            }
         }
         public void SaveDataTables()
         {

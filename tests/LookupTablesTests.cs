@@ -34,6 +34,24 @@ namespace DravaZo.Tests
         }
 
         [Fact]
+        public void QuotesAndEmptyTablesComeBackAsSaved()
+        {
+            var tables = LookupTables.LookupTables.Instance;
+            tables.AddLookupTable("Quoted", new Dictionary<string, string> { { "say \"hi\"", "He said \"no\", then left" } });
+            Assert.Equal("He said \"no\", then left", tables.GetValue("Quoted", "say \"hi\""));
+
+            tables.AddLookupTable("Quoted", new Dictionary<string, string>());
+            Assert.Empty(tables.GetLookupTable("Quoted").Table);
+        }
+
+        [Fact]
+        public void CsvRowsSplitOnCommasOutsideQuotes()
+        {
+            Assert.Equal(new[] { "a", "b,c", "d" }, LookupTables.LookupTables.ParseCsvRow("a,\"b,c\",d"));
+            Assert.Equal(new[] { "x\"y", "z" }, LookupTables.LookupTables.ParseCsvRow("\"x\"\"y\",z"));
+        }
+
+        [Fact]
         public void MissingKeysFollowTheTablesHandler()
         {
             var tables = LookupTables.LookupTables.Instance;

@@ -64,6 +64,23 @@ namespace DravaZo.Tests
         }
 
         [Fact]
+        public void AGlobalVariableMovedOutOfTheVaultKeepsTheValueGiven()
+        {
+            var globals = GlobalVariables.GlobalVariables.Instance;
+            globals.AddOrEditGlobalVariableDefinition("Region", StorageLocations.AzureVault, false, null);
+            try
+            {
+                globals.AddOrEditGlobalVariableDefinition("Region", StorageLocations.File, false, "north");
+
+                Assert.Equal("north", globals.GetValue("Region"));
+            }
+            finally
+            {
+                globals.RemoveGlobalVariableDefinition("Region");
+            }
+        }
+
+        [Fact]
         public void FormatOptionsFollowTheirRules()
         {
             workflowInstance.SetVariable("Text", "a,b,c");

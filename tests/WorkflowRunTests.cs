@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -360,6 +361,30 @@ namespace DravaZo.Tests
                 Assert.Equal(LogItemStatus.Completed, log.Status);
                 Assert.Contains(log.Variables, v => v.Name == "COPIED" && v.Value == copied);
                 Assert.EndsWith("Variables:\r\n\r\nCopied: \"" + copied + "\"", log.Activities[activity.Id].ResponseMessage);
+            }
+        }
+
+        [Fact]
+        public void WithoutACustomLibrariesFolderNoCustomTypesAreFound()
+        {
+            var engineLibraries = Path.Combine(Path.GetDirectoryName(typeof(SystemSettings).Assembly.Location), "Custom Libraries");
+            var aside = engineLibraries + " aside";
+            // The scan itself, as the lists that SystemSettings keeps would hold its result for later tests.
+            var scan = typeof(SystemSettings).GetMethod("GetImpletmentationsOfInterfaceFromCustomLibs", BindingFlags.NonPublic | BindingFlags.Static);
+            if (Directory.Exists(engineLibraries))
+            {
+                Directory.Move(engineLibraries, aside);
+            }
+            try
+            {
+                Assert.Empty((List<Type>)scan.Invoke(null, new object[] { typeof(ICustomTransformer) }));
+            }
+            finally
+            {
+                if (Directory.Exists(aside))
+                {
+                    Directory.Move(aside, engineLibraries);
+                }
             }
         }
 

@@ -37,9 +37,8 @@ public sealed class SystemSettings
                 {
                     if (instance == null)
                     {
-                        instance = new SystemSettings();
+                        instance = new SystemSettings { WorkflowInstanceIdDictionary = new Dictionary<Guid, int>() };
                     }
-                    instance.WorkflowInstanceIdDictionary = new Dictionary<Guid, int>();
                 }
             }
             return instance;
@@ -160,7 +159,7 @@ public sealed class SystemSettings
         var dlls = CustomLibrariesDirectory;
         Log.Instance.Debug("Searching for Custom Libraries in " + dlls);
         var transformers = new DirectoryInfo(dlls);
-        foreach (var file in transformers.GetFiles("*.dll"))
+        foreach (var file in transformers.Exists ? transformers.GetFiles("*.dll") : new FileInfo[0])
         {
             try
             {
@@ -176,6 +175,9 @@ public sealed class SystemSettings
                 }
             }
             catch (BadImageFormatException)
+            {
+            }
+            catch (ReflectionTypeLoadException)
             {
             }
         }

@@ -46,15 +46,16 @@ namespace DravaZo.GlobalVariables
                     {
                         if(instance == null)
                         {
-                            instance = new GlobalVariables();
+                            // These run only inside the lock on first creation, so the dictionaries
+                            // are created once, before the instance is published; both ignore case,
+                            // so "Key" and "KEY" are the same variable.
+                            EnsureDirectoryExists();
+                            instance = new GlobalVariables
+                            {
+                                VariableDictionary = new Dictionary<string, GlobalVariable>(StringComparer.InvariantCultureIgnoreCase),
+                                InMemoryValues = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase)
+                            };
                         }
-
-                        // These run only inside the lock on first creation, so the dictionaries
-                        // are created once; both ignore case, so "Key" and "KEY" are the same
-                        // variable.
-                        EnsureDirectoryExists();
-                        instance.VariableDictionary = new Dictionary<string, GlobalVariable>(StringComparer.InvariantCultureIgnoreCase);
-                        instance.InMemoryValues = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
                     }
                 }
 
@@ -141,8 +142,8 @@ namespace DravaZo.GlobalVariables
         {
             var newGlobalVariable = new GlobalVariable(name, storageLocation, cache);
             GlobalVariable oldGlobalVariable = null;
-            // The previous definition is kept so a switch away from the vault can still drop its
-            // cached secret.
+            // The previous definition is kept so a switch of storage, such as away from the vault,
+            // can still drop its cached value.
             if (VariableDictionary.ContainsKey(name))
             {
                 oldGlobalVariable = VariableDictionary[name];
@@ -151,8 +152,9 @@ namespace DravaZo.GlobalVariables
             VariableDictionary[name] = newGlobalVariable;
             HasVariables = true;
             // Vault values are never written by this class, so only the cached copy is cleared and
-            // the next read goes back to the vault.
-            if (storageLocation == StorageLocations.AzureVault || oldGlobalVariable?.StorageLocation == StorageLocations.AzureVault)
+            // the next read goes back to the vault. A switch of storage clears it too, so the value
+            // given is stored in the new place even when it equals the cached one.
+            if (storageLocation == StorageLocations.AzureVault || oldGlobalVariable != null && oldGlobalVariable.StorageLocation != storageLocation)
             {
                 lock (InMemoryValues)
                 {
@@ -162,7 +164,8 @@ namespace DravaZo.GlobalVariables
                     }
                 }
             }
-            else
+
+            if (storageLocation != StorageLocations.AzureVault)
             {
                 SetValueIfGlobalVariable(name, value);
             }
@@ -237,11 +240,17 @@ namespace DravaZo.GlobalVariables
                 case StorageLocations.File:
                     // The file is named as the definition is, whatever the case of the name asked for.
                     var value = GetSettingFromFile(global.Name);
-                    InMemoryValues[variableName] = value;
+                    lock (InMemoryValues)
+                    {
+                        InMemoryValues[variableName] = value;
+                    }
                     return value;
                 case StorageLocations.Database:
                     value = MessageLogger.Instance.GlobalVariableGet(variableName);
-                    InMemoryValues[variableName] = value;
+                    lock (InMemoryValues)
+                    {
+                        InMemoryValues[variableName] = value;
+                    }
                     return value;
                 case StorageLocations.AzureVault:
                     var result = GetSettingFromVault(variableName);
@@ -249,7 +258,10 @@ namespace DravaZo.GlobalVariables
                     // prefix keeps them out of the cache so the next call retries.
                     if (!result.StartsWith("Failed to get secret from vault", StringComparison.Ordinal))
                     {
-                        InMemoryValues[variableName] = result;
+                        lock (InMemoryValues)
+                        {
+                            InMemoryValues[variableName] = result;
+                        }
                     }
                     return result;
                 default:

@@ -29,15 +29,15 @@ namespace DravaZo.LookupTables
             {
                 if (instance == null)
                 {
-                    // Double-checked creation; the dictionary is rebuilt only while instance was
-                    // null at the outer check.
+                    // Double-checked creation; the dictionary is built once, with the instance.
                     lock (syncRoot)
                     {
                         if (instance == null)
-                            instance = new LookupTables();
-                        instance.EnsureDirectoryExists();
-                        // Table names are looked up case-insensitively.
-                        instance.LookupTablesDictionary = new Dictionary<string, LookupTable>(StringComparer.InvariantCultureIgnoreCase);
+                        {
+                            // Table names are looked up case-insensitively.
+                            instance = new LookupTables { LookupTablesDictionary = new Dictionary<string, LookupTable>(StringComparer.InvariantCultureIgnoreCase) };
+                            instance.EnsureDirectoryExists();
+                        }
                     }
                 }
                 return instance;
@@ -88,18 +88,22 @@ namespace DravaZo.LookupTables
             {
                 if (!string.IsNullOrEmpty(row))
                 {
-                    // Takes a quoted field's inner text or an unquoted field; only the first two
-                    // fields are used and a later duplicate key overwrites an earlier one.
-                    var csv = new Regex("((?<=\")[^\"]*(?=\"(,|$)+)|(?<=,|^)[^,\"]*(?=,|$))");
+                    // Takes a quoted field's inner text, with its doubled quotes made single, or an
+                    // unquoted field; only the first two fields are used and a later duplicate key
+                    // overwrites an earlier one.
+                    var csv = new Regex("((?<=(^|,)[^,\"]*\")(?:[^\"]|\"\")*(?=\"(,|$)+)|(?<=,|^)[^,\"]*(?=,|$))");
                     var items = csv.Matches(row);
                     if (items.Count > 1)
                     {
-                        lookupTable.Table[items[0].ToString()] = items[1].ToString();
+                        lookupTable.Table[items[0].ToString().Replace("\"\"", "\"")] = items[1].ToString().Replace("\"\"", "\"");
                     }
                 }
             }
             // Replaces any cached copy, so reloading picks up edits to the file.
-            LookupTablesDictionary[lookupTableName] = lookupTable;
+            lock (LookupTablesDictionary)
+            {
+                LookupTablesDictionary[lookupTableName] = lookupTable;
+            }
         }
 
         public static string[] ParseCsvRow(string csvrow)
@@ -117,11 +121,11 @@ namespace DravaZo.LookupTables
                 //basically hijacking the natural csv "" (an empty entry) and making it explicit so that it easy to split on
                 for (var i = 0; i < rowItems.Length; i++)
                 {
-                    // Even-indexed pieces lie outside quotes; a lone comma there is a field
+                    // Even-indexed pieces lie outside quotes; every comma there is a field
                     // separator and becomes the marker.
-                    if (Math.Round(Math.Round(i / 2m) * 2) == i && rowItems[i].Trim() == ",")
-                    {//all group but those on the odd side have to be "" or are empty fields
-                        rowItems[i] = "ᖳ";
+                    if (Math.Round(Math.Round(i / 2m) * 2) == i)
+                    {
+                        rowItems[i] = rowItems[i].Replace(",", "ᖳ");
                     }
                     result += (i > 0 ? "\"" : "") + rowItems[i].Trim();
                 }
@@ -136,8 +140,9 @@ namespace DravaZo.LookupTables
                 var value = rowCells[i].Trim();
                 if (value.StartsWith("\"", StringComparison.Ordinal) && value.EndsWith("\"", StringComparison.Ordinal))
                 {
-                    // Strips surrounding quotes; a bare "" becomes an empty field.
-                    rowCells[i] = value.Length > 2 ? value.Substring(1, value.Length - 2) : "";
+                    // Strips surrounding quotes and makes doubled quotes single; a bare "" becomes
+                    // an empty field.
+                    rowCells[i] = value.Length > 2 ? value.Substring(1, value.Length - 2).Replace("\"\"", "\"") : "";
                 }
             }
             return rowCells;
@@ -158,20 +163,23 @@ namespace DravaZo.LookupTables
 
         public LookupTable GetLookupTable(string name)
         {
-            if (LookupTablesDictionary.ContainsKey(name))
+            lock (LookupTablesDictionary)
             {
-                return LookupTablesDictionary[name];
-            }
-            else
-            {
-                LoadLookupTable(name);
-                if (!LookupTablesDictionary.ContainsKey(name))
+                if (LookupTablesDictionary.ContainsKey(name))
                 {
-                    throw new KeyNotFoundException("Cannot find the Lookup Table '" + name + "'");
+                    return LookupTablesDictionary[name];
                 }
                 else
                 {
-                    return LookupTablesDictionary[name];
+                    LoadLookupTable(name);
+                    if (!LookupTablesDictionary.ContainsKey(name))
+                    {
+                        throw new KeyNotFoundException("Cannot find the Lookup Table '" + name + "'");
+                    }
+                    else
+                    {
+                        return LookupTablesDictionary[name];
+                    }
                 }
             }
         }
@@ -184,8 +192,8 @@ namespace DravaZo.LookupTables
             }
             var filename = GetLookupTableFilePath(name);
             var lineNumber = 0;
-            // The first row overwrites the file and later rows append; an empty dictionary leaves
-            // any old file unchanged.
+            // The first row overwrites the file and later rows append; an empty dictionary empties
+            // it below.
             foreach (KeyValuePair<string, string> entry in table.ToArray())
             {
                 //this if statment is just because we want to empty the file if it has some from before
@@ -201,6 +209,10 @@ namespace DravaZo.LookupTables
                     File.AppendAllText(filename, row);
                 }
                 lineNumber++;
+            }
+            if (lineNumber == 0)
+            {
+                File.WriteAllText(filename, "");
             }
             // Reload so the cache matches what was written.
             LoadLookupTable(name);
@@ -231,7 +243,10 @@ namespace DravaZo.LookupTables
             File.Delete(GetLookupTableFilePath(name));
             // The cache key has invalid filename characters removed, so it only matches names that
             // had none.
-            LookupTablesDictionary.Remove(Helpers.ReplaceInvalidFileNameChars(name, ""));
+            lock (LookupTablesDictionary)
+            {
+                LookupTablesDictionary.Remove(Helpers.ReplaceInvalidFileNameChars(name, ""));
+            }
         }
 
         public string GetValue(string lookupTableName, string value)

@@ -101,6 +101,10 @@ namespace DravaZo.Tests
                 message.SetValueAtPath("Patient/Name[2]", "Cy");
                 message.SetStructureAtPath("Patient/Name[1]", "{\"Alias\":\"Di\"}");
                 Assert.Equal("{\"Patient\":{\"@id\":\"7\",\"Alias\":\"Di\",\"Name\":\"Cy\"}}", message.Text);
+
+                // A structure of several members takes the place of the one it replaces.
+                message.SetStructureAtPath("Patient/Alias", "{\"Given\":\"Di\",\"Family\":\"Ed\"}");
+                Assert.Equal("{\"Patient\":{\"@id\":\"7\",\"Given\":\"Di\",\"Family\":\"Ed\",\"Name\":\"Cy\"}}", message.Text);
             }
             finally
             {
@@ -125,6 +129,27 @@ namespace DravaZo.Tests
             Assert.Equal("Bo, Jr", quoted.GetValueAtPath("1"));
             quoted.SetValueAtPath("2", "Cy");
             Assert.Equal("\"7\",\"Bo, Jr\",\"Cy\"", quoted.Text);
+        }
+
+        [Fact]
+        public void CsvQuotedFieldsKeepTheirQuotesAndOtherPathsAreIgnored()
+        {
+            var message = FunctionHelpers.GetFunctionMessage("7,\"say \"\"hi\"\"\",Ann", MessageTypes.CSV, null);
+            Assert.Equal("say \"hi\"", message.GetValueAtPath("1"));
+            Assert.Equal("\"7\",\"say \"\"hi\"\"\",\"Ann\"", message.Text);
+
+            // A path that is not a number reads nothing and writes nothing.
+            Assert.Equal("", message.GetValueAtPath("name"));
+            message.SetValueAtPath("name", "Bo");
+            message.SetStructureAtPath("[name]", "Bo");
+
+            message.SetValueAtPath("2", "\"Cy\" Jr \"D\"");
+            Assert.Equal("\"Cy\" Jr \"D\"", message.GetValueAtPath("2"));
+            Assert.Equal("\"7\",\"say \"\"hi\"\"\",\"\"\"Cy\"\" Jr \"\"D\"\"\"", message.Text);
+
+            var semicolons = FunctionHelpers.GetFunctionMessage("7;\"Bo; Jr\";Ann", MessageTypes.CSV, new CSVMessageTypeOption { Delimiter = ";" });
+            Assert.Equal("Bo; Jr", semicolons.GetValueAtPath("1"));
+            Assert.Equal("\"7\";\"Bo; Jr\";\"Ann\"", semicolons.Text);
         }
 
         [Fact]

@@ -39,14 +39,8 @@ namespace DravaZo.Functions
             {
 
 
-                // The quote check is done only for comma delimiters; with other delimiters
-                // ContainsQuotes keeps whatever value it had.
-                if (delimiter == ",")
-                {
-                    // performance improvement
-                    ContainsQuotes = text.Contains("\"");
-
-                }
+                // performance improvement
+                ContainsQuotes = text.Contains("\"");
 
                 using (CsvTextFieldParser parser = new CsvTextFieldParser(new StringReader(text)))
                 {
@@ -59,10 +53,10 @@ namespace DravaZo.Functions
                         Values.AddRange(parser.ReadFields());
                     }
 
-                    // Set quoted fields
-                    if (delimiter == "," && ContainsQuotes)
+                    // Set quoted fields, doubling the quotes inside them again
+                    if (ContainsQuotes)
                     {
-                        Values = Values.Select(x => "\"" + x + "\"").ToList();
+                        Values = Values.Select(x => "\"" + x.Replace("\"", "\"\"") + "\"").ToList();
                     }
                 }
             }
@@ -148,16 +142,15 @@ namespace DravaZo.Functions
         {
             var newPath = path.Replace("[", "").Replace("]", "");
             int index = -1;
-            int.TryParse(newPath, out index);
-            if (index > -1 && index <= Values.Count - 1)
+            if (int.TryParse(newPath, out index) && index > -1 && index <= Values.Count - 1)
             {
-                if (ContainsQuotes)
+                var value = Values[index];
+                if (ContainsQuotes && value.Length > 1 && value[0] == '"' && value[value.Length - 1] == '"')
                 {
-                    // Removes all leading and trailing quotes, so doubled quotes at the edges of a
-                    // value are stripped too.
-                    return Values[index].TrimEnd('"').TrimStart('"');
+                    // Removes the enclosing quotes and undoes the doubling of the quotes inside.
+                    return value.Substring(1, value.Length - 2).Replace("\"\"", "\"");
                 }
-                return Values[index];
+                return value;
             }
             return "";
         }
@@ -166,8 +159,7 @@ namespace DravaZo.Functions
         {
             var newPath = toPath.Replace("[", "").Replace("]", "");
             int index = -1;
-            int.TryParse(newPath, out index);
-            if (index > -1 && Values.Count - 1 >= index)
+            if (int.TryParse(newPath, out index) && index > -1 && Values.Count - 1 >= index)
             {
                 // Quotes the value and doubles any inner quotes, e.g. say "hi" becomes "say
                 // ""hi""", and marks the message as quoted.
@@ -191,8 +183,7 @@ namespace DravaZo.Functions
         {
             var newPath = toPath.Replace("[", "").Replace("]", "");
             int index = -1;
-            int.TryParse(newPath, out index);
-            if (index > -1 && Values.Count - 1 >= index)
+            if (int.TryParse(newPath, out index) && index > -1 && Values.Count - 1 >= index)
             {
                 Values[index] = fromValue;
             }

@@ -194,8 +194,9 @@ namespace DravaZo.Functions
                     foreach(XmlNode subnode in newNode.ChildNodes)
                     {
                         XmlNode importedNode = node.OwnerDocument.ImportNode(subnode, true);
-                        node.ParentNode.ReplaceChild(importedNode, node);
+                        node.ParentNode.InsertBefore(importedNode, node);
                     }
+                    node.ParentNode.RemoveChild(node);
                 }
             }
         }

@@ -131,9 +131,9 @@ namespace DravaZo.Functions
                 {
                     // The first one the name in the path must match the name of the root element.
                     string nodeName = null;
-                    // Any colon anywhere in the path switches the root comparison to the prefixed
-                    // name, e.g. "ns:Root/Child".
-                    if (path.Contains(":"))
+                    // A prefixed segment is compared with the prefixed name, e.g. "ns:Root/Child",
+                    // otherwise the local name is used.
+                    if (pathSegments[p].Contains(":"))
                     {
                         nodeName = rootNode.Name;
                     }

@@ -71,6 +71,15 @@ namespace DravaZo.Tests
 
             Assert.Equal("a;b;c|a,b,c,c|a...", workflowInstance.ProcessVariables("${Text:Replace(,,;)}|${Text:Replace(b,b,c)}|${Text:TruncateWithDotDotDot(4)}"));
             Assert.Equal("1980-02-29 12:30", workflowInstance.ProcessVariables("${Born:yyyy-MM-dd HH:mm}"));
+
+            workflowInstance.SetVariable("Query", "a&b=c/d e");
+            Assert.Equal("q=a%26b%3Dc%2Fd%20e", workflowInstance.ProcessVariables("q=${Query:URLEncode}"));
+
+            // A lookup that gives nothing for a code is not padded: the token stays, as for a missing variable.
+            LookupTables.LookupTables.Instance.AddLookupTable("VariableCodes", new Dictionary<string, string> { { "1", "One" } });
+            LookupTables.LookupTables.Instance.GetLookupTable("VariableCodes").MissingHandlerType = LookupTables.MissingHandlerTypes.ReturnNull;
+            workflowInstance.SetVariable("Code", "2");
+            Assert.Equal("[${Code:Lookup(VariableCodes):Padding(3)}]", workflowInstance.ProcessVariables("[${Code:Lookup(VariableCodes):Padding(3)}]"));
         }
 
         [Fact]

@@ -415,9 +415,8 @@ namespace DravaZo.Functions
                 }
             }
 
-            // Padding runs outside the null check, so a null value with padding set would throw
-            // here; an empty string or a lone quote is never padded.
-            if (valueCanBeFormatted.PaddingLength > 0 && value != "" && value != "\"")
+            // A null or empty string or a lone quote is never padded.
+            if (valueCanBeFormatted.PaddingLength > 0 && !string.IsNullOrEmpty(value) && value != "\"")
             {
                 // Left zero padding only lengthens values; a value already at or over
                 // PaddingLength is unchanged, e.g. "42" with Padding(5) gives "00042".
@@ -482,9 +481,9 @@ namespace DravaZo.Functions
                     case Encodings.Base64Decode:
                         return Helpers.Base64Decode(value);
                     case Encodings.URLEncode:
-                        // EscapeUriString leaves characters such as "&", "=" and "/" unescaped,
-                        // while URLDecode uses UnescapeDataString.
-                        return Uri.EscapeUriString(value);
+                        // Escapes reserved characters such as "&", "=" and "/" too, the inverse of
+                        // URLDecode's UnescapeDataString.
+                        return Uri.EscapeDataString(value);
                     case Encodings.URLDecode:
                         return Uri.UnescapeDataString(value);
                     default:

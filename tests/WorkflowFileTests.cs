@@ -98,6 +98,30 @@ namespace DravaZo.Tests
         }
 
         [Fact]
+        public void BinaryWorkflowFilesAreReadWhenTheyHoldOnlyWorkflowTypes()
+        {
+            var exported = CreateWorkflow("WorkflowFileBinary");
+            ((CreateMappingTransformerAction)exported.TransformerSettings[0].Transformers[0]).ToNamespaces = new Dictionary<string, string> { { "p", "urn:p" } };
+            SystemSettings.Instance.FunctionSettings = exported;
+            var pattern = Setting.GetAllSettingInstances(exported.ReceiverSettings[0]);
+
+            var workflowFile = WorkflowFile.GetWorkflowFile(((MemoryStream)WorkflowFile.CreateWorkflowFileBinaryStream(pattern)).ToArray());
+            var imported = new FunctionSettings { ApplicationName = "WorkflowFileBinaryImport" };
+            SystemSettings.Instance.FunctionSettings = imported;
+            foreach (var setting in workflowFile.WorkflowPattern)
+            {
+                FunctionHelpers.GetSettingsCollection(setting).Add(setting);
+            }
+            AssertSameWorkflow(exported, imported);
+            Assert.Equal("urn:p", ((CreateMappingTransformerAction)imported.TransformerSettings[0].Transformers[0]).ToNamespaces["p"]);
+
+            // A filter value of a type that no workflow holds stops the read.
+            ((StringMessageFilter)exported.FilterSettings[0].Filters[0]).Value = new Version(1, 0);
+            var file = ((MemoryStream)WorkflowFile.CreateWorkflowFileBinaryStream(pattern)).ToArray();
+            Assert.Throws<System.Runtime.Serialization.SerializationException>(() => WorkflowFile.GetWorkflowFile(file));
+        }
+
+        [Fact]
         public void TypeNamesWrittenByOtherRuntimesAndAssemblyNamesAreRead()
         {
             var json = @"{ ""Name"": ""Old"", ""WorkflowPattern"": {

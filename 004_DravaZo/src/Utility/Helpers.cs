@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using JsonSerializer_NewtonSoft = Newtonsoft.Json.JsonSerializer;
 using Newtonsoft.Json;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 namespace DravaZo
@@ -20,9 +21,9 @@ namespace DravaZo
         /// </summary>
         private static readonly Regex iso8601Basic = new Regex(@"^(\d{4})(\d{2})?(\d{2})?(\d{2})?(\d{2})?(\d{2})?(\.\d{1,4})?([+-]\d{4})?$");
 
-        public static object Deserialize(Stream stream)
+        public static object Deserialize(Stream stream, SerializationBinder binder = null)
         {
-            return new BinaryFormatter().Deserialize(stream);
+            return new BinaryFormatter { Binder = binder }.Deserialize(stream);
         }
 
         public static void Serialize(string filename, object objectToSerialize)
@@ -325,11 +326,11 @@ namespace DravaZo
             return GetEncoding().GetString(Convert.FromBase64String(text));
         }
 
-        public static object Deserialize(string filename)
+        public static object Deserialize(string filename, SerializationBinder binder = null)
         {
             using (Stream stream = File.Open(filename, FileMode.Open))
             {
-                BinaryFormatter bFormatter = new BinaryFormatter();
+                BinaryFormatter bFormatter = new BinaryFormatter { Binder = binder };
                 return bFormatter.Deserialize(stream);
             }
         }

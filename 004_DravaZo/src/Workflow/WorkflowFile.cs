@@ -1,7 +1,10 @@
 using DravaZo.Functions.Settings;
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
@@ -47,7 +50,7 @@ public class WorkflowFile
             return GetWorkflowFileFromBinaryStream(ms);
         }
 
-        return GetWorkflowFileFromJsonString(Encoding.UTF8.GetString(bytes));
+        return GetWorkflowFileFromJsonString(Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF'));
     }
 
     public static WorkflowFile GetWorkflowFileFromJsonString(string workflowText)
@@ -61,20 +64,20 @@ public class WorkflowFile
 
     public static WorkflowFile GetWorkflowFileFromBinaryFile(string filename)
     {
-        return new WorkflowFile((List<ISetting>)Helpers.Deserialize(filename), "Imported from binary");
+        return new WorkflowFile((List<ISetting>)Helpers.Deserialize(filename, new BinaryWorkflowSerializationBinder()), "Imported from binary");
     }
 
     public static WorkflowFile GetWorkflowFileFromBinaryStream(Stream stream)
     {
-        return new WorkflowFile((List<ISetting>)Helpers.Deserialize(stream), "Imported from binary");
+        return new WorkflowFile((List<ISetting>)Helpers.Deserialize(stream, new BinaryWorkflowSerializationBinder()), "Imported from binary");
     }
 
     // method to work out which type of workflow it is and deserialise appropriately 
     public static WorkflowFile GetWorkflowFile(byte[] stream)
     {
-        var s = Encoding.UTF8.GetString(stream);
+        var s = Encoding.UTF8.GetString(stream).TrimStart('\uFEFF');
         WorkflowFile workflowFile;
-        if (s.StartsWith("{", StringComparison.Ordinal)) // JSON starts with a { character
+        if (s.TrimStart().StartsWith("{", StringComparison.Ordinal)) // JSON starts with a { character, after any byte order mark or white space
         {
             workflowFile = WorkflowFile.GetWorkflowFileFromJsonString(s);
         }
@@ -142,4 +145,53 @@ public class WorkflowFile
     public string WorkflowId { get; set; }
 
     public List<ISetting> WorkflowPattern { get; set; }
+
+    /// <summary>
+    /// Binary workflow files hold a list of settings: the engine's and the SDK's own types, enums,
+    /// plain values and the collections they are kept in. Any other type, or a type of any other
+    /// assembly, stops the read.
+    /// </summary>
+    private sealed class BinaryWorkflowSerializationBinder : SerializationBinder
+    {
+        private static readonly Assembly engineAssembly = typeof(WorkflowFile).Assembly;
+        private static readonly Assembly sdkAssembly = typeof(DravaZo.Integrations.IMessage).Assembly;
+        private static readonly Assembly[] assemblies = { typeof(object).Assembly, typeof(ObservableCollection<>).Assembly, engineAssembly, sdkAssembly };
+        private static readonly HashSet<Type> frameworkTypes = new HashSet<Type>
+        {
+            typeof(string), typeof(bool), typeof(char), typeof(byte), typeof(sbyte), typeof(short), typeof(ushort), typeof(int), typeof(uint),
+            typeof(long), typeof(ulong), typeof(float), typeof(double), typeof(decimal), typeof(DateTime), typeof(TimeSpan), typeof(Guid),
+            typeof(Nullable<>), typeof(List<>), typeof(Dictionary<,>), typeof(KeyValuePair<,>), typeof(Collection<>), typeof(ObservableCollection<>),
+            typeof(ObservableCollection<>).GetNestedType("SimpleMonitor", BindingFlags.NonPublic),
+            EqualityComparer<string>.Default.GetType().GetGenericTypeDefinition() // the comparer a Dictionary with string keys keeps
+        };
+
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            var type = Type.GetType(typeName + ", " + assemblyName, ResolveAssembly, null, true);
+            if (!IsAdmitted(type))
+            {
+                throw new SerializationException("A workflow file cannot hold the type " + type.FullName + ".");
+            }
+            return type;
+        }
+
+        private static Assembly ResolveAssembly(AssemblyName assemblyName)
+        {
+            return assemblies.FirstOrDefault(a => a.GetName().Name == assemblyName.Name)
+                ?? throw new SerializationException("A workflow file cannot hold types of the assembly " + assemblyName.Name + ".");
+        }
+
+        private static bool IsAdmitted(Type type)
+        {
+            if (type.IsArray)
+            {
+                return IsAdmitted(type.GetElementType());
+            }
+            if (type.IsGenericType && !type.IsGenericTypeDefinition)
+            {
+                return IsAdmitted(type.GetGenericTypeDefinition()) && type.GetGenericArguments().All(IsAdmitted);
+            }
+            return type.Assembly == engineAssembly || type.Assembly == sdkAssembly || type.IsEnum || frameworkTypes.Contains(type);
+        }
+    }
 }

@@ -219,5 +219,33 @@ namespace DravaZo.Tests
                 Assert.Equal(new[] { "MSA|AA|1", "MSA|AA|3" }, acknowledgements.Select(a => a.Split('\r')[1]));
             }
         }
+
+        [Fact]
+        public void SendingFromAnEmptyTabEndsWithoutAnError()
+        {
+            using (var peer = new AcknowledgingPeer())
+            {
+                var automaticSend = new AutomaticSendSetting { Name = "Next" };
+                var source = new CurrentTabSourceProviderSetting { Name = "Tab", StartLocation = StartLocation.FirstItem };
+                var behaviour = new HL7V2MLLPEditorSendingBehaviourSetting { Name = "Peer", Port = peer.Port, AutomaticSendSettings = automaticSend.Id, SourceProviderSettings = source.Id };
+                var functionSettings = new FunctionSettings();
+                functionSettings.EditorSendingBehaviourSettings.Add(behaviour);
+                functionSettings.AutomaticSenderSettings.Add(automaticSend);
+                functionSettings.SourceProviderSettings.Add(source);
+                SystemSettings.Instance.FunctionSettings = functionSettings;
+
+                var manager = new SendReceiveManager();
+                string error = null;
+                var stopped = new ManualResetEventSlim();
+                manager.RaiseError += (s, text) => error = text;
+                manager.SendAutomaticallyStopped += (s, e) => stopped.Set();
+
+                manager.StartSendingAutomatically(behaviour, new DocumentManager());
+
+                Assert.True(stopped.Wait(TimeSpan.FromSeconds(30)), "automatic sending did not end with the tab");
+                Assert.Null(error);
+                Assert.Empty(peer.Received);
+            }
+        }
     }
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -198,6 +199,8 @@ namespace DravaZo.Tests
         {
             var directory = Path.Combine(TestEnvironment.ProgramDataPath, "E4");
             Directory.CreateDirectory(directory);
+            // A file that holds no message is moved too, under its own name: first, and after a moved file.
+            File.WriteAllText(Path.Combine(directory, "first.hl7"), "");
             var receiver = new DirectoryScanReceiverSetting { Name = "E4", DirectoryPath = directory, MoveIntoDirectoryOnComplete = true, DirectoryToMoveInto = Path.Combine(directory, "done") };
             using (var workflow = new RunningWorkflow(receiver))
             {
@@ -211,6 +214,34 @@ namespace DravaZo.Tests
                 // original's going is waited for: by then the moved file is in place.
                 Assert.True(SpinWait.SpinUntil(() => !File.Exists(Path.Combine(directory, "in.hl7")), 10000));
                 Assert.True(File.Exists(Path.Combine(directory, "done", "in.hl7")));
+
+                File.WriteAllText(Path.Combine(directory, "empty.hl7"), "");
+                Assert.True(SpinWait.SpinUntil(() => !File.Exists(Path.Combine(directory, "empty.hl7")), 10000));
+                Assert.Equal(new[] { "empty.hl7", "first.hl7", "in.hl7" }, Directory.GetFiles(Path.Combine(directory, "done")).Select(Path.GetFileName).OrderBy(f => f));
+                Assert.Empty(workflow.Errors);
+            }
+        }
+
+        [Fact]
+        public void DirectoryScanThatLeavesItsFilesTakesEachOnceAfterAWatcherError()
+        {
+            var directory = Path.Combine(TestEnvironment.ProgramDataPath, "E4 kept");
+            Directory.CreateDirectory(directory);
+            var receiver = new DirectoryScanReceiverSetting { Name = "E4 kept", DirectoryPath = directory };
+            using (var workflow = new RunningWorkflow(receiver))
+            {
+                File.WriteAllText(Path.Combine(directory, "in.hl7"), Adt);
+                workflow.WaitForLog(1);
+
+                // The watcher reports an error, as it does when its buffer overflows; the next idle
+                // pass starts it again.
+                var scan = typeof(SendReceiveManager).GetField("CurrentReceiver", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(workflow.Manager);
+                var watcher = (FileSystemWatcher)scan.GetType().GetField("watcher", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scan);
+                typeof(FileSystemWatcher).GetMethod("OnError", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(watcher, new object[] { new ErrorEventArgs(new InternalBufferOverflowException()) });
+                Assert.True(SpinWait.SpinUntil(() => watcher.EnableRaisingEvents, 10000));
+
+                // The file it left in place is not taken again, and the idle pass logs no run.
+                Assert.False(SpinWait.SpinUntil(() => MessageLogger.Instance.GetLog(receiver.Id).Count > 1, 2000));
             }
         }
 

@@ -34,8 +34,11 @@ namespace DravaZo.Functions
         {
         }
         [Obsolete]
-        public FunctionSettings(DravaZo.FunctionSettings ofs)
+        public FunctionSettings(DravaZo.FunctionSettings ofs, string applicationName)
         {
+            // The default editor sending behaviour and receiver are written to files under the
+            // application's folder, so its name is set before they are.
+            ApplicationName = applicationName;
             ActivitySettings = ofs.ActivitySettings;
             EditorSendingBehaviourSettings = ofs.EditorSendingBehaviourSettings;
             SenderSettings = ofs.SenderSettings;
@@ -87,7 +90,7 @@ namespace DravaZo.Functions
                         DravaZo.FunctionSettings ofs = new DravaZo.FunctionSettings();
                         ofs.Upgrade();
                         ofs.Save();
-                        FunctionSettings fs = new FunctionSettings(ofs);
+                        FunctionSettings fs = new FunctionSettings(ofs, applicationName);
                         fs.ApplicationName = applicationName;
                         fs.Save();
                         return fs;

@@ -119,6 +119,7 @@ namespace DravaZo.Functions.Receivers
 				// has closed.
 				watcher.Created -= this.OnCreated;
 				watcher.Error -= this.Watcher_Error;
+				watcher.Dispose();
 				watcher = null;
 			}
 			if (this.DocumentManager != null)
@@ -153,8 +154,8 @@ namespace DravaZo.Functions.Receivers
 			Log.Instance.Warn($"The File Watcher errored due to '{ex.Message}'. The watcher will be halted for a little bit, but will resume after the current messages are processed.", ex.Message);
 
 			// Raising is switched off here and switched back on by FunctionGetNext once the list
-			// is empty. That call also rescans the directory, recovering files missed while the
-			// watcher was down.
+			// is empty. When processed files leave the directory, that call also rescans it,
+			// recovering files missed while the watcher was down.
 			watcher.EnableRaisingEvents = false;
 		}
 
@@ -194,11 +195,15 @@ namespace DravaZo.Functions.Receivers
 					// instead of failing the workflow.
 					if (!File.Exists(file.FullName))
 					{
-						Files.RemoveAt(0);
+						lock (this.Files)
+						{
+							Files.RemoveAt(0);
+						}
 						Pending = true;
 						return;
 					}
 					currentFileName = file.Name;
+					destinationDirectory = null;
 
 					// Waits at most about 1.8 seconds in total: three 100 ms sleeps and three 500
 					// ms sleeps. The file is opened afterwards even if it is still locked.
@@ -214,17 +219,23 @@ namespace DravaZo.Functions.Receivers
 
 					// The file leaves the list only after its enumerator is created. An exception
 					// while opening leaves it at the front to be retried.
-					this.Files.RemoveAt(0);
+					lock (this.Files)
+					{
+						this.Files.RemoveAt(0);
+					}
 				}
 				else
 				{
-					// First idle call after a watcher error: resume watching and rescan for files
-					// that arrived meanwhile.
+					// First idle call after a watcher error: resume watching and, as with the timed
+					// rescan below, rescan for files that arrived meanwhile only when processed files
+					// leave the directory.
 					if (watcher.EnableRaisingEvents == false && !Setting.EndAfterProcessing)
 					{
 						watcher.EnableRaisingEvents = true;
 						nextCheckForMoreFilesNotPickedUpByWatcher = DateTime.Now.AddMinutes(1);
-						AddCurrentFilesToList();
+						if (Setting.DeleteFileOnComplete || Setting.MoveIntoDirectoryOnComplete)
+							AddCurrentFilesToList();
+						Pending = true;
 						return;
 					}
 
@@ -288,18 +299,19 @@ namespace DravaZo.Functions.Receivers
 				}
 				if (Setting.MoveIntoDirectoryOnComplete == true)
 				{
+					// destinationDirectory is set in FunctionAllFunctionsSucceded by this file's
+					// messages; a file with none that succeeded resolves it now. The file keeps its
+					// own name.
+					destinationDirectory ??= workflowInstance.ProcessVariables(Setting.DirectoryToMoveInto);
 					try
 					{
-						// destinationDirectory and fileName are set in
-						// FunctionAllFunctionsSucceded, so the move relies on that having run for
-						// this file.
 						System.IO.Directory.CreateDirectory(destinationDirectory);
 					}
 					catch (Exception e)
 					{
 						throw new Exception($"Failed to move file after processing in the directory '{destinationDirectory}' due to {e.Message}");
 					}
-					var newLocation = Path.Combine(destinationDirectory, fileName);
+					var newLocation = Path.Combine(destinationDirectory, Path.GetFileName(this.DocumentManager.FilePath));
 					// An existing file of the same name in the destination is replaced.
 					if (File.Exists(newLocation))
 					{
@@ -421,7 +433,7 @@ namespace DravaZo.Functions.Receivers
 							}
 							catch (Exception e)
 							{
-								throw new Exception($"Failed to delete errored file after processing in the directory '{this.DocumentManager.FilePath}' due to {e.Message}");
+								throw new Exception($"Failed to delete errored file after processing in the directory '{filePath}' due to {e.Message}");
 							}
 							break;
 					}

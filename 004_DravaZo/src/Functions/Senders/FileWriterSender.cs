@@ -184,15 +184,15 @@ namespace DravaZo.Functions.Senders
                 counter = 0;
                 FileInfo fileinfo = new FileInfo(file);
                 // The name stem gets a timestamp before the extension. For example, out.txt
-                // becomes out + yyyyMMddhhmmss + .txt, where hh is the 12-hour clock.
-                string filtertolookagainst = fileinfo.Name.Substring(0, fileinfo.Name.Length - fileinfo.Extension.Length) + String.Format("{0:yyyyMMddhhmmss}", DateTime.Now) + fileinfo.Extension;
+                // becomes out + yyyyMMddHHmmss + .txt, where HH is the 24-hour clock.
+                string filtertolookagainst = fileinfo.Name.Substring(0, fileinfo.Name.Length - fileinfo.Extension.Length) + String.Format("{0:yyyyMMddHHmmss}", DateTime.Now) + fileinfo.Extension;
                 int instance = 0;
                 // On a clash, -1, -2 and so on are added after the timestamp until the name is
                 // free.
                 while (System.IO.File.Exists(Path.Combine(directory, filtertolookagainst)))
                 {
                     instance++;
-                    filtertolookagainst = fileinfo.Name.Substring(0, fileinfo.Name.Length - fileinfo.Extension.Length) + String.Format("{0:yyyyMMddhhmmss}", DateTime.Now) + "-" + instance.ToString() + fileinfo.Extension;
+                    filtertolookagainst = fileinfo.Name.Substring(0, fileinfo.Name.Length - fileinfo.Extension.Length) + String.Format("{0:yyyyMMddHHmmss}", DateTime.Now) + "-" + instance.ToString() + fileinfo.Extension;
                 }
                 System.IO.File.Move(file, Path.Combine(directory, filtertolookagainst));
             }

@@ -39,7 +39,7 @@ namespace DravaZo.Functions.Settings
                 }
                 else if (this.MoveNext)
                 {
-                    result = "Move next " + result;
+                    result = $"Move next every {DravaZo.Helpers.GetTimeSpanWords(this.Delay)}";
                 }
                 return result;
             }

@@ -61,6 +61,12 @@ namespace DravaZo.Functions.SourceProviders
         }
         protected override void FunctionGetNext(WorkflowInstance workflowInstance)
         {
+            // A tab without messages has nothing to send.
+            if (CurrentMessages.Count == 0)
+            {
+                Finished = true;
+                return;
+            }
             if (Setting.ReverseOrder)
             {
                 FunctionGetPrevious(workflowInstance);
@@ -97,6 +103,11 @@ namespace DravaZo.Functions.SourceProviders
             if (staticMessage != null)
             {
                 workflowInstance.AddActivity(staticMessage, Setting.Id);
+                return;
+            }
+            if (CurrentMessages.Count == 0)
+            {
+                Finished = true;
                 return;
             }
             if (currentLocation == int.MinValue)

@@ -37,6 +37,7 @@ namespace DravaZo.Functions.SourceProviders
             base.FunctionClosed();
             watcher.Created -= new FileSystemEventHandler(OnCreated);
             watcher.Deleted -= new FileSystemEventHandler(OnDeleted);
+            watcher.Dispose();
             watcher = null;
             if (DocumentManager != null)
             {
@@ -57,7 +58,10 @@ namespace DravaZo.Functions.SourceProviders
         }
         private void OnCreated(object source, FileSystemEventArgs e)
         {
-            Files.Add(new FileInfo(e.FullPath));
+            lock (Files)
+            {
+                Files.Add(new FileInfo(e.FullPath));
+            }
         }
         private void OnDeleted(object source, FileSystemEventArgs e)
         {
@@ -74,7 +78,10 @@ namespace DravaZo.Functions.SourceProviders
                 {
                     if (!File.Exists(Files[0].FullName))
                     {
-                        Files.RemoveAt(0);
+                        lock (Files)
+                        {
+                            Files.RemoveAt(0);
+                        }
                         Pending = true;
                         return;
                     }
@@ -82,7 +89,10 @@ namespace DravaZo.Functions.SourceProviders
                     DocumentManager.MessageType = Setting.MessageType;
                     DocumentManager.AutomaticValidation = false;
                     DocumentManager.Load(Files[0].FullName, false);
-                    Files.RemoveAt(0);
+                    lock (Files)
+                    {
+                        Files.RemoveAt(0);
+                    }
                 }
                 else
                 {

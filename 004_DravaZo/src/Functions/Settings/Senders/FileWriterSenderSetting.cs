@@ -76,7 +76,7 @@ namespace DravaZo.Functions.Settings.Senders
 
         public override string ConnectionTypeName
         {
-            get { return "TCP Sender"; }
+            get { return "File Writer Sender"; }
         }
         public ReturnResponsePriority ReponsePriority { get; set; }
         public override void SwapActivityIds(Dictionary<Guid, Guid> oldAndNewGuidDictionary)

@@ -113,6 +113,17 @@ namespace DravaZo.Tests
             response = new SendReceiveManager().InjectMessage(receiver, string.Format(Adt, 2));
 
             Assert.Contains("Error executing activities custom script code:\r\nno family", response);
+
+            // A script that fails after an await, or is canceled, fails the activity as well.
+            sender.Code = "await System.Threading.Tasks.Task.Delay(200); throw new InvalidOperationException(\"late\");";
+            response = new SendReceiveManager().InjectMessage(receiver, string.Format(Adt, 3));
+
+            Assert.Contains("Error executing activities custom script code:\r\nlate", response);
+
+            sender.Code = "throw new OperationCanceledException();";
+            response = new SendReceiveManager().InjectMessage(receiver, string.Format(Adt, 4));
+
+            Assert.Contains("custom script code was canceled", response);
         }
 
         /// <summary>

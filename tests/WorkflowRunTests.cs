@@ -92,9 +92,10 @@ namespace DravaZo.Tests
         private const string Adt = "MSH|^~\\&|SENDAPP|SENDFAC|RECVAPP|RECVFAC|20240101120000||ADT^A01^ADT_A01|MSG00001|P|2.5.1\rPID|1||12345^^^HOSP^MR||Smith^John";
 
         /// <summary>
-        /// A peer that takes one framed message and answers with the reply given.
+        /// A peer that takes one framed message and answers with the reply given, in UTF-8 or the
+        /// encoding given.
         /// </summary>
-        private static Task<string> MllpPeer(out int port, string reply)
+        private static Task<string> MllpPeer(out int port, string reply, Encoding encoding = null)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -112,7 +113,7 @@ namespace DravaZo.Tests
                         {
                             text += Encoding.UTF8.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length));
                         }
-                        var bytes = Encoding.UTF8.GetBytes("\x0b" + reply + "\x1c\r");
+                        var bytes = (encoding ?? Encoding.UTF8).GetBytes("\x0b" + reply + "\x1c\r");
                         stream.Write(bytes, 0, bytes.Length);
                         return text;
                     }
@@ -142,6 +143,43 @@ namespace DravaZo.Tests
                 Assert.Empty(workflow.Errors);
                 Assert.True(SpinWait.SpinUntil(() => workflow.MessagesReceived.Count == 1, 10000));
                 Assert.Equal(Adt, workflow.MessagesReceived[0]);
+            }
+        }
+
+        [Fact]
+        public void MllpReceiverAnswersEachConnectionItsOwnMessageAndReadsLongMessagesWhole()
+        {
+            var receiver = new MLLPReceiverSetting { Name = "E1 one per connection", Server = "127.0.0.1", Port = TestHost.FreePort(), MessageType = MessageTypes.HL7V2, ReturnApplicationAccept = true, KeepConnectionOpen = false };
+            // The é falls across the receiver's 1000-byte reads: the frame start and 998 bytes come first.
+            var head = Adt + "\rNTE|1||";
+            var longMessage = head + new string('x', 998 - head.Length) + "é\rNTE|2||end";
+            using (var workflow = new RunningWorkflow(receiver))
+            {
+                Assert.Contains("\rMSA|AA|MSG00001", TestHost.SendMllp(receiver.Port, longMessage));
+
+                // A client sends two frames at once and leaves after the first reply.
+                using (var client = new TcpClient(IPAddress.Loopback.ToString(), receiver.Port))
+                {
+                    client.ReceiveTimeout = 10000;
+                    var bytes = Encoding.UTF8.GetBytes("\x0b" + Adt.Replace("MSG00001", "MSG00002") + "\x1c\r\x0b" + Adt.Replace("MSG00001", "MSG00003") + "\x1c\r");
+                    client.GetStream().Write(bytes, 0, bytes.Length);
+                    var buffer = new byte[1000];
+                    Assert.Contains("\rMSA|AA|MSG00002", Encoding.UTF8.GetString(buffer, 0, client.GetStream().Read(buffer, 0, buffer.Length)));
+                }
+                // The next client's reply is to its own message.
+                Assert.Contains("\rMSA|AA|MSG00004", TestHost.SendMllp(receiver.Port, Adt.Replace("MSG00001", "MSG00004")));
+                Assert.Equal(longMessage, workflow.WaitForLog(1)[0].SourceMessage);
+            }
+        }
+
+        [Fact]
+        public void MllpReceiverThatCannotReadAMessageClosesTheConnection()
+        {
+            var receiver = new MLLPReceiverSetting { Name = "E1 bad XML", Server = "127.0.0.1", Port = TestHost.FreePort(), MessageType = MessageTypes.XML };
+            using (var workflow = new RunningWorkflow(receiver))
+            {
+                Assert.Equal("", TestHost.SendMllp(receiver.Port, "<unclosed>"));
+                Assert.True(SpinWait.SpinUntil(() => { lock (workflow.Errors) return workflow.Errors.Count > 0; }, 10000), "the error was not raised");
             }
         }
 
@@ -264,6 +302,47 @@ namespace DravaZo.Tests
                 var activity = workflow.WaitForLog(1)[0].Activities[sender.Id];
                 Assert.Equal(LogItemStatus.Completed, activity.Status);
                 Assert.Equal(peerAck, activity.ResponseMessage);
+            }
+        }
+
+        [Fact]
+        public void MllpSenderReadsThePeersReplyInItsEncodingAndWaitsItsOwnTimeout()
+        {
+            // An é that falls across the sender's 25-byte reads, and one in the sender's own Latin-1.
+            const string splitAck = "MSH|^~\\&|PEER|PEERFAC|Xé|SENDFAC|20240101120001||ACK^A01^ACK|P1|P|2.5.1\rMSA|AA|MSG00001";
+            foreach (var encoding in new[] { "", "iso-8859-1" })
+            {
+                var peer = MllpPeer(out int peerPort, splitAck, encoding == "" ? null : Encoding.GetEncoding(encoding));
+                var receiver = new MLLPReceiverSetting { Name = "E7 encoding", Server = "127.0.0.1", Port = TestHost.FreePort(), MessageType = MessageTypes.HL7V2, ReturnResponseFromActivity = true };
+                var sender = new MLLPSenderSetting { Name = "E7 encoding sender", Port = peerPort, Encoding = encoding, MessageType = MessageTypes.HL7V2, MessageTemplate = "${" + receiver.Id + "}", UseResponse = true };
+                receiver.ReturnResponseFromActivityId = sender.Id;
+                using (var workflow = new RunningWorkflow(receiver, sender))
+                {
+                    Assert.Equal("\x0b" + splitAck + "\x1c\r", TestHost.SendMllp(receiver.Port, Adt));
+                    Assert.True(peer.Wait(10000));
+                    Assert.Equal(splitAck, workflow.WaitForLog(1)[0].Activities[sender.Id].ResponseMessage);
+                }
+            }
+
+            // A peer that never answers is given up on after the sender's own second.
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                var receiver = new MLLPReceiverSetting { Name = "E7 timeout", Server = "127.0.0.1", Port = TestHost.FreePort(), MessageType = MessageTypes.HL7V2 };
+                var sender = new MLLPSenderSetting { Name = "E7 timeout sender", Port = ((IPEndPoint)silent.LocalEndpoint).Port, TimeoutSeconds = 1, MessageType = MessageTypes.HL7V2, MessageTemplate = "${" + receiver.Id + "}", UseResponse = true };
+                using (var workflow = new RunningWorkflow(receiver, sender))
+                {
+                    var watch = System.Diagnostics.Stopwatch.StartNew();
+                    TestHost.SendMllp(receiver.Port, Adt);
+
+                    Assert.True(watch.Elapsed < TimeSpan.FromSeconds(8), "the sender waited " + watch.Elapsed);
+                    Assert.Equal(LogItemStatus.Errored, workflow.WaitForLog(1)[0].Activities[sender.Id].Status);
+                }
+            }
+            finally
+            {
+                silent.Stop();
             }
         }
 

@@ -14,6 +14,7 @@ public class MLLPReceiver : Receiver
     private Socket listener = null;
     private Socket handler = null;
     private string NextMessageText = null;
+    private Decoder decoder = null;
     public MLLPReceiver()
     {
 
@@ -92,6 +93,14 @@ public class MLLPReceiver : Receiver
                     listener.Close();
                 }
             }
+
+            // A message that errored skipped the shutdown in FunctionGetNext, so its connection is
+            // closed here.
+            if (handler != null)
+            {
+                handler.Close();
+                handler = null;
+            }
         }
         catch (Exception ex)
         {
@@ -112,6 +121,9 @@ public class MLLPReceiver : Receiver
             if (!Setting.KeepConnectionOpen || (handler == null) || !handler.IsBound)
             {
                 handler = listener.Accept();
+                // What was read ahead belongs to the connection before.
+                NextMessageText = null;
+                decoder = Setting.MessageEncoding.GetDecoder();
             }
 
             text = NextMessageText;
@@ -164,7 +176,10 @@ public class MLLPReceiver : Receiver
                     return;
                 }
 
-                text += Setting.MessageEncoding.GetString(bytes, 0, received);
+                // The decoder keeps a character split between two reads until its last bytes come.
+                var chars = new char[decoder.GetCharCount(bytes, 0, received)];
+                decoder.GetChars(bytes, 0, received, chars, 0);
+                text += new string(chars);
 
                 // All data has been received.
                 var index = text.IndexOf(new string(Setting.FrameEnd), StringComparison.Ordinal);

@@ -75,6 +75,9 @@ namespace DravaZo.Functions.Senders
                     activityInstance = workflowInstance.CurrentActivityInstance
                 };
                 Task<string> result = runner(context);
+                // A script that awaits is still running here; its end is waited for, and a fault
+                // or cancellation is reported below.
+                Task.WaitAny(result);
                 if (result.Status == TaskStatus.Faulted)
                 {
                     if (result.Exception.InnerException != null)
@@ -82,6 +85,10 @@ namespace DravaZo.Functions.Senders
                         throw new Exception("Error executing activities custom script code:\r\n" + result.Exception.InnerException.Message, result.Exception.InnerException);
                     }
                     throw new Exception("Executing activities custom script code errored:\r\n" + result.Exception.Message, result.Exception);
+                }
+                if (result.Status == TaskStatus.Canceled)
+                {
+                    throw new Exception("Executing activities custom script code was canceled.");
                 }
                 if (((ActivityInstance)workflowInstance.CurrentActivityInstance).ResponseMessage is HL7V2MessageType responseMessage)
                 {

@@ -141,10 +141,14 @@ namespace DravaZo.Functions.Senders
 
                 stream.Write(messageFramed, 0, messageFramed.Length);
 
-                // This value is replaced by the parsed default setting below. If parsing fails,
-                // int.TryParse sets it to 0.
+                // The default setting below is used only when the sender has no timeout of its own.
+                // If parsing fails, int.TryParse sets it to 0.
                 int timeout = Setting.TimeoutSeconds * 1000;
-                if (Setting is Settings.IEditorSendingBehaviourSetting)
+                if (timeout > 0)
+                {
+                    stream.ReadTimeout = timeout;
+                }
+                else if (Setting is Settings.IEditorSendingBehaviourSetting)
                 {
                     int.TryParse(Workflow.Properties.Settings.Default.DefaultEditorTCPSendTimeout, out timeout);
                     stream.ReadTimeout = timeout;
@@ -160,8 +164,11 @@ namespace DravaZo.Functions.Senders
                 if (Setting.WaitForResponse)
                 {
                     int bytes;
-                    // The response is read in 25-byte chunks and appended as text.
+                    // The response is read in 25-byte chunks and appended as text. The decoder keeps
+                    // a character split between two chunks until its last bytes come.
                     messageArray = new byte[25];
+                    Decoder decoder = Setting.MessageEncoding.GetDecoder();
+                    char[] chars;
                     // Get the first record
                     if (Workflow.Properties.Settings.Default.HL7SenderAllowMultiMessageResponse)
                     {
@@ -170,7 +177,9 @@ namespace DravaZo.Functions.Senders
                         while ((bytes = stream.Read(messageArray, 0, messageArray.Length)) != 0)
                         {
                             // Translate data bytes to a string.
-                            responseMessage = responseMessage + Setting.MessageEncoding.GetString(messageArray, 0, bytes);
+                            chars = new char[decoder.GetCharCount(messageArray, 0, bytes)];
+                            decoder.GetChars(messageArray, 0, bytes, chars, 0);
+                            responseMessage = responseMessage + new string(chars);
                         }
                         // Start markers are removed and each end marker becomes \r, which joins
                         // several framed responses as segments.
@@ -184,7 +193,9 @@ namespace DravaZo.Functions.Senders
                         while ((bytes = stream.Read(messageArray, 0, messageArray.Length)) != 0)
                         {
                             // Translate data bytes to a string.
-                            responseMessage = responseMessage + Setting.MessageEncoding.GetString(messageArray, 0, bytes);
+                            chars = new char[decoder.GetCharCount(messageArray, 0, bytes)];
+                            decoder.GetChars(messageArray, 0, bytes, chars, 0);
+                            responseMessage = responseMessage + new string(chars);
                             // Bytes before the first start marker are dropped once. Later chunks
                             // are searched from the trimmed text.
                             int start = MLLPHelpers.GetFrameIndex(responseMessage, 0, Setting.FrameStart);

@@ -83,7 +83,7 @@ namespace DravaZo.Functions.Settings.Senders
         {
             get
             {
-                return Helpers.GetEncoding(true);
+                return messageEncoding ?? (string.IsNullOrEmpty(Encoding) ? Helpers.GetEncoding(true) : System.Text.Encoding.GetEncoding(Encoding));
             }
             set
             {

@@ -137,6 +137,8 @@ namespace DravaZo.Tests
             Assert.False(Holds(workflowInstance, Is(true), Group(Conjunctions.And), Is(false), Is(false, Conjunctions.Or)));
             Assert.True(Holds(workflowInstance, Is(false), Group(Conjunctions.And), Is(true), Group(Conjunctions.Or), Is(true)));
             Assert.False(Holds(workflowInstance));
+            Assert.False(Holds(workflowInstance, Group(Conjunctions.And)));
+            Assert.False(Holds(workflowInstance, Is(false), Group(Conjunctions.Or)));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using DravaZo.MessageFilters;
 using DravaZo.MessageHighlighters;
@@ -118,6 +119,36 @@ namespace DravaZo.Tests
 
             // the saved set is read back from its file
             Assert.Contains(validation.LoadAllHighlighterSets(), s => s.Name == "CodedSex" && s.Highlighters.Single().MessageFilter is StringMessageFilter);
+        }
+
+        [Fact]
+        public void HighlighterSetsAreListedBesideOtherFilesAndDeletedByChoice()
+        {
+            var validation = ValidationManager.Instance;
+            var folder = Path.Combine(TestEnvironment.ProgramDataPath, "AppData", "DravaZo", "Highlighters");
+            void Save(string name, string description)
+            {
+                var never = new StringMessageFilter { Path = "ZZZ-1", Comparer = StringMessageFilterComparers.Equals, Value = "never" };
+                var set = new HighlightersCollection { Name = name, Description = description };
+                set.Highlighters.Add(new MessageHighlighter { Path = never.PathSplitter, ColorName = "Green", MessageFilter = never });
+                validation.CurrentHighlightersCollection = set;
+                validation.SaveHighlighters();
+            }
+            Save("KeepFirst", "A first");
+            Save("DropSecond", "B second");
+            Save("ActiveThird", "C third");
+            File.WriteAllText(Path.Combine(folder, "ReadMe.txt"), "not a set");
+
+            var sets = validation.LoadAllHighlighterSets();
+            Assert.Contains(sets, s => s.Name == "ActiveThird");
+
+            // the chosen set's file goes, not the active set's; the first set left becomes the active one
+            validation.DeleteHighlighterSet(sets.Single(s => s.Name == "DropSecond"));
+            Assert.False(File.Exists(Path.Combine(folder, "DropSecond.dat")));
+            Assert.True(File.Exists(Path.Combine(folder, "ActiveThird.dat")));
+            Assert.Equal("KeepFirst", validation.CurrentHighlightersCollection.Name);
+            Assert.Equal("KeepFirst", DravaZo.Workflow.Properties.Settings.Default.CurrentMessageHighlighters);
+            Assert.Equal(validation.CurrentHighlightersCollection.Highlighters, validation.MessageHighlighters);
         }
     }
 }

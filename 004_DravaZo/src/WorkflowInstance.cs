@@ -95,6 +95,7 @@ public class WorkflowInstance : IDisposable, IWorkflowInstance
             }
             catch
             {
+                result.Clear();
                 variableCount++;
             }
         }

@@ -263,8 +263,8 @@ namespace DravaZo.MessageFilters
             }
             if (conditionMet)
             {
-                // Throws if no comparison ever ran, for example when the list holds only groups.
-                return conditionResult.Value;
+                // A group with no comparison counts as not met, as an empty list does.
+                return conditionResult ?? false;
             }
             else
             {

@@ -4,7 +4,10 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Text.RegularExpressions;
 
 using DravaZo.Functions;
 
@@ -131,7 +134,7 @@ namespace DravaZo.MessageHighlighters
 			//load the sets and decide which one is active
 			bool foundActiveSet = false;
 			var returnValue = new List<HighlightersCollection>();
-			foreach (var curFile in Directory.GetFiles(highlightersDir))
+			foreach (var curFile in Directory.GetFiles(highlightersDir, "*.dat"))
 			{
 				FileInfo fi = new FileInfo(curFile);
 				HighlightersCollection curHighlighterSet = LoadHighlighters(fi.Name.Substring(0, fi.Name.Length - fi.Extension.Length));
@@ -213,6 +216,7 @@ namespace DravaZo.MessageHighlighters
 			}
 
 			BinaryFormatter bFormatter = new BinaryFormatter();
+			bFormatter.Binder = new HighlighterSetBinder();
 			HighlightersCollection highlighterSet = (HighlightersCollection)bFormatter.Deserialize(openStream);
 			openStream.Close();
 			return highlighterSet;
@@ -451,12 +455,46 @@ namespace DravaZo.MessageHighlighters
 
 		public void DeleteHighlighterSet(HighlightersCollection curItem)
 		{
-			File.Delete(highlightersDir + Workflow.Properties.Settings.Default.CurrentMessageHighlighters + ".dat");
+			File.Delete(highlightersDir + curItem.Name + ".dat");
 			instance.CurrentHighlightersCollection = null;
 			Instance.HighlighterSets.Remove(curItem);
 			if (instance.HighlighterSets.Count > 0)
 			{
-				instance.currentHighlightersCollection = instance.HighlighterSets[0];
+				instance.CurrentHighlightersCollection = instance.HighlighterSets[0];
+			}
+		}
+
+		/// <summary>
+		/// Admits only the types that a saved highlighter set holds, so that a file from elsewhere
+		/// cannot make the formatter build any other object. Versions in the names are not compared.
+		/// </summary>
+		private sealed class HighlighterSetBinder : SerializationBinder
+		{
+			private static readonly Type[] setTypes = {
+				typeof(HighlightersCollection), typeof(List<MessageHighlighter>), typeof(MessageHighlighter), typeof(MessageHighlighter[]), typeof(PathSplitter), typeof(PathTypes),
+				typeof(DravaZo.MessageFilters.MessageFilter), typeof(DravaZo.MessageFilters.StringMessageFilter), typeof(DravaZo.MessageFilters.DateMessageFilter),
+				typeof(DravaZo.MessageFilters.ValidMessageFilter), typeof(DravaZo.MessageFilters.FilterGroup), typeof(DravaZo.MessageFilters.Conjunctions),
+				typeof(DravaZo.MessageFilters.StringMessageFilterComparers), typeof(DravaZo.MessageFilters.DateMessageFilterComparers),
+				typeof(DravaZo.MessageFilters.ValidMessageFilterComparers), typeof(MessageTypes), typeof(DravaZo.Functions.Settings.MessageSourceDirection),
+				typeof(Guid), typeof(Dictionary<string, string>), typeof(KeyValuePair<string, string>), typeof(KeyValuePair<string, string>[]),
+				typeof(IEqualityComparer<string>), EqualityComparer<string>.Default.GetType(), typeof(PropertyChangedEventHandler)
+			};
+
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				foreach (var setType in setTypes)
+				{
+					if (WithoutVersions(setType.FullName) == WithoutVersions(typeName) && setType.Assembly.GetName().Name == new AssemblyName(assemblyName).Name)
+					{
+						return setType;
+					}
+				}
+				throw new SerializationException("A highlighter set does not hold the type " + typeName + ".");
+			}
+
+			private static string WithoutVersions(string typeName)
+			{
+				return Regex.Replace(typeName, @",\s*(Version|Culture|PublicKeyToken)=[^,\]]*", "");
 			}
 		}
 	}

@@ -103,7 +103,7 @@ namespace DravaZo.MessageLog
                 }
                 // Truncated to whole milliseconds, e.g. a 1.5 second run shows 1500ms. A recorded
                 // end with no recorded start gives a very large value.
-                return String.Format("{0:g}ms", (int)(CompletedDate - StartDate).TotalMilliseconds);
+                return String.Format("{0:g}ms", (long)(CompletedDate - StartDate).TotalMilliseconds);
             }
         }
 

@@ -1392,7 +1392,7 @@ namespace DravaZo.MessageLog
                         return "Database is newer than this version of Integration Host. Consider upgrading before use.";
                     }
                     else
-                            if (readVersion > CurrentDBVersion)
+                            if (readVersion < CurrentDBVersion)
                     {
                         return "Database out of date.";
                     }
@@ -1747,7 +1747,7 @@ BEGIN
 	SET @SQL = 'SELECT DISTINCT L.InstanceId, L.PatternId ,L.[Started]
 		FROM LogItem L' +
 		@SQLJoinText +
-		' WHERE L.PatternId = @PatternId' +
+		' WHERE L.PatternId = @PatternId and (@WorkflowInstanceId is null or L.InstanceId <> @WorkflowInstanceId)' +
 		@SQLSeachText +
 		@SQLStartDateText +
 		@SQLEndDateText +

@@ -107,8 +107,8 @@ namespace DravaZo.Functions.EditorSendingBehaviours
             if (responseMessageSegment != null)
             {
                 var sendingApp = responseMessageSegment.GetPartText(new PathSplitter("MSH", 10));
-                // A missing MSA-1 would make the ToUpper call below throw; the error is then
-                // recorded by AutomaticSend or Send.
+                // A missing MSA segment or MSA-1 gives an empty code, which is handled as an unknown
+                // code below.
                 var acknowledgementCode = responseMessage.GetPartText(new PathSplitter("MSA", 1));
                 
                 switch (acknowledgementCode.ToUpper())

@@ -65,7 +65,11 @@ namespace DravaZo.Functions.SourceProviders
         }
         private void OnDeleted(object source, FileSystemEventArgs e)
         {
-            Files.Remove(new FileInfo(e.FullPath));
+            lock (Files)
+            {
+                // A new FileInfo never equals the listed one, so the entry is found by its path.
+                Files.RemoveAll(f => f.FullName == e.FullPath);
+            }
         }
         public DocumentManager DocumentManager { get; set; }
 

@@ -83,15 +83,14 @@ namespace DravaZo.Functions.Settings.EditorSendingBehaviours
         private Encoding messageEncoding;
 
         /// <summary>
-        /// The getter always returns Helpers.GetEncoding(true), whatever was assigned or stored in
-        /// Encoding.
+        /// The assigned encoding, else the one named in Encoding, else Helpers.GetEncoding(true).
         /// </summary>
         [JsonIgnore]
         public Encoding MessageEncoding
         {
             get
             {
-                return Helpers.GetEncoding(true);
+                return messageEncoding ?? (string.IsNullOrEmpty(Encoding) ? Helpers.GetEncoding(true) : System.Text.Encoding.GetEncoding(Encoding));
             }
             set
             {

@@ -273,9 +273,8 @@ namespace DravaZo.Functions.Settings.Senders
         [JsonIgnore()]
         public System.Text.Encoding MessageEncoding
         {
-            // The getter never returns the field set below. It always asks Helpers for a
-            // BOM-detecting encoding, so a value assigned here is not read back.
-            get { return Helpers.GetEncoding(detectEncodingFromByteOrderMarks: true); }
+            // Until an encoding is assigned, the getter asks Helpers for a BOM-detecting encoding.
+            get { return messageEncoding ?? Helpers.GetEncoding(detectEncodingFromByteOrderMarks: true); }
             set
             {
                 messageEncoding = value;

@@ -3,13 +3,19 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Mail;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using DravaZo.Dialogs;
 using DravaZo.Functions;
+using DravaZo.Functions.Receivers;
 using DravaZo.Functions.Settings;
 using DravaZo.Functions.Settings.Activities;
 using DravaZo.Functions.Settings.Receivers;
@@ -171,6 +177,59 @@ namespace DravaZo.Tests
         }
 
         [Fact]
+        public void HttpReceiverChecksBasicCredentialsWithoutSsl()
+        {
+            var receiver = new HttpReceiverSetting
+            {
+                Name = "E2 credentials", Port = TestHost.FreePort(), ServiceName = "Patients", MessageType = MessageTypes.Text,
+                Authentication = true, AuthenticationUserName = "ward", AuthenticationPassword = "secret", ResponseMessageTemplate = "welcome",
+            };
+            using (var workflow = new RunningWorkflow(receiver))
+            using (var client = RunningWorkflow.Client())
+            {
+                var url = "http://127.0.0.1:" + receiver.Port + "/Patients/";
+                client.Credentials = new NetworkCredential("ward", "wrong");
+                var refused = Assert.Throws<WebException>(() => client.UploadString(url, "hello"));
+                Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)refused.Response).StatusCode);
+
+                client.Credentials = new NetworkCredential("ward", "secret");
+                Assert.Equal("welcome", client.UploadString(url, "hello"));
+                Assert.Single(workflow.WaitForLog(1));
+            }
+        }
+
+        [Fact]
+        public void HttpReceiverOfBinaryMessagesThatReturnsNoResponseAnswersEmpty()
+        {
+            var receiver = new HttpReceiverSetting { Name = "E2 binary", Port = TestHost.FreePort(), ServiceName = "Scans", MessageType = MessageTypes.Binary, ReturnNoResponse = true };
+            using (var workflow = new RunningWorkflow(receiver))
+            using (var client = RunningWorkflow.Client())
+            {
+                Assert.Empty(client.UploadData("http://127.0.0.1:" + receiver.Port + "/Scans/", new byte[] { 1, 2, 3 }));
+                Assert.Equal(LogItemStatus.Completed, Assert.Single(workflow.WaitForLog(1)).Status);
+                Assert.Empty(workflow.Errors);
+            }
+        }
+
+        [Fact]
+        public void HttpReceiverServiceFindsEachResponseByIdAndGivesUpAfterItsTimeout()
+        {
+            var service = new HttpReceiverService(new HttpReceiverSetting { Name = "E2 queue", ServiceName = "Queue" });
+            var returnResponse = typeof(HttpReceiverService).GetMethod("ReturnResponseMessage", BindingFlags.NonPublic | BindingFlags.Instance);
+            // The first response's request is no longer waited for.
+            returnResponse.Invoke(service, new object[] { new QueueItem(1) });
+            returnResponse.Invoke(service, new object[] { new QueueItem(2) { ResponseMessage = "second" } });
+
+            var second = Task.Run(() => service.WaitForOutboundMessage(2, 100));
+            Assert.True(((IAsyncResult)second).AsyncWaitHandle.WaitOne(5000), "the response behind another was not found");
+            Assert.Equal("second", second.Result.ResponseMessage);
+
+            var unanswered = Task.Run(() => service.WaitForOutboundMessage(3, 100));
+            Assert.True(((IAsyncResult)unanswered).AsyncWaitHandle.WaitOne(5000), "the wait did not end");
+            Assert.IsType<TimeoutException>(unanswered.Exception.InnerException);
+        }
+
+        [Fact]
         public void WebServiceReceiverAnswersASoap11Call()
         {
             var receiver = new WebServiceReceiverSetting { Name = "E3", Port = TestHost.FreePort(), ServiceName = "Results", MessageType = MessageTypes.HL7V2, ReturnCustomResponse = false, ReturnApplicationAccept = true };
@@ -300,6 +359,41 @@ namespace DravaZo.Tests
                     Assert.Equal(LogItemStatus.Completed, activity.Status);
                     Assert.Equal("accepted", activity.ResponseMessage);
                 }
+            }
+        }
+
+        [Fact]
+        public void AnInvalidServerCertificateIsRefusedUnlessTheUserIsWarnedOfIt()
+        {
+            Assert.NotNull(TestEnvironment.ProgramDataPath);
+            var key = new RSACryptoServiceProvider(1024);
+            var certificate = new X509Certificate2(new Mono.Security.X509.X509CertificateBuilder(3)
+            {
+                SerialNumber = Guid.NewGuid().ToByteArray(), IssuerName = "CN=DravaZo peer", SubjectName = "CN=DravaZo peer",
+                NotBefore = DateTime.Now.AddDays(-1), NotAfter = DateTime.Now.AddDays(30), SubjectPublicKey = key,
+            }.Sign(key));
+            var previous = ServicePointManager.ServerCertificateValidationCallback;
+            try
+            {
+                CertificateValidator.StartValidating();
+                var validate = ServicePointManager.ServerCertificateValidationCallback;
+                var request = WebRequest.CreateHttp("https://127.0.0.1:1/inbox");
+                using (var mail = new SmtpClient("127.0.0.1"))
+                {
+                    foreach (var sender in new object[] { request, mail })
+                    {
+                        Assert.True(validate(sender, certificate, null, SslPolicyErrors.None));
+                        Assert.False(validate(sender, certificate, null, SslPolicyErrors.RemoteCertificateChainErrors));
+                    }
+                }
+
+                CertificateValidator.WarnAboutInvalidCertificates = true;
+                Assert.True(validate(request, certificate, null, SslPolicyErrors.RemoteCertificateChainErrors));
+            }
+            finally
+            {
+                CertificateValidator.WarnAboutInvalidCertificates = false;
+                ServicePointManager.ServerCertificateValidationCallback = previous;
             }
         }
 

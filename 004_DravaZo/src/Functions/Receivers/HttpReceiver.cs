@@ -80,6 +80,7 @@ namespace DravaZo.Functions.Receivers
         }
         protected override void FunctionGetNext(WorkflowInstance workflowInstance)
         {
+            QueueItem item = null;
             try
             {
 
@@ -87,7 +88,6 @@ namespace DravaZo.Functions.Receivers
                 // be cancelled.
                 httpReceiverService.WaitForInboundMessage(200);
 
-                QueueItem item;
                 // The queue is checked and dequeued under its lock, so the request taken cannot be
                 // removed by another thread between the two steps.
                 lock (httpReceiverService.InboundMessageQueue)
@@ -165,6 +165,11 @@ namespace DravaZo.Functions.Receivers
                 // Errors are reported through Errored rather than thrown, so the receiver keeps
                 // polling.
                 this.Errored(workflowInstance, e.Message, e);
+
+                // A request taken from the queue is still answered, so its caller does not wait
+                // for a response that never comes. An error item's request was answered already.
+                if (item != null && string.IsNullOrEmpty(item.ErrorMessage))
+                    httpReceiverService.ReturnResponseMessage(item);
             }
         }
 

@@ -141,7 +141,7 @@ public class HttpReceiverService
         {
             var context = result.Result;
 
-            if (Setting.UseSsl)
+            if (Setting.UseSsl || Setting.Authentication)
             {
                 // Check credentials
                 if (Setting.Authentication)
@@ -156,7 +156,7 @@ public class HttpReceiverService
                     }
                 }
 
-                if (Setting.RequireClientCertificate)
+                if (Setting.UseSsl && Setting.RequireClientCertificate)
                 {
                     var cert = context.Request.GetClientCertificate();
                     if ((cert == null) || (cert.Thumbprint.IndexOf(Setting.ClientCertificateThumbPrint, StringComparison.InvariantCultureIgnoreCase) == -1))
@@ -231,7 +231,7 @@ public class HttpReceiverService
 
             if (Setting.MessageType == MessageTypes.Binary)
             {
-                responseContentBuffer = Convert.FromBase64String(myMessage.ResponseMessage);
+                responseContentBuffer = Convert.FromBase64String(myMessage.ResponseMessage ?? "");
             }
             else
             {
@@ -241,7 +241,7 @@ public class HttpReceiverService
             // Get a response stream and write the response to it.
             context.Response.ContentLength64 = responseContentBuffer.Length;
             var output = context.Response.OutputStream;
-            output.WriteAsync(responseContentBuffer, 0, responseContentBuffer.Length);
+            output.Write(responseContentBuffer, 0, responseContentBuffer.Length);
 
             // You must close the output stream.
             output.Close();
@@ -344,7 +344,7 @@ public class HttpReceiverService
 
             if (Setting.MessageType == MessageTypes.Binary)
             {
-                responseContentBuffer = Convert.FromBase64String(myMessage.ResponseMessage);
+                responseContentBuffer = Convert.FromBase64String(myMessage.ResponseMessage ?? "");
             }
             else
             {
@@ -354,7 +354,7 @@ public class HttpReceiverService
             // Get a response stream and write the response to it.
             context.Response.ContentLength = responseContentBuffer.Length;
             var output = context.Response.Body;
-            output.WriteAsync(responseContentBuffer, 0, responseContentBuffer.Length);
+            output.WriteAsync(responseContentBuffer, 0, responseContentBuffer.Length).GetAwaiter().GetResult();
 
             // You must close the output stream.
             output.Close();
@@ -440,9 +440,13 @@ public class HttpReceiverService
                 return result2;
             }
 
-            Monitor.Wait(syncLockOutbound, timeout);
+            var waitStarted = Environment.TickCount;
+            if (!Monitor.Wait(syncLockOutbound, timeout))
+            {
+                throw new TimeoutException("The Http Reciever '" + Setting.Name + "' timed out waiting for the response.");
+            }
 
-            return WaitForOutboundMessage(queueId, timeout);
+            return WaitForOutboundMessage(queueId, Math.Max(0, timeout - (Environment.TickCount - waitStarted)));
         }
     }
 
@@ -450,12 +454,16 @@ public class HttpReceiverService
     {
         lock (OutboundMessageQueue)
         {
-            if (OutboundMessageQueue.Count > 0)
+            // Responses are matched by id wherever they are queued, so one that nobody waits for
+            // any more does not hold back the others.
+            for (int i = OutboundMessageQueue.Count; i > 0; i--)
             {
-                if (OutboundMessageQueue.Peek().Id == queueId)
+                var item = OutboundMessageQueue.Dequeue();
+                if (item.Id == queueId)
                 {
-                    return OutboundMessageQueue.Dequeue();
+                    return item;
                 }
+                OutboundMessageQueue.Enqueue(item);
             }
         }
 
@@ -487,7 +495,7 @@ public class HttpReceiverService
         // Get a response stream and write the response to it.
         context.Response.ContentLength64 = responseContentBuffer.Length;
         var output = context.Response.OutputStream;
-        output.WriteAsync(responseContentBuffer, 0, responseContentBuffer.Length);
+        output.Write(responseContentBuffer, 0, responseContentBuffer.Length);
 
         // You must close the output stream.
         output.Close();
@@ -505,7 +513,7 @@ public class HttpReceiverService
         // Get a response stream and write the response to it.
         context.Response.ContentLength = responseContentBuffer.Length;
         var output = context.Response.Body;
-        output.WriteAsync(responseContentBuffer, 0, responseContentBuffer.Length);
+        output.WriteAsync(responseContentBuffer, 0, responseContentBuffer.Length).GetAwaiter().GetResult();
 
         // You must close the output stream.
         output.Close();

@@ -14,7 +14,7 @@ namespace DravaZo.Functions.WCF
             {
                 if (send is SmtpClient)
                 {
-                    return true;
+                    return sslPolicyErrors == SslPolicyErrors.None;
                 }
                 HttpWebRequest r = send as HttpWebRequest;
                 if (r != null)
@@ -39,7 +39,8 @@ namespace DravaZo.Functions.WCF
                     Log.Instance.Warn("The SSL certificate did not pass validation due to '" + sslPolicyErrors.ToString() + "'.\r\nIf you do not trust the source of this service you should not use it.");
                     ShowMessageToUserHandler?.Invoke("The servers SSL certificate did not pass validation but you can still use it if you choose to.\r\n\r\nInvalid due to '" + sslPolicyErrors.ToString() + "'.\r\n\r\nIf you do not trust the source of this service you should not use it.");
                 }
-                return true;
+                // An invalid certificate is only used where the user is warned about it.
+                return WarnAboutInvalidCertificates;
             };
         }
         public static Action<string> ShowMessageToUserHandler { get; set; }

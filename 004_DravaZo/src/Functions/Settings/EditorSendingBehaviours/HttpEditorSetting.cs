@@ -76,15 +76,15 @@ namespace DravaZo.Functions.Settings.EditorSendingBehaviours
         private Encoding messageEncoding;
 
         /// <summary>
-        /// The getter always returns Helpers.GetEncoding(true). The stored field and Encoding are
-        /// not read.
+        /// An assigned encoding is read back; without one, the encoding named by Encoding, else
+        /// Helpers.GetEncoding(true).
         /// </summary>
         [JsonIgnore]
         public Encoding MessageEncoding
         {
             get
             {
-                return Helpers.GetEncoding(true);
+                return messageEncoding ?? (string.IsNullOrEmpty(Encoding) ? Helpers.GetEncoding(true) : System.Text.Encoding.GetEncoding(Encoding));
             }
             set
             {

@@ -75,15 +75,15 @@ namespace DravaZo.Functions.Settings.Senders
         private Encoding messageEncoding;
 
         /// <summary>
-        /// The getter ignores both the stored field and Encoding and returns
-        /// Helpers.GetEncoding(true). Assigning a value does not change what is read back.
+        /// An assigned encoding is read back; without one, the encoding named by Encoding, else
+        /// Helpers.GetEncoding(true).
         /// </summary>
         [JsonIgnore]
         public Encoding MessageEncoding
         {
             get
             {
-                return Helpers.GetEncoding(true);
+                return messageEncoding ?? (string.IsNullOrEmpty(Encoding) ? Helpers.GetEncoding(true) : System.Text.Encoding.GetEncoding(Encoding));
             }
             set
             {

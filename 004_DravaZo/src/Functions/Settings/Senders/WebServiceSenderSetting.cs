@@ -68,7 +68,7 @@ namespace DravaZo.Functions.Settings.Senders
         {
             get
             {
-                return Helpers.GetEncoding(true);
+                return messageEncoding ?? Helpers.GetEncoding(true);
             }
             set
             {

@@ -65,7 +65,7 @@ namespace DravaZo.Functions.Receivers
                 Thread.Sleep(100);
                 // Cancelling gives queued requests up to about 2.1 seconds, 100 ms plus up to 2 s,
                 // to drain.
-                SpinWait.SpinUntil(() => (httpReceiverService.InboundMessageQueue.Count == 0 && httpReceiverService.InboundMessageQueue.Count == 0), 2000); //Wait up to 2 seconds for Queue Responses to finish processing
+                SpinWait.SpinUntil(() => (httpReceiverService.InboundMessageQueue.Count == 0 && httpReceiverService.OutboundMessageQueue.Count == 0), 2000); //Wait up to 2 seconds for Queue Responses to finish processing
             }
         }
         protected override void FunctionClosed()
@@ -75,7 +75,7 @@ namespace DravaZo.Functions.Receivers
             {
                 httpReceiverService.Close();
                 Thread.Sleep(100);
-                SpinWait.SpinUntil(() => (httpReceiverService.InboundMessageQueue.Count == 0 && httpReceiverService.InboundMessageQueue.Count == 0), 2000); //Wait up to 2 seconds for Queue Responses to finish processing
+                SpinWait.SpinUntil(() => (httpReceiverService.InboundMessageQueue.Count == 0 && httpReceiverService.OutboundMessageQueue.Count == 0), 2000); //Wait up to 2 seconds for Queue Responses to finish processing
             }
         }
         protected override void FunctionGetNext(WorkflowInstance workflowInstance)

@@ -160,6 +160,7 @@ namespace DravaZo.Tests
         {
             // Mono lists no services on this platform; the override is read before they are listed.
             var overrideFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Landario", "SharedSettings", "ForceIsIntegrationHostServiceRunning.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(overrideFile));
             File.WriteAllText(overrideFile, "true");
             try
             {

@@ -82,7 +82,7 @@ namespace IntegrationHost.Server
             {
                 string content = await Request.Content.ReadAsStringAsync();
                 var setting = JsonConvert.DeserializeObject<Types.GlobalVariableSetting>(content);
-                GlobalVariables.Instance.AddOrEditGlobalVariableDefinition(setting.Name, setting.StorageLocation, setting.Cache, setting.Value);
+                GlobalVariables.Instance.AddOrEditGlobalVariableDefinition(name, setting.StorageLocation, setting.Cache, setting.Value);
                 SharedSettings.GlobalVaraiblesLastUpdated = DateTime.Now;
             }
             catch (Exception exception)

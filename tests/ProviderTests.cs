@@ -51,6 +51,20 @@ namespace DravaZo.Tests
             return receiver;
         }
 
+        /// <summary>
+        /// The editor's function settings with the given settings in them, and a manager that sends
+        /// through them as the editor does.
+        /// </summary>
+        private static SendReceiveManager CreateEditorSending(params ISetting[] settings)
+        {
+            SystemSettings.Instance.FunctionSettings = new FunctionSettings();
+            foreach (var setting in settings)
+            {
+                FunctionHelpers.GetSettingsCollection(setting).Add(setting);
+            }
+            return new SendReceiveManager();
+        }
+
         [Fact]
         public void WebServiceSenderCallsTheWebServiceReceiverAndKeepsItsReply()
         {
@@ -196,13 +210,7 @@ namespace DravaZo.Tests
                 var automaticSend = new AutomaticSendSetting { Name = "Next" };
                 var source = new DirectoryScanSourceProviderSetting { Name = "Folder", DirectoryPath = folder, DirectoryFilter = "*.hl7", EndAfterProcessing = true };
                 var behaviour = new HL7V2MLLPEditorSendingBehaviourSetting { Name = "Peer", Port = peer.Port, LoadApplicationReject = false, AutomaticSendSettings = automaticSend.Id, SourceProviderSettings = source.Id };
-                var functionSettings = new FunctionSettings();
-                functionSettings.EditorSendingBehaviourSettings.Add(behaviour);
-                functionSettings.AutomaticSenderSettings.Add(automaticSend);
-                functionSettings.SourceProviderSettings.Add(source);
-                SystemSettings.Instance.FunctionSettings = functionSettings;
-
-                var manager = new SendReceiveManager();
+                var manager = CreateEditorSending(behaviour, automaticSend, source);
                 var acknowledgements = new List<string>();
                 var sent = new List<string>();
                 string error = null;
@@ -239,13 +247,7 @@ namespace DravaZo.Tests
                 var automaticSend = new AutomaticSendSetting { Name = "Next" };
                 var source = new CurrentTabSourceProviderSetting { Name = "Tab", StartLocation = StartLocation.FirstItem };
                 var behaviour = new HL7V2MLLPEditorSendingBehaviourSetting { Name = "Peer", Port = peer.Port, AutomaticSendSettings = automaticSend.Id, SourceProviderSettings = source.Id };
-                var functionSettings = new FunctionSettings();
-                functionSettings.EditorSendingBehaviourSettings.Add(behaviour);
-                functionSettings.AutomaticSenderSettings.Add(automaticSend);
-                functionSettings.SourceProviderSettings.Add(source);
-                SystemSettings.Instance.FunctionSettings = functionSettings;
-
-                var manager = new SendReceiveManager();
+                var manager = CreateEditorSending(behaviour, automaticSend, source);
                 string error = null;
                 var stopped = new ManualResetEventSlim();
                 manager.RaiseError += (s, text) => error = text;

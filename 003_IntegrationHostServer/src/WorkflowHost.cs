@@ -638,9 +638,10 @@ namespace IntegrationHost.Server
                 {
                     existingWorkflow = WorkflowRuntimeSettings.Workflows[mainSetting.Id];
                     wfisrunning = existingWorkflow.IsRunning;
-                    if (GetReceiverSetting(mainSetting.Id) != null)
+                    var existingReceiver = GetReceiverSetting(mainSetting.Id);
+                    if (existingReceiver != null)
                     {
-                        existingSettings = DravaZo.Functions.Settings.Setting.GetAllSettingInstances(GetReceiverSetting(mainSetting.Id));
+                        existingSettings = DravaZo.Functions.Settings.Setting.GetAllSettingInstances(existingReceiver);
                     }
                 }
 

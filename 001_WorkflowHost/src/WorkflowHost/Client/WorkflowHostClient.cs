@@ -99,9 +99,9 @@ namespace WorkflowHost.Client
 
       // With no pinning handler installed, only a certificate with no policy errors is accepted.
       // Once a handler is set, it alone decides, even when there are policy errors.
-      clientHandler.ServerCertificateCustomValidationCallback = (send, certificate, chain, sslPolicyErrors) =>
+      clientHandler.ServerCertificateCustomValidationCallback = (request, certificate, chain, sslPolicyErrors) =>
       {
-        return (CertificatePinningHandler == null ? sslPolicyErrors == System.Net.Security.SslPolicyErrors.None : CertificatePinningHandler(send, certificate, chain, sslPolicyErrors));
+        return (CertificatePinningHandler == null ? sslPolicyErrors == System.Net.Security.SslPolicyErrors.None : CertificatePinningHandler(request, certificate, chain, sslPolicyErrors));
       };
 
       Client = new HttpClient(clientHandler);
@@ -478,19 +478,19 @@ namespace WorkflowHost.Client
     {
       // The first parameter that is present is prefixed with "?" and the rest with "&". For
       // example, skip=10 and take=5 give ?skip=10&take=5, while take alone gives ?take=5.
-      var queryString = "?";
+      var separator = "?";
       var skipValue = "";
       if (skip != null)
       {
-        skipValue = queryString + "skip=" + skip.ToString();
-        queryString = "&";
+        skipValue = separator + "skip=" + skip.ToString();
+        separator = "&";
       }
 
       var takeValue = "";
       if (take != null)
       {
-        takeValue = queryString + "take=" + take.ToString();
-        queryString = "&";
+        takeValue = separator + "take=" + take.ToString();
+        separator = "&";
       }
 
       var startDateValue = "";
@@ -498,15 +498,15 @@ namespace WorkflowHost.Client
       {
         // Dates are sent as local wall-clock text with no offset. The server reads them in its own
         // time zone.
-        startDateValue = queryString + "startDate=" + startDate.Value.ToString("yyyy-MM-dd HH:mm:ss");
-        queryString = "&";
+        startDateValue = separator + "startDate=" + startDate.Value.ToString("yyyy-MM-dd HH:mm:ss");
+        separator = "&";
       }
 
       var endDateValue = "";
       if (endDate != null)
       {
-        endDateValue = queryString + "endDate=" + endDate.Value.ToString("yyyy-MM-dd HH:mm:ss");
-        queryString = "&";
+        endDateValue = separator + "endDate=" + endDate.Value.ToString("yyyy-MM-dd HH:mm:ss");
+        separator = "&";
       }
 
       var searchActivitiesValue = "";
@@ -514,44 +514,44 @@ namespace WorkflowHost.Client
       {
         // bool.ToString gives "True" or "False", so the server must parse these
         // case-insensitively.
-        searchActivitiesValue = queryString + "searchActivities=" + searchActivities.ToString();
-        queryString = "&";
+        searchActivitiesValue = separator + "searchActivities=" + searchActivities.ToString();
+        separator = "&";
       }
 
       var searchResponseValue = "";
       if (searchResponse != null)
       {
-        searchResponseValue = queryString + "searchResponse=" + searchResponse.ToString();
-        queryString = "&";
+        searchResponseValue = separator + "searchResponse=" + searchResponse.ToString();
+        separator = "&";
       }
 
       var errorsOnlyValue = "";
       if (errorsOnly != null)
       {
-        errorsOnlyValue = queryString + "errorsOnly=" + errorsOnly.ToString();
-        queryString = "&";
+        errorsOnlyValue = separator + "errorsOnly=" + errorsOnly.ToString();
+        separator = "&";
       }
 
       var nonErrorsOnlyValue = "";
       if (nonErrorsOnly != null)
       {
-        nonErrorsOnlyValue = queryString + "nonErrorsOnly=" + nonErrorsOnly.ToString();
-        queryString = "&";
+        nonErrorsOnlyValue = separator + "nonErrorsOnly=" + nonErrorsOnly.ToString();
+        separator = "&";
       }
 
       var descendingValue = "";
       if (descending != null)
       {
-        descendingValue = queryString + "descending=" + descending.ToString();
-        queryString = "&";
+        descendingValue = separator + "descending=" + descending.ToString();
+        separator = "&";
       }
 
       var counterValue = "";
       // A counter of -1 or below leaves the counter parameter out entirely, and 0 is sent.
       if (counter > -1)
       {
-        counterValue = queryString + "counter=" + counter.ToString();
-        queryString = "&";
+        counterValue = separator + "counter=" + counter.ToString();
+        separator = "&";
       }
 
       var searchTextValue = "";
@@ -559,8 +559,8 @@ namespace WorkflowHost.Client
       // string when there is no search.
       if (searchText != null)
       {
-        searchTextValue = queryString + "searchText=" + Uri.EscapeDataString(searchText);
-        queryString = "&";
+        searchTextValue = separator + "searchText=" + Uri.EscapeDataString(searchText);
+        separator = "&";
       }
 
       var response = await Client.GetAsync(baseUrl + "MessageLog/" + workflowId.ToString() + skipValue + takeValue + startDateValue + endDateValue + searchActivitiesValue + searchResponseValue + errorsOnlyValue + nonErrorsOnlyValue + descendingValue + counterValue + searchTextValue);
@@ -987,9 +987,9 @@ namespace WorkflowHost.Client
     {
       var cers = new List<X509Certificate2>();
 
-      var treestore = new X509Store(StoreName.My, location);
-      treestore.Open(OpenFlags.ReadOnly);
-      foreach (var cer in treestore.Certificates)
+      var store = new X509Store(StoreName.My, location);
+      store.Open(OpenFlags.ReadOnly);
+      foreach (var cer in store.Certificates)
       {
         // Only certificates with a private key can prove identity in a TLS handshake, so
         // public-only entries are skipped.

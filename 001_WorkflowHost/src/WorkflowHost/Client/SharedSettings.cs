@@ -41,13 +41,13 @@ namespace WorkflowHost.Client
                     return url;
                 }
                 var remainder = url.Substring(startIndex + 3);
-                var currentDomainPosition = remainder.IndexOf(":", StringComparison.Ordinal) == -1 ? remainder.Length : remainder.IndexOf(":", StringComparison.Ordinal);
-                var currentDomainPosition2 = remainder.IndexOf("/", StringComparison.Ordinal) == -1 ? remainder.Length : remainder.IndexOf("/", StringComparison.Ordinal);
+                var colonIndex = remainder.IndexOf(":", StringComparison.Ordinal) == -1 ? remainder.Length : remainder.IndexOf(":", StringComparison.Ordinal);
+                var slashIndex = remainder.IndexOf("/", StringComparison.Ordinal) == -1 ? remainder.Length : remainder.IndexOf("/", StringComparison.Ordinal);
                 // Example: for remainder "+:8000/api", ':' is at 1 and '/' at 5, so the host is
                 // the single character before index 1. With neither present, the whole remainder
                 // is replaced.
-                var currentDomainPosition3 = Math.Min(Math.Min(remainder.Length, currentDomainPosition), currentDomainPosition2);
-                return url.Substring(0, startIndex + 3) + newDomain + remainder.Substring(currentDomainPosition3);
+                var hostEnd = Math.Min(Math.Min(remainder.Length, colonIndex), slashIndex);
+                return url.Substring(0, startIndex + 3) + newDomain + remainder.Substring(hostEnd);
             }
 
             return url;

@@ -38,14 +38,14 @@ namespace IntegrationHost.Client.MessageLog
                 ShowResponseMessageButton.Visibility = Visibility.Visible;
                 ShowResponseMessageButton.IsChecked = true;
                 Message = logItem.ResponseMessage;
-                SetMessagType();
+                SetMessageType();
             }
             if (!String.IsNullOrWhiteSpace(logItem.SourceMessage))
             {
                 ShowSourceMessageButton.Visibility = Visibility.Visible;
                 ShowSourceMessageButton.IsChecked = true;
                 Message = logItem.SourceMessage;
-                SetMessagType();
+                SetMessageType();
             }
             if (!String.IsNullOrWhiteSpace(logItem.ErrorMessage))
             {
@@ -66,14 +66,14 @@ namespace IntegrationHost.Client.MessageLog
                 ShowResponseMessageButton.Visibility = Visibility.Visible;
                 ShowResponseMessageButton.IsChecked = true;
                 Message = logItem.ResponseMessage;
-                SetMessagType();
+                SetMessageType();
             }
             if (ParentLogViewer.DetailTabShown == LogItemDataType.SourceMessage && !String.IsNullOrWhiteSpace(logItem.SourceMessage))
             {
                 ShowSourceMessageButton.Visibility = Visibility.Visible;
                 ShowSourceMessageButton.IsChecked = true;
                 Message = logItem.SourceMessage;
-                SetMessagType();
+                SetMessageType();
             }
             if (ParentLogViewer.DetailTabShown == LogItemDataType.Error && !String.IsNullOrWhiteSpace(logItem.ErrorMessage))
             {
@@ -101,7 +101,7 @@ namespace IntegrationHost.Client.MessageLog
         /// <summary>
         /// This is set only from source or response text, never from error text or variables.
         /// </summary>
-        private void SetMessagType()
+        private void SetMessageType()
         {
             this.messageType = FunctionHelpers.DeterminMessageType(this.Message);
         }

@@ -29,7 +29,7 @@ namespace IntegrationHost.Client.MessageLog
         /// <summary>
         /// The index of the row whose expander loaded last, -1 before any has.
         /// </summary>
-        private int expandedCounter = -1;
+        private int loadedItemIndex = -1;
 
         public LogItem LogItem { get; set; }
 
@@ -227,14 +227,14 @@ namespace IntegrationHost.Client.MessageLog
 
         private void DocumentItemExpander_Loaded(object sender, RoutedEventArgs e)
         {
-            this.expandedCounter = this.MessageLogActivityViewerListBox.Items.IndexOf(((FrameworkElement)sender).DataContext);
+            this.loadedItemIndex = this.MessageLogActivityViewerListBox.Items.IndexOf(((FrameworkElement)sender).DataContext);
             Expander docExpander = sender as Expander;
 
             // Re-expands only the row whose load index equals the one last saved on the parent. It
             // is selected first so the Expanded handler accepts it.
-            if (docExpander != null && this.expandedCounter == this.ParentLogViewer.ItemExpanded && this.MessageLogActivityViewerListBox.Items.Count > 0)
+            if (docExpander != null && this.loadedItemIndex == this.ParentLogViewer.ItemExpanded && this.MessageLogActivityViewerListBox.Items.Count > 0)
             {
-                this.MessageLogActivityViewerListBox.SelectedIndex = this.expandedCounter;
+                this.MessageLogActivityViewerListBox.SelectedIndex = this.loadedItemIndex;
                 docExpander.IsExpanded = true;
             }
         }

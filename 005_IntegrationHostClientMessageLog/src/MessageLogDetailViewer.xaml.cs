@@ -67,7 +67,7 @@ namespace IntegrationHost.Client.MessageLog
                 variablesGrid.Visibility = Visibility.Collapsed;
                 editor.Visibility = Visibility.Visible;
                 SetEditorText(logItem.ResponseMessage);
-                SetMessagType();
+                SetMessageType();
             }
 
             if (!String.IsNullOrWhiteSpace(logItem.SourceMessage))
@@ -78,7 +78,7 @@ namespace IntegrationHost.Client.MessageLog
                 variablesGrid.Visibility = Visibility.Collapsed;
                 editor.Visibility = Visibility.Visible;
                 SetEditorText(logItem.SourceMessage);
-                SetMessagType();
+                SetMessageType();
             }
 
             if (!String.IsNullOrWhiteSpace(logItem.ErrorMessage))
@@ -112,7 +112,7 @@ namespace IntegrationHost.Client.MessageLog
                 variablesGrid.Visibility = Visibility.Collapsed;
                 editor.Visibility = Visibility.Visible;
                 SetEditorText(logItem.ResponseMessage);
-                SetMessagType();
+                SetMessageType();
                 ParentLogViewer.OnLogItemSelected(new LogData() { Text = logItem.ResponseMessage, DataType = IntegrationHost.Types.LogItemDataType.Response, Variables = logItem.Variables, ActivityName = logItem.Name, StartDate = logItem.StartDateString });
             }
             else if (this.ParentLogViewer.DetailTabShown == IntegrationHost.Types.LogItemDataType.Source && !String.IsNullOrWhiteSpace(logItem.SourceMessage))
@@ -164,12 +164,12 @@ namespace IntegrationHost.Client.MessageLog
             variablesGrid.Visibility = Visibility.Collapsed;
             editor.Visibility = Visibility.Visible;
             SetEditorText(logItem.SourceMessage);
-            SetMessagType();
+            SetMessageType();
             ParentLogViewer.OnLogItemSelected(new LogData() { Text = logItem.SourceMessage, DataType = IntegrationHost.Types.LogItemDataType.Source, Variables = logItem.Variables, ActivityName = logItem.Name, StartDate = logItem.StartDateString });
         }
 
         MessageTypes messageType;
-        private void SetMessagType()
+        private void SetMessageType()
         {
             // The message type is worked out even when an external editor is in use. Only the
             // highlighting after this is skipped.
@@ -244,7 +244,7 @@ namespace IntegrationHost.Client.MessageLog
             variablesGrid.Visibility = Visibility.Collapsed;
             editor.Visibility = Visibility.Visible;
             SetEditorText(logItem.SourceMessage);
-            SetMessagType();
+            SetMessageType();
             // Storing the chosen tab on the parent lets the next loaded detail viewer open on the
             // same kind of content.
             ParentLogViewer.DetailTabShown = IntegrationHost.Types.LogItemDataType.Source;
@@ -257,7 +257,7 @@ namespace IntegrationHost.Client.MessageLog
             variablesGrid.Visibility = Visibility.Collapsed;
             editor.Visibility = Visibility.Visible;
             SetEditorText(logItem.ResponseMessage);
-            SetMessagType();
+            SetMessageType();
             ParentLogViewer.DetailTabShown = IntegrationHost.Types.LogItemDataType.Response;
             ParentLogViewer.OnLogItemSelected(new LogData() { Text = logItem.ResponseMessage, DataType = IntegrationHost.Types.LogItemDataType.Response, Variables = logItem.Variables, ActivityName = logItem.Name, StartDate = logItem.StartDateString });
         }

@@ -349,8 +349,8 @@ namespace IntegrationHost.Client.MessageLog
             container.ApplyTemplate();
             // The first ContentControl found under the item's Border is the host for the detail
             // view, which is created only when the entry is expanded.
-            var guid = FindDescendant<ContentControl>(this.FindVisualChild<Border>(container));
-            if (guid != null)
+            var contentHost = FindDescendant<ContentControl>(this.FindVisualChild<Border>(container));
+            if (contentHost != null)
             {
                 var selectedMessageLog = (LogItem)((Expander)sender).DataContext;
                 // An entry with fewer than two activities shows the single-message detail view.
@@ -361,7 +361,7 @@ namespace IntegrationHost.Client.MessageLog
                     // short strip, because message text is not shown inline.
                     SectionHeight = UseExternalEditor ? 20 : 300;
                     var documentDetail = new MessageLogDetailViewer { ParentLogViewer = this, logItem = selectedMessageLog, UseExternalEditor = this.UseExternalEditor };
-                    guid.Content = documentDetail;
+                    contentHost.Content = documentDetail;
                 }
                 else
                 {
@@ -371,7 +371,7 @@ namespace IntegrationHost.Client.MessageLog
                     SectionHeight += UseExternalEditor ? 21 : 304;
 
                     var documentActivity = new MessageLogActivityViewer() { ParentLogViewer = this, LogItem = selectedMessageLog, UseExternalEditor = this.UseExternalEditor };
-                    guid.Content = documentActivity;
+                    contentHost.Content = documentActivity;
                 }
             }
         }
@@ -598,7 +598,7 @@ namespace IntegrationHost.Client.MessageLog
                 // of rows. Fewer items must also be loaded than the server total, which is capped
                 // at 1000 to match maxTake. The offset is treated as an item count, which holds
                 // while the ListBox scrolls by item.
-                if (scrollViewer.VerticalOffset > (Take - GetMaxLogItemsThatWillFitOnScreen()) && logs != null && logs.LogItems.Count() < Math.Min(logs.ServerCount, 1000))
+                if (scrollViewer.VerticalOffset > (Take - GetMaxLogItemsThatWillFitOnScreen()) && logs != null && logs.LogItems.Count() < Math.Min(logs.ServerCount, maxTake))
                 {
                     // The selection and expansion state is captured before reloading, because
                     // replacing ItemsSource discards the containers and their Expanders.

@@ -29,13 +29,13 @@ namespace IntegrationHost.Server
 
         public WorkflowRuntimeSettings2() { } //Precessable for Json reading from disk.
 
-        public WorkflowRuntimeSettings2(WorkflowRuntimeSettings ofs)
+        public WorkflowRuntimeSettings2(WorkflowRuntimeSettings legacySettings)
         {
-            Workflows = ofs.Workflows;
-            Alerts = ofs.Alerts;
-            Schedules = ofs.Schedules;
-            LogSettings = ofs.LogSettings;
-            UpgradeRequired = ofs.UpgradeRequired;
+            Workflows = legacySettings.Workflows;
+            Alerts = legacySettings.Alerts;
+            Schedules = legacySettings.Schedules;
+            LogSettings = legacySettings.LogSettings;
+            UpgradeRequired = legacySettings.UpgradeRequired;
         }
 
         private string savingSettingsLock = "";

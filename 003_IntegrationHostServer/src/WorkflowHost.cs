@@ -1186,7 +1186,7 @@ namespace IntegrationHost.Server
         internal void Close()
         {
             WorkflowRuntimeSettings.Save();
-            SaveWorkflowInstanceTimers();
+            SaveWorkflowInstanceCounters();
             // The stop alert is queued before the logs are saved. Sending runs on a separate task,
             // so the process may exit before the mail goes out.
             ProcessAlert(AlertReason.HostServiceStopped, Guid.Empty);
@@ -1215,25 +1215,25 @@ namespace IntegrationHost.Server
         /// Writes the workflow instance counters to disk only when they changed since the last
         /// write.
         /// </summary>
-        internal void SaveWorkflowInstanceTimers()
+        internal void SaveWorkflowInstanceCounters()
         {
-            var currenttimers = new Dictionary<Guid, int>();
+            var currentCounters = new Dictionary<Guid, int>();
             lock (SystemSettings.Instance.WorkflowInstanceIdDictionary)
             {
                 // The live dictionary is copied under its own lock, so the file write and
                 // comparison below run without holding it.
-                currenttimers = new Dictionary<Guid, int>(SystemSettings.Instance.WorkflowInstanceIdDictionary);
+                currentCounters = new Dictionary<Guid, int>(SystemSettings.Instance.WorkflowInstanceIdDictionary);
             }
             lock (lastSavedWorkflowInstanceCounters)
             {
                 // A save is needed when the number of counters differs from the last save. When
                 // the counts match, the values are compared position by position in the
                 // dictionary's enumeration order.
-                bool issaveneeded = (lastSavedWorkflowInstanceCounters.Count != currenttimers.Values.Count);
+                bool issaveneeded = (lastSavedWorkflowInstanceCounters.Count != currentCounters.Values.Count);
                 if (!issaveneeded)
                 {
                     issaveneeded = false;
-                    List<int> currvals = new List<int>(currenttimers.Values);
+                    List<int> currvals = new List<int>(currentCounters.Values);
                     for (int x = 0; x < lastSavedWorkflowInstanceCounters.Count; x++)
                     {
                         if (lastSavedWorkflowInstanceCounters[x] != currvals[x])
@@ -1247,11 +1247,11 @@ namespace IntegrationHost.Server
                 if (issaveneeded)
                 {
                     // The file holds a JSON map from workflow id to counter.
-                    Helpers.SerializeNewtonSoftJSON(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Landario\DravaZoIntegrationServer\WorkflowInstanceCounters.json"), currenttimers);
+                    Helpers.SerializeNewtonSoftJSON(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Landario\DravaZoIntegrationServer\WorkflowInstanceCounters.json"), currentCounters);
                     // Only a successful write advances the snapshot. Later calls then skip the
                     // write until a counter actually changes.
                     lastSavedWorkflowInstanceCounters.Clear();
-                    lastSavedWorkflowInstanceCounters.AddRange(currenttimers.Values);
+                    lastSavedWorkflowInstanceCounters.AddRange(currentCounters.Values);
                 }
             }
         }

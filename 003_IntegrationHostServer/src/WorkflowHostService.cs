@@ -310,7 +310,7 @@ namespace IntegrationHost.Server
 
                 if (DravaZo.SharedSettings.SaveWorkflowInstanceCountersRegularly)
                 {
-                    WorkflowHost.Instance.SaveWorkflowInstanceTimers();
+                    WorkflowHost.Instance.SaveWorkflowInstanceCounters();
                 }
             }
             catch (Exception ex)

@@ -91,20 +91,20 @@ namespace IntegrationHost.Server
 
                         // Only workflows saved as running are restarted. One failure is logged and
                         // the rest still load.
-                        foreach (Workflow sw in WorkflowRuntimeSettings.Workflows.Values)
+                        foreach (Workflow workflow in WorkflowRuntimeSettings.Workflows.Values)
                         {
-                            if (sw.IsRunning)
+                            if (workflow.IsRunning)
                             {
                                 try
                                 {
                                     // This goes through the Instance getter. While still inside
                                     // the lock, instance is already non-null, so the getter
                                     // returns at once without recursing.
-                                    Instance.Start(sw.Id);
+                                    Instance.Start(workflow.Id);
                                 }
                                 catch (Exception ex)
                                 {
-                                    Log.Instance.Error(ex, string.Format("Couldn't start the workflow {0} while loading.  Continuing to attempt loading other workflows.", sw.Id));
+                                    Log.Instance.Error(ex, string.Format("Couldn't start the workflow {0} while loading.  Continuing to attempt loading other workflows.", workflow.Id));
                                 }
                             }
                         }
@@ -221,15 +221,15 @@ namespace IntegrationHost.Server
             {
                 if (receiversetting.Id == id)
                 {
-                    if (receiversetting is DravaZo.Functions.Settings.ISettingWithActivities iset)
+                    if (receiversetting is DravaZo.Functions.Settings.ISettingWithActivities settingWithActivities)
                     {
-                        foreach (Guid aid in iset.Activities)
+                        foreach (Guid activityId in settingWithActivities.Activities)
                         {
                             // A setting can list its own id among its activities. Skipping it
                             // avoids endless recursion.
-                            if (id != aid)
+                            if (id != activityId)
                             {
-                                RemoveActivityFromSystemSettings(aid);
+                                RemoveActivityFromSystemSettings(activityId);
                             }
                         }
                     }
@@ -326,14 +326,14 @@ namespace IntegrationHost.Server
                 throw new Exception("Workflow doesn't exist.");
             }
 
-            SendReceiveManager SendReceiveManager = GetSendReceiveManager();
+            SendReceiveManager manager = GetSendReceiveManager();
             try
             {
-                SendReceiveManager.ReprocessMessage(workflowSetting, source);
+                manager.ReprocessMessage(workflowSetting, source);
             }
             finally
             {
-                CloseSendReceiveManager(SendReceiveManager);
+                CloseSendReceiveManager(manager);
             }
         }
 

@@ -338,16 +338,16 @@ namespace DravaZo
             // placeholder and then the new segment.
             if (path.PathTerminationPoint == PathTypes.SegmentIndex || path.PathTerminationPoint == PathTypes.Segment)
             {
-                int index2 = path.SegmentIndexInt;
-                if (index2 > 1)
+                int segmentIndex = path.SegmentIndexInt;
+                if (segmentIndex > 1)
                 {
                     //Create multiple if there are multiple, like so:  OBX|[3] will add two more OBX segments
                     int preCount = Segments.Count(x => x.Key.StartsWith(path.Segment, StringComparison.Ordinal));
 
-                    if (preCount + 1 < index2)
+                    if (preCount + 1 < segmentIndex)
                     {
                         StringBuilder createSegments = new StringBuilder(this.Text);
-                        for (int i = 0; i < index2 - (preCount + 1); i++)
+                        for (int i = 0; i < segmentIndex - (preCount + 1); i++)
                         {
                             createSegments.Append("\r" + path.Segment + Message.FieldSeperator + Message.FieldSeperator);
                         }
@@ -450,30 +450,30 @@ namespace DravaZo
             if (path.PathTerminationPoint == PathTypes.SubComponent)
             {
                 PathSplitter pathOfComponentToSubComponent = new PathSplitter(path.ToComponentTerminatingPath());
-                var createComponentAt = GetPart(pathOfComponentToSubComponent);
-                if (createComponentAt == null)
+                var createSubComponentAt = GetPart(pathOfComponentToSubComponent);
+                if (createSubComponentAt == null)
                 {
-                    createComponentAt = CreatePart(pathOfComponentToSubComponent, pathOfComponentToSubComponent.Component);
-                    createComponentAt.Load();
+                    createSubComponentAt = CreatePart(pathOfComponentToSubComponent, pathOfComponentToSubComponent.Component);
+                    createSubComponentAt.Load();
                 }
 
                 // When the component resolved to the whole field, a component separator is added
                 // first so the new sub-components do not extend the last component.
-                if (createComponentAt is Field)
+                if (createSubComponentAt is Field)
                 {
                     //Need the seperators between a new field and the component otherwise we overwrite the last component!
-                    createComponentAt.SetTextQuietly(createComponentAt.Text + "^");
+                    createSubComponentAt.SetTextQuietly(createSubComponentAt.Text + "^");
                 }
 
-                int numberOfSubComponents = createComponentAt.ChildParts.Count;
+                int numberOfSubComponents = createSubComponentAt.ChildParts.Count;
                 if (numberOfSubComponents == 0)
                 {
                     numberOfSubComponents = 1;
                 }
 
                 string padding = "".PadRight(int.Parse(path.SubComponent) - numberOfSubComponents, Convert.ToChar(Message.SubComponentSeperator));
-                createComponentAt.SetTextQuietly(createComponentAt.Text + padding);
-                createComponentAt.Reload();
+                createSubComponentAt.SetTextQuietly(createSubComponentAt.Text + padding);
+                createSubComponentAt.Reload();
 
                 return GetPart(path);
             }
@@ -481,11 +481,11 @@ namespace DravaZo
             if (path.PathTerminationPoint == PathTypes.Field)
             {
                 PathSplitter pathOfSegmentIndexToField = new PathSplitter(path.ToSegmentIndexTerminatingPath(), true);
-                var createComponentAt = GetPart(pathOfSegmentIndexToField);
-                if (createComponentAt == null)
+                var createFieldAt = GetPart(pathOfSegmentIndexToField);
+                if (createFieldAt == null)
                 {
-                    createComponentAt = CreatePart(pathOfSegmentIndexToField, pathOfSegmentIndexToField.Segment);
-                    createComponentAt.Load();
+                    createFieldAt = CreatePart(pathOfSegmentIndexToField, pathOfSegmentIndexToField.Segment);
+                    createFieldAt.Load();
                 }
 
 
@@ -493,10 +493,10 @@ namespace DravaZo
                 // Pads from the last existing field. With the last field at index 4 and field 7
                 // requested, 2 separators are added.
                 string padding = "".PadRight(
-                    int.Parse(path.Field) - (createComponentAt.ChildParts[createComponentAt.ChildParts.Count - 1].Index + 1), Convert.ToChar(Message.FieldSeperator));
+                    int.Parse(path.Field) - (createFieldAt.ChildParts[createFieldAt.ChildParts.Count - 1].Index + 1), Convert.ToChar(Message.FieldSeperator));
 
-                createComponentAt.SetTextQuietly(createComponentAt.Text + padding);
-                createComponentAt.Reload();
+                createFieldAt.SetTextQuietly(createFieldAt.Text + padding);
+                createFieldAt.Reload();
 
                 return GetPart(path);
             }
@@ -562,11 +562,11 @@ namespace DravaZo
             //Need to this because segments can be blank, and we need to ignore the blank ones
             int blankSegmentsEncountered = 0;
 
-            string[] messages = SplitMessageIntoSegment(Text);
+            string[] segments = SplitMessageIntoSegment(Text);
 
             for (int i = 0; i < lineNumber; i++)
             {
-                if (string.IsNullOrWhiteSpace(messages[i]))
+                if (string.IsNullOrWhiteSpace(segments[i]))
                 {
                     blankSegmentsEncountered++;
 
@@ -665,9 +665,9 @@ namespace DravaZo
         /// <returns> The message header. </returns>
         public string GetMessageHeader(string message)
         {
-            var splittedMessages = message.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            var lines = message.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 
-            foreach (string s in splittedMessages)
+            foreach (string s in lines)
             {
                 string st = s.Trim();
 
@@ -823,15 +823,15 @@ namespace DravaZo
                     var trimStartedLine = lineSplitEntry.Line.TrimStart();
                     var leadingWhitespace = lineSplitEntry.Line.Length - trimStartedLine.Length;
 
-                    var taggedLine = trimStartedLine.TrimEnd();
+                    var trimmedLine = trimStartedLine.TrimEnd();
 
-                    if (!taggedLine.IsWhiteSpace() && taggedLine.Length > 2)
+                    if (!trimmedLine.IsWhiteSpace() && trimmedLine.Length > 2)
                     {
                         int uniqueSegmentKey = 1; //We start with 1, if it's got a duplicate we'll add [] to it later to make it unique
 
                         // The key is the first three characters. Repeats become keys like "OBX[2]"
                         // and "OBX[3]", and the first stays "OBX", which GetSegment relies on.
-                        string segmentKey = taggedLine.Slice(0, 3).ToString();
+                        string segmentKey = trimmedLine.Slice(0, 3).ToString();
 
                         //Find a unique segment key
                         while (returnme.ContainsKey(uniqueSegmentKey == 1 ? segmentKey : segmentKey + "[" + uniqueSegmentKey + "]"))
@@ -851,12 +851,12 @@ namespace DravaZo
                         {
                             var existingSegment = Segments[segmentKey];
                             existingSegment.IsLoaded = false;
-                            existingSegment.Initialize(taggedLine.ToString(), Message, segmentKey, 0, startat + leadingWhitespace, null);
+                            existingSegment.Initialize(trimmedLine.ToString(), Message, segmentKey, 0, startat + leadingWhitespace, null);
                             returnme.Add(segmentKey, existingSegment);
                         }
                         else
                         {
-                            Segment s = new Segment(taggedLine.ToString(), this.Message, segmentKey, startat + leadingWhitespace, 0, leadingWhitespace, DescriptionManager.Segments.GetByName(taggedLine.Slice(0, 3).ToString()));
+                            Segment s = new Segment(trimmedLine.ToString(), this.Message, segmentKey, startat + leadingWhitespace, 0, leadingWhitespace, DescriptionManager.Segments.GetByName(trimmedLine.Slice(0, 3).ToString()));
                             returnme.Add(segmentKey, s);
                         }
                     }
@@ -934,9 +934,9 @@ namespace DravaZo
                 var unmodifiedLength = lineSplitEntry.Line.Length;
 
                 var trimStartedLine = lineSplitEntry.Line.TrimStart();
-                var taggedLine = trimStartedLine.TrimEnd();
+                var trimmedLine = trimStartedLine.TrimEnd();
 
-                if (!taggedLine.IsWhiteSpace() && taggedLine.Length > 2 && taggedLine.Slice(0, 3).StartsWith(pathSegmentSpan))
+                if (!trimmedLine.IsWhiteSpace() && trimmedLine.Length > 2 && trimmedLine.Slice(0, 3).StartsWith(pathSegmentSpan))
                 {
                     // Segment Information
                     segmentCounter++;
@@ -951,10 +951,10 @@ namespace DravaZo
 
                             if (repeatResults == null)
                             {
-                                return taggedLine.ToString();
+                                return trimmedLine.ToString();
                             }
 
-                            repeatResults.Add(taggedLine.ToString());
+                            repeatResults.Add(trimmedLine.ToString());
                         }
                         else
                         {
@@ -963,7 +963,7 @@ namespace DravaZo
                             // Starting the count at 0 lines their field numbers up with the
                             // standard numbering, where the first split piece after the name
                             // becomes field 1 and not field 0.
-                            if (taggedLine.StartsWith("MSH".AsSpan()) || taggedLine.StartsWith("FHS".AsSpan()) || taggedLine.StartsWith("BHS".AsSpan()))
+                            if (trimmedLine.StartsWith("MSH".AsSpan()) || trimmedLine.StartsWith("FHS".AsSpan()) || trimmedLine.StartsWith("BHS".AsSpan()))
                             {
                                 fieldIndex = 0;
                             }
@@ -973,9 +973,9 @@ namespace DravaZo
                             // The separators are fixed here and are not read from the header, so
                             // messages that use other separators are not split correctly by this
                             // method.
-                            foreach (var fieldSplitEntry in taggedLine.SplitWithReadonlySpan('|'))
+                            foreach (var fieldSplitEntry in trimmedLine.SplitWithReadonlySpan('|'))
                             {
-                                var positionInField = fieldSplitEntry.Line;
+                                var fieldText = fieldSplitEntry.Line;
                                 fieldIndex++;
                                 if (fieldIndex == relatedFieldNumber)
                                 {
@@ -983,10 +983,10 @@ namespace DravaZo
                                     {
                                         if (repeatResults == null)
                                         {
-                                            return positionInField.ToString();
+                                            return fieldText.ToString();
                                         }
 
-                                        repeatResults.Add(positionInField.ToString());
+                                        repeatResults.Add(fieldText.ToString());
 
                                         break;
                                     }
@@ -997,13 +997,13 @@ namespace DravaZo
                                     fieldRepeatCounter = 0;
                                     if (fieldRepeatCounter != path.FieldRepeatIndexInt || (path.FieldRepeatIndex == null && repeatResults != null))
                                     {
-                                        foreach (var fieldRepeatSplit in positionInField.SplitWithReadonlySpan('~'))
+                                        foreach (var fieldRepeatSplit in fieldText.SplitWithReadonlySpan('~'))
                                         {
                                             fieldRepeatCounter++;
 
                                             if (fieldRepeatCounter == path.FieldRepeatIndexInt)
                                             {
-                                                positionInField = fieldRepeatSplit.Line;
+                                                fieldText = fieldRepeatSplit.Line;
                                                 break;
                                             }
                                         }
@@ -1026,10 +1026,10 @@ namespace DravaZo
                                         //Nearly done! We just have a field Repeat Index
                                         if (repeatResults == null)
                                         {
-                                            return positionInField.ToString();
+                                            return fieldText.ToString();
                                         }
 
-                                        repeatResults.Add(positionInField.ToString());
+                                        repeatResults.Add(fieldText.ToString());
 
                                         break;
                                     }
@@ -1039,7 +1039,7 @@ namespace DravaZo
 
                                     var relatedComponentNumber = (int.Parse(path.Component));
 
-                                    foreach (var compolentSplit in positionInField.SplitWithReadonlySpan('^'))
+                                    foreach (var componentSplit in fieldText.SplitWithReadonlySpan('^'))
                                     {
                                         componentCounter++;
 
@@ -1049,10 +1049,10 @@ namespace DravaZo
                                             {
                                                 if (repeatResults == null)
                                                 {
-                                                    return compolentSplit.Line.ToString();
+                                                    return componentSplit.Line.ToString();
                                                 }
 
-                                                repeatResults.Add(compolentSplit.Line.ToString());
+                                                repeatResults.Add(componentSplit.Line.ToString());
 
                                                 break;
                                             }
@@ -1060,7 +1060,7 @@ namespace DravaZo
                                             var subComponentIndex = 0;
                                             var relatedSubComponentIndex = (int.Parse(path.SubComponent));
 
-                                            foreach (var subComponentSplit in compolentSplit.Line.SplitWithReadonlySpan('&'))
+                                            foreach (var subComponentSplit in componentSplit.Line.SplitWithReadonlySpan('&'))
                                             {
                                                 subComponentIndex++;
                                                 if (subComponentIndex == relatedSubComponentIndex)

@@ -15,7 +15,7 @@ namespace DravaZo
         /// <summary>
         /// A false return tells the caller to stop the current step.
         /// </summary>
-        bool ProcessFilters(Guid filters, WorkflowInstance workflowInstance);
+        bool ProcessFilters(Guid filterId, WorkflowInstance workflowInstance);
         void ProcessSender(ISenderSetting senderSetting, WorkflowInstance workflowInstance);
         bool ProcessTransformers(Guid transformerId, WorkflowInstance workflowInstance);
         void RaiseMessageReceived(Message ack);

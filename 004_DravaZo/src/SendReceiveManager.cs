@@ -65,20 +65,20 @@ namespace DravaZo
 
 		}
 
-		public void StartSendingAutomatically(IEditorSendingBehaviourSetting connection, DocumentManager documentManger)
+		public void StartSendingAutomatically(IEditorSendingBehaviourSetting connection, DocumentManager documentManager)
 		{
 			if (connection == null)
 			{
 				throw new System.NullReferenceException("Send connection setting must be provided.");
 			}
 
-			if (documentManger == null)
+			if (documentManager == null)
 			{
 				throw new System.NullReferenceException("Document Manager must be provided.");
 			}
 
 			this.AutomaticSendClientBehaviourSettings = connection;
-			this.DocumentManager = documentManger;
+			this.DocumentManager = documentManager;
 			StartSendingAutomatically();
 		}
 
@@ -153,7 +153,7 @@ namespace DravaZo
 		{
 			try
 			{
-				IAutomaticSendSetting automaticsendClientSettings = SystemSettings.Instance.GetAutomaticSendConnectionBySendConnection(AutomaticSendClientBehaviourSettings);
+				IAutomaticSendSetting automaticSendSetting = SystemSettings.Instance.GetAutomaticSendConnectionBySendConnection(AutomaticSendClientBehaviourSettings);
 				var behaviourSetting = FunctionHelpers.GetEditorSendingBehaviourSettingById(AutomaticSendClientBehaviourSettings.Id);
 
 				WorkflowInstance workflowInstance = new WorkflowInstance(behaviourSetting.Id, GetNextWorkflowInstanceID(behaviourSetting.Id));
@@ -167,7 +167,7 @@ namespace DravaZo
 						// The delay is measured from the start of each send, not from its end, so
 						// a send that takes longer than the delay is followed by the next one at
 						// once.
-						nextDelayTime = DateTime.Now + automaticsendClientSettings.Delay;
+						nextDelayTime = DateTime.Now + automaticSendSetting.Delay;
 						// The list is reset for each message, so commit or rollback in
 						// RootFunctionFinishedProcessing covers only the functions this message
 						// touched.
@@ -187,7 +187,7 @@ namespace DravaZo
 
 						// A finished source ends the loop unless InfinateLoop is set, in which
 						// case sending starts over.
-						if (CurrentSourceProvider.Finished && !automaticsendClientSettings.InfinateLoop)
+						if (CurrentSourceProvider.Finished && !automaticSendSetting.InfinateLoop)
 						{
 							return;
 						}
@@ -360,7 +360,7 @@ namespace DravaZo
 				return;
 			}
 
-			bool receiverPendingIterationFlag = false;
+			bool pendingOnPreviousPass = false;
 
 			int receiverPendingLoopCount = 0;
 			try
@@ -406,7 +406,7 @@ namespace DravaZo
 
 					if (!CurrentReceiver.Pending)
 					{
-						receiverPendingIterationFlag = false;
+						pendingOnPreviousPass = false;
 						RootFunctionFinishedProcessing(workflowInstance, CurrentReceiver);
 
 						if (!receiverWorker.CancellationPending) //don't set as completed if the receiver was cancelled.
@@ -419,14 +419,14 @@ namespace DravaZo
 						// The first pending pass after a completed message polls again at once;
 						// only from the second pending pass on does the loop sleep 1 ms, so
 						// back-to-back messages are not slowed.
-						if (receiverPendingIterationFlag)
+						if (pendingOnPreviousPass)
 						{
 							receiverPendingLoopCount++;
 							Thread.Sleep(1);
 						}
 						else
 						{
-							receiverPendingIterationFlag = true;
+							pendingOnPreviousPass = true;
 						}
 					}
 
@@ -601,9 +601,7 @@ namespace DravaZo
 				// Post-increment returns the stored value and then bumps it, so the first instance
 				// for a root function gets 1, the next gets 2, and so on. The lock keeps two
 				// threads from handing out the same number.
-				var value = SystemSettings.Instance.WorkflowInstanceIdDictionary[rootFunctionId]++;
-
-				return value;
+				return SystemSettings.Instance.WorkflowInstanceIdDictionary[rootFunctionId]++;
 			}
 		}
 
@@ -968,18 +966,18 @@ namespace DravaZo
 					// filtered the message.
 					bool filteredBeforeResponseActivity = workflowInstance.CheckActivitiesAfterReceiverFiltered();
 
-					IMessage responseTemp = null;
+					IMessage responseMessage = null;
 
 					if (filteredBeforeResponseActivity)
 					{
-						responseTemp = ((FunctionMessage)workflowInstance.Activities[0].Message).GenerateRejectMessage("Rejected because all activities filtered this message");
+						responseMessage = ((FunctionMessage)workflowInstance.Activities[0].Message).GenerateRejectMessage("Rejected because all activities filtered this message");
 					}
 					else
 					{
-						responseTemp = ((FunctionMessage)workflowInstance.Activities[0].Message).GenerateAcceptMessage(receiveAndRespondConnectionSetting);
+						responseMessage = ((FunctionMessage)workflowInstance.Activities[0].Message).GenerateAcceptMessage(receiveAndRespondConnectionSetting);
 					}
 
-					workflowInstance.SetReponseMessage(responseTemp);
+					workflowInstance.SetReponseMessage(responseMessage);
 				}
 				else if (receiveAndRespondConnectionSetting.ReturnApplicationReject)
 				{
@@ -1067,11 +1065,11 @@ namespace DravaZo
 
 				var receiverSetting = FunctionHelpers.GetReceiverSettingById(connection.Id);
 
-				IMessage responseMessage = DravaZo.Functions.FunctionHelpers.GetFunctionMessage(message, receiverSetting.MessageType, receiverSetting.MessageTypeOptions);
+				IMessage receivedMessage = DravaZo.Functions.FunctionHelpers.GetFunctionMessage(message, receiverSetting.MessageType, receiverSetting.MessageTypeOptions);
 
 				WorkflowInstance workflowInstance = new WorkflowInstance(receiverSetting.Id, GetNextWorkflowInstanceID(receiverSetting.Id));
 
-				workflowInstance.AddActivity(responseMessage, receiverSetting.Id);
+				workflowInstance.AddActivity(receivedMessage, receiverSetting.Id);
 
 				// The extra true argument is passed when reprocessing or injecting a single
 				// message, as opposed to the receive loop.
@@ -1121,11 +1119,11 @@ namespace DravaZo
 				FunctionsProcessedForCurrentMessage = new List<IFunctionProvider>();
 
 				var receiverSetting = FunctionHelpers.GetReceiverSettingById(connection.Id);
-				IMessage messageResponse = FunctionHelpers.GetFunctionMessage(message, receiverSetting.MessageType, receiverSetting.MessageTypeOptions);
+				IMessage receivedMessage = FunctionHelpers.GetFunctionMessage(message, receiverSetting.MessageType, receiverSetting.MessageTypeOptions);
 
 				WorkflowInstance workflowInstance = new WorkflowInstance(receiverSetting.Id, GetNextWorkflowInstanceID(receiverSetting.Id));
 
-				workflowInstance.AddActivity(messageResponse, receiverSetting.Id);
+				workflowInstance.AddActivity(receivedMessage, receiverSetting.Id);
 
 				// Listeners are raised with a null message here, before any processing.
 				if (MessageReceived != null)

@@ -33,7 +33,7 @@ namespace DravaZo
             {
                 // The path is computed once here and again for the truncation width below; both
                 // calls must give the same string for the padding maths to line up.
-                string truncatedPath = GetPath();
+                string path = GetPath();
                 string description = "";
                 string padString = "                                                            ";
                 if (XPart != null)
@@ -44,7 +44,7 @@ namespace DravaZo
                 // of 10 and description of 12 give 60 - 18 = 42 characters of "(description) "
                 // plus spaces. A path and description totalling more than about 70 characters
                 // makes the length negative and Substring throws.
-                return truncatedPath + "(" + (description + ") " + padString).Substring(0, 60 - ((int)((truncatedPath.Length + description.Length) * .85))) + "  =" + Text;
+                return path + "(" + (description + ") " + padString).Substring(0, 60 - ((int)((path.Length + description.Length) * .85))) + "  =" + Text;
             }
         }
 
@@ -161,7 +161,7 @@ namespace DravaZo
             if (comps.GetUpperBound(0) > 0 || (comps[0].Contains(Message.SubComponentSeperator)))
             {
                 int i = 0;
-                int cLocationCounter = 0;
+                int componentOffset = 0;
 
                 foreach (string component in comps)
                 {
@@ -174,26 +174,26 @@ namespace DravaZo
                     if (!Message.GetIsShown() && Components != null && Components.ContainsKey(locationTag))
                     {
                         //this is to load the part on demand
-                        Component subcomponent = Components[locationTag];
+                        Component existingComponent = Components[locationTag];
                         // Clearing IsLoaded makes the reused component reparse its children from
                         // the new text on next access.
-                        subcomponent.IsLoaded = false; //forces this to be reloaded
+                        existingComponent.IsLoaded = false; //forces this to be reloaded
                         // The definition is passed as null here, so a reused component relies on
                         // what it already holds.
-                        subcomponent.Initialize(component, this, (i + 1).ToString(), i, cLocationCounter, null);
+                        existingComponent.Initialize(component, this, (i + 1).ToString(), i, componentOffset, null);
 
-                        components.Add(locationTag, subcomponent);
+                        components.Add(locationTag, existingComponent);
                     }
                     else
                     {
-                        Component subcomponent = new Component(component, this, (i + 1).ToString(), i, cLocationCounter, GetDefinitionByIndex(i));
-                        components.Add(locationTag, subcomponent);
+                        Component newComponent = new Component(component, this, (i + 1).ToString(), i, componentOffset, GetDefinitionByIndex(i));
+                        components.Add(locationTag, newComponent);
                     }
 
                     i += 1;
                     // Tracks each component's offset in the field text, adding one for the
                     // separator; e.g. "AB^CDE^F" gives offsets 0, 3 and 7.
-                    cLocationCounter += (component.Length + 1);
+                    componentOffset += (component.Length + 1);
 
                 } //end foreach component
             } //end if components

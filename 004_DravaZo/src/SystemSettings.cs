@@ -87,11 +87,11 @@ public sealed class SystemSettings
     {
         if (FunctionSettings != null && FunctionSettings.SourceProviderSettings is { Count: > 0 })
         {
-            foreach (var automaticSendSetting in FunctionSettings.SourceProviderSettings)
+            foreach (var sourceProviderSetting in FunctionSettings.SourceProviderSettings)
             {
-                if (id == automaticSendSetting.Id)
+                if (id == sourceProviderSetting.Id)
                 {
-                    return automaticSendSetting;
+                    return sourceProviderSetting;
                 }
             }
             return FunctionSettings.SourceProviderSettings[0];
@@ -108,18 +108,18 @@ public sealed class SystemSettings
     {
         WorkflowInstanceIdDictionary = settings;
     }
-    List<TransformerType> customTransfomerTypes;
+    List<TransformerType> customTransformerTypes;
     List<Type> customActivityTypes;
 
     public IEnumerable<TransformerType> GetCustomTransformerTypes()
     {
-        if (customTransfomerTypes != null)
+        if (customTransformerTypes != null)
         {
-            return instance.customTransfomerTypes;
+            return instance.customTransformerTypes;
         }
         else
         {
-            customTransfomerTypes = new List<TransformerType>();
+            customTransformerTypes = new List<TransformerType>();
             foreach (var type in GetImpletmentationsOfInterfaceFromCustomLibs(typeof(ICustomTransformer)))
             {
                 string name = type.Name;
@@ -132,10 +132,10 @@ public sealed class SystemSettings
                 {
                     name = ctAttribute.DisplayName;
                 }
-                customTransfomerTypes.Add(new TransformerType(type, name));
+                customTransformerTypes.Add(new TransformerType(type, name));
             }
 
-            return Instance.customTransfomerTypes;
+            return Instance.customTransformerTypes;
         }
     }
 
@@ -155,11 +155,11 @@ public sealed class SystemSettings
 
     static List<Type> GetImpletmentationsOfInterfaceFromCustomLibs(Type interfaceType)
     {
-        var transformerTypes = new List<Type>();
-        var dlls = CustomLibrariesDirectory;
-        Log.Instance.Debug("Searching for Custom Libraries in " + dlls);
-        var transformers = new DirectoryInfo(dlls);
-        foreach (var file in transformers.Exists ? transformers.GetFiles("*.dll") : new FileInfo[0])
+        var implementationTypes = new List<Type>();
+        var directoryPath = CustomLibrariesDirectory;
+        Log.Instance.Debug("Searching for Custom Libraries in " + directoryPath);
+        var directory = new DirectoryInfo(directoryPath);
+        foreach (var file in directory.Exists ? directory.GetFiles("*.dll") : new FileInfo[0])
         {
             try
             {
@@ -170,7 +170,7 @@ public sealed class SystemSettings
                     if (interfaceType.IsAssignableFrom(type) && !type.IsAbstract)
                     {
                         Log.Instance.Info("Custom Library found and loaded " + type.FullName);
-                        transformerTypes.Add(type);
+                        implementationTypes.Add(type);
                     }
                 }
             }
@@ -182,7 +182,7 @@ public sealed class SystemSettings
             }
         }
 
-        return transformerTypes;
+        return implementationTypes;
     }
     public static bool InterfaceFilter(Type typeObj, Object criteriaObj)
     {

@@ -74,9 +74,9 @@ public class WorkflowInstance : IDisposable, IWorkflowInstance
 
     internal List<MessageLog.Variable> GetLoggerVariables()
     {
-        var variableCount = 0;
+        var attempts = 0;
         var result = new List<MessageLog.Variable>();
-        while (variableCount < 3)
+        while (attempts < 3)
         {
             try
             {
@@ -96,7 +96,7 @@ public class WorkflowInstance : IDisposable, IWorkflowInstance
             catch
             {
                 result.Clear();
-                variableCount++;
+                attempts++;
             }
         }
         throw new Exception("Failed to get variables after three attempts.");
@@ -329,22 +329,22 @@ public class WorkflowInstance : IDisposable, IWorkflowInstance
     {
         if (Message != null)
         {
-            ((IDisposable)Message).Dispose();
+            Message.Dispose();
         }
         if (ResponseMessage != null)
         {
-            ((IDisposable)ResponseMessage).Dispose();
+            ResponseMessage.Dispose();
         }
 
         foreach (var activity in Activities)
         {
             if (activity.Message != null)
             {
-                ((IDisposable)activity.Message).Dispose();
+                activity.Message.Dispose();
             }
             if (activity.ResponseMessage != null)
             {
-                ((IDisposable)activity.ResponseMessage).Dispose();
+                activity.ResponseMessage.Dispose();
             }
         }
     }

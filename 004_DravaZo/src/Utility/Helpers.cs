@@ -347,8 +347,8 @@ namespace DravaZo
 
         public static void SerializeNewtonSoftJSON(string filename, object objectToSerialize)
         {
-            MemoryStream stream1 = new MemoryStream();
-            using (StreamWriter streamwriter = new StreamWriter(stream1))
+            MemoryStream memoryStream = new MemoryStream();
+            using (StreamWriter streamwriter = new StreamWriter(memoryStream))
             {
                 using (Newtonsoft.Json.JsonWriter jsonwriter = new Newtonsoft.Json.JsonTextWriter(streamwriter))
                 {
@@ -358,7 +358,7 @@ namespace DravaZo
 
             using (Stream stream = File.Open(filename, FileMode.Create))
             {
-                var bytes = stream1.ToArray();
+                var bytes = memoryStream.ToArray();
 
                 stream.Write(bytes, 0, bytes.Length);
             }
@@ -372,8 +372,7 @@ namespace DravaZo
                 {
                     using (JsonReader jsonReader = new Newtonsoft.Json.JsonTextReader(streamReader))
                     {
-                        var returnval = JsonSerializer_NewtonSoft.Create(NewtonSoftJSONSettings).Deserialize<T>(jsonReader);
-                        return returnval;
+                        return JsonSerializer_NewtonSoft.Create(NewtonSoftJSONSettings).Deserialize<T>(jsonReader);
                     }
                 }
             }

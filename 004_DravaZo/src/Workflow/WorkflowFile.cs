@@ -73,19 +73,19 @@ public class WorkflowFile
     }
 
     // method to work out which type of workflow it is and deserialise appropriately 
-    public static WorkflowFile GetWorkflowFile(byte[] stream)
+    public static WorkflowFile GetWorkflowFile(byte[] bytes)
     {
-        var s = Encoding.UTF8.GetString(stream).TrimStart('\uFEFF');
+        var text = Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF');
         WorkflowFile workflowFile;
-        if (s.TrimStart().StartsWith("{", StringComparison.Ordinal)) // JSON starts with a { character, after any byte order mark or white space
+        if (text.TrimStart().StartsWith("{", StringComparison.Ordinal)) // JSON starts with a { character, after any byte order mark or white space
         {
-            workflowFile = WorkflowFile.GetWorkflowFileFromJsonString(s);
+            workflowFile = WorkflowFile.GetWorkflowFileFromJsonString(text);
         }
         // binary workflows start with a NULL value
         else // Note: xml startswith "<?xml version="1.0"?>"
         {
 
-            workflowFile = WorkflowFile.GetWorkflowFileFromBinaryStream(new MemoryStream(stream));
+            workflowFile = WorkflowFile.GetWorkflowFileFromBinaryStream(new MemoryStream(bytes));
         }
 
         return workflowFile;
@@ -94,10 +94,10 @@ public class WorkflowFile
     public static Stream CreateWorkflowFileBinaryStream(List<ISetting> workflowPattern)
     {
         var outputWorkFlowStream = new MemoryStream();
-        var binForm = new BinaryFormatter();
+        var formatter = new BinaryFormatter();
         try
         {
-            binForm.Serialize(outputWorkFlowStream, workflowPattern);
+            formatter.Serialize(outputWorkFlowStream, workflowPattern);
             //rewind the stream position to beginning
             outputWorkFlowStream.Position = 0;
             return outputWorkFlowStream;

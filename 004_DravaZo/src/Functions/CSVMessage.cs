@@ -77,15 +77,15 @@ namespace DravaZo.Functions
                     // Matches either the inside of a quoted field or an unquoted run between
                     // commas.
                     Regex CSVParser = new Regex(@"((?<="")[^""]*(?=""(,|$)+)|(?<=,|^)[^,""]*(?=,|$))");
-                    var cv = CSVParser.Matches(text);
-                    foreach (var line in cv)
+                    var matches = CSVParser.Matches(text);
+                    foreach (var field in matches)
                     {
-                        var lineText = line.ToString();
+                        var fieldText = field.ToString();
                         if (ContainsQuotes)
                         {
-                            lineText = "\"" + lineText + "\"";
+                            fieldText = "\"" + fieldText + "\"";
                         }
-                        Values.Add(lineText);
+                        Values.Add(fieldText);
                     }
                 }
             }

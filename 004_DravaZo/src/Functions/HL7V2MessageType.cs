@@ -112,8 +112,8 @@ namespace DravaZo.Functions
 
         public override IMessage GenerateRejectMessage(string rejectMessage)
         {
-            var currenMSH = ProcessMSHForACK(ACKMSH);
-            return new HL7V2MessageType(currenMSH.ToString() + "\rMSA|AR|" + MessageId + "|" + rejectMessage, MessageTypeOptions);
+            var currentMSH = ProcessMSHForACK(ACKMSH);
+            return new HL7V2MessageType(currentMSH.ToString() + "\rMSA|AR|" + MessageId + "|" + rejectMessage, MessageTypeOptions);
         }
 
         public override IMessage GenerateErrorMessage(string errorMessage)
@@ -193,8 +193,8 @@ namespace DravaZo.Functions
                 // this.
                 throw new Exception("Cannot generate response HL7 message because the inbound message doesn't have a MSH segment.");
             }
-            var sendingFacility = msh.GetPartText(new PathSplitter("MSH", 3));
-            var sendingApplication = msh.GetPartText(new PathSplitter("MSH", 4));
+            var sendingApplication = msh.GetPartText(new PathSplitter("MSH", 3));
+            var sendingFacility = msh.GetPartText(new PathSplitter("MSH", 4));
 
             var part = msh.GetPart(new PathSplitter("MSH", 3));
             if (part != null) part.Text = msh.GetPartText(new PathSplitter("MSH", 5));
@@ -203,10 +203,10 @@ namespace DravaZo.Functions
             if (part != null) part.Text = msh.GetPartText(new PathSplitter("MSH", 6));
 
             part = msh.GetPart(new PathSplitter("MSH", 5));
-            if (part != null) part.Text = sendingFacility;
+            if (part != null) part.Text = sendingApplication;
 
             part = msh.GetPart(new PathSplitter("MSH", 6));
-            if (part != null) part.Text = sendingApplication;
+            if (part != null) part.Text = sendingFacility;
 
             part = msh.GetPart(new PathSplitter("MSH", 9, 1));
             if (part != null) part.Text = "ACK";

@@ -208,12 +208,12 @@ namespace DravaZo.Functions
         {
             if(namespaces != null && namespaces.Count > 0)
             {
-                XmlNamespaceManager m = new XmlNamespaceManager(doc.NameTable);
+                XmlNamespaceManager namespaceManager = new XmlNamespaceManager(doc.NameTable);
                 foreach(var kvp in namespaces)
                 {
-                    m.AddNamespace(kvp.Key, kvp.Value);
+                    namespaceManager.AddNamespace(kvp.Key, kvp.Value);
                 }
-                NamespaceManager = m;
+                NamespaceManager = namespaceManager;
             }
         }
     }

@@ -14,11 +14,11 @@ namespace DravaZo.Functions
         public static byte[] WrapInFrame(byte[] data, IMLLPConnectionSetting connection)
         {
             int length = data.Length + connection.FrameStart.Length + connection.FrameEnd.Length;
-            byte[] safeMessage = new byte[length];
-            connection.MessageEncoding.GetBytes(connection.FrameStart).CopyTo(safeMessage, 0);
-            data.CopyTo(safeMessage, connection.FrameStart.Length);
-            connection.MessageEncoding.GetBytes(connection.FrameEnd).CopyTo(safeMessage, length - connection.FrameEnd.Length);
-            return safeMessage;
+            byte[] framedMessage = new byte[length];
+            connection.MessageEncoding.GetBytes(connection.FrameStart).CopyTo(framedMessage, 0);
+            data.CopyTo(framedMessage, connection.FrameStart.Length);
+            connection.MessageEncoding.GetBytes(connection.FrameEnd).CopyTo(framedMessage, length - connection.FrameEnd.Length);
+            return framedMessage;
         }
 
         /// <summary>

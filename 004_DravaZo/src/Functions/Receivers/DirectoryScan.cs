@@ -263,7 +263,7 @@ namespace DravaZo.Functions.Receivers
 
 			if (this.DocumentManager != null)
 			{
-				var foo = DocumentManager.Messages;
+				var messages = DocumentManager.Messages;
 			}
 
 			bool lastFileProcessed = false;

@@ -15,7 +15,7 @@ namespace DravaZo.Functions.Receivers;
 
 public class HttpReceiverService
 {
-    private const int HandlerThread = 2;
+    private const int HandlerThreadCount = 2;
     private readonly object syncLock = new object();
     private readonly object syncLockOutbound = new object();
     private readonly HttpListener listener;
@@ -25,7 +25,7 @@ public class HttpReceiverService
     private IHttpReceiverSetting Setting;
     private bool isCancelling;
     private bool isClosing;
-    private int nid;
+    private int lastQueueId;
     private bool UseExternalListener { get; set; } = true;
 
     public HttpReceiverService(IHttpReceiverSetting setting)
@@ -91,7 +91,7 @@ public class HttpReceiverService
                 }
             }
 
-            for (int i = 0; i < HandlerThread; i++)
+            for (int i = 0; i < HandlerThreadCount; i++)
             {
                 listener.GetContextAsync().ContinueWith(ProcessRequestHandler);
             }
@@ -146,8 +146,8 @@ public class HttpReceiverService
                 // Check credentials
                 if (Setting.Authentication)
                 {
-                    var id2 = (HttpListenerBasicIdentity)context.User.Identity;
-                    if (id2.Name != Setting.AuthenticationUserName || id2.Password != Setting.AuthenticationPassword)
+                    var identity = (HttpListenerBasicIdentity)context.User.Identity;
+                    if (identity.Name != Setting.AuthenticationUserName || identity.Password != Setting.AuthenticationPassword)
                     {
                         context.Response.StatusCode = 401;
                         ReturnEmptyContent(context);
@@ -189,11 +189,11 @@ public class HttpReceiverService
 
             if (Setting.ExtractParameters)
             {
-                foreach (string queryString in context.Request.QueryString)
+                foreach (string parameterName in context.Request.QueryString)
                 {
-                    if (queryString is not null)
+                    if (parameterName is not null)
                     {
-                        myMessage.InboundParameters.Add(queryString, context.Request.QueryString[queryString]);
+                        myMessage.InboundParameters.Add(parameterName, context.Request.QueryString[parameterName]);
                     }
                 }
             }
@@ -212,10 +212,10 @@ public class HttpReceiverService
                     url = url.Substring(1);
                 }
 
-                var extraChars = url.IndexOf("?", StringComparison.Ordinal);
-                if (extraChars > 0)
+                var queryStart = url.IndexOf("?", StringComparison.Ordinal);
+                if (queryStart > 0)
                 {
-                    url = url.Substring(0, extraChars);
+                    url = url.Substring(0, queryStart);
                 }
 
                 myMessage.UrlSections = url.Split('/');
@@ -304,11 +304,11 @@ public class HttpReceiverService
 
             if (Setting.ExtractParameters)
             {
-                foreach (var queryString in context.Request.Query.ToList())
+                foreach (var parameter in context.Request.Query.ToList())
                 {
-                    if (queryString.Key is not null)
+                    if (parameter.Key is not null)
                     {
-                        myMessage.InboundParameters.Add(queryString.Key, queryString.Value);
+                        myMessage.InboundParameters.Add(parameter.Key, parameter.Value);
                     }
                 }
             }
@@ -327,10 +327,10 @@ public class HttpReceiverService
                     url = url.Substring(1);
                 }
 
-                var extraChars = url.IndexOf("?", StringComparison.Ordinal);
-                if (extraChars > 0)
+                var queryStart = url.IndexOf("?", StringComparison.Ordinal);
+                if (queryStart > 0)
                 {
-                    url = url.Substring(0, extraChars);
+                    url = url.Substring(0, queryStart);
                 }
 
                 myMessage.UrlSections = url.Split('/');
@@ -381,8 +381,8 @@ public class HttpReceiverService
     {
         lock (idlock)
         {
-            nid += 1;
-            return nid;
+            lastQueueId += 1;
+            return lastQueueId;
         }
     }
 

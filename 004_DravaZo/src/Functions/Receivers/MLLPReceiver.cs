@@ -251,12 +251,12 @@ public class MLLPReceiver : Receiver
 
             if (!Setting.ReturnNoResponse && (handler != null))
             {
-                string id = workflowInstance.ResponseMessage == null ? "" : workflowInstance.ResponseMessage.Text;
+                string responseText = workflowInstance.ResponseMessage == null ? "" : workflowInstance.ResponseMessage.Text;
                 // Echo the data back to the client.  
-                byte[] msg = Setting.MessageEncoding.GetBytes(id);
+                byte[] msg = Setting.MessageEncoding.GetBytes(responseText);
                 msg = MLLPHelpers.WrapInFrame(msg, Setting);
 
-                MessageLogger.Instance.AddMessage(new MessageEvent(id, workflowInstance, Setting.Id, LogItemStatus.Processing, LogItemDataType.Response));
+                MessageLogger.Instance.AddMessage(new MessageEvent(responseText, workflowInstance, Setting.Id, LogItemStatus.Processing, LogItemDataType.Response));
 
                 handler.Send(msg);
             }

@@ -60,7 +60,7 @@ public class Timer : Receiver
         {
             timerCompleted = false;
             iterations++;
-            workflowInstance.AddActivity(FunctionHelpers.GetFunctionMessage("".ToString(), Setting.MessageType, Setting.MessageTypeOptions), Setting.Id);
+            workflowInstance.AddActivity(FunctionHelpers.GetFunctionMessage("", Setting.MessageType, Setting.MessageTypeOptions), Setting.Id);
 
             MessageLog.MessageLogger.Instance.AddMessage(new MessageLog.MessageEvent("", workflowInstance, Setting.Id, MessageLog.LogItemStatus.Processing, MessageLog.LogItemDataType.Received));
 

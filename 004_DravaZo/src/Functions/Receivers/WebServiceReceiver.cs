@@ -77,7 +77,7 @@ namespace DravaZo.Functions.Receivers
             // Both bindings are created, but only the one chosen by UseSoap12 gets endpoints
             // below; the other stays unused.
             WSHttpBinding ws12Binding = new WSHttpBinding();
-            BasicHttpBinding sslBinding = new BasicHttpBinding();
+            BasicHttpBinding soap11Binding = new BasicHttpBinding();
 
             if (Setting.UseSsl)
             {
@@ -109,9 +109,9 @@ namespace DravaZo.Functions.Receivers
                 {
                     if (Setting.Authentication)
                     {
-                        sslBinding.Security.Mode = BasicHttpSecurityMode.TransportWithMessageCredential;
-                        sslBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
-                        sslBinding.Security.Message.ClientCredentialType = BasicHttpMessageCredentialType.UserName;
+                        soap11Binding.Security.Mode = BasicHttpSecurityMode.TransportWithMessageCredential;
+                        soap11Binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
+                        soap11Binding.Security.Message.ClientCredentialType = BasicHttpMessageCredentialType.UserName;
 
                         var credentials = new ServiceCredentials();
                         credentials.UserNameAuthentication.CustomUserNamePasswordValidator = new CustomUserNameValidator(Setting.AuthenticationUserName, Setting.AuthenticationPassword);
@@ -120,8 +120,8 @@ namespace DravaZo.Functions.Receivers
                     }
                     else
                     {
-                        sslBinding.Security.Mode = BasicHttpSecurityMode.Transport;
-                        sslBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
+                        soap11Binding.Security.Mode = BasicHttpSecurityMode.Transport;
+                        soap11Binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
                     }
                 }
 
@@ -137,12 +137,12 @@ namespace DravaZo.Functions.Receivers
             host.Description.Behaviors.Add(smb);
 
             // When IncludeHttpLocalHostEndpoint is on and SOAP 1.2 is off, two endpoints share the
-            // local host address: the plain BasicHttpBinding added earlier and sslBinding added
+            // local host address: the plain BasicHttpBinding added earlier and soap11Binding added
             // here.
             if (!Setting.UseSoap12)
             {
-                host.AddServiceEndpoint(typeof(IWebServiceReceiverService), sslBinding, baseAddress);
-                if (Setting.IncludeHttpLocalHostEndpoint) host.AddServiceEndpoint(typeof(IWebServiceReceiverService), sslBinding, baseLocalHostAddress);
+                host.AddServiceEndpoint(typeof(IWebServiceReceiverService), soap11Binding, baseAddress);
+                if (Setting.IncludeHttpLocalHostEndpoint) host.AddServiceEndpoint(typeof(IWebServiceReceiverService), soap11Binding, baseLocalHostAddress);
             }
             else
             {

@@ -106,7 +106,7 @@ namespace DravaZo.Functions.EditorSendingBehaviours
             var responseMessageSegment = responseMessage.GetPart(new PathSplitter(SegmentsEnum.MSH)) as Segment;
             if (responseMessageSegment != null)
             {
-                var sendingApp = responseMessageSegment.GetPartText(new PathSplitter("MSH", 10));
+                var messageControlId = responseMessageSegment.GetPartText(new PathSplitter("MSH", 10));
                 // A missing MSA segment or MSA-1 gives an empty code, which is handled as an unknown
                 // code below.
                 var acknowledgementCode = responseMessage.GetPartText(new PathSplitter("MSA", 1));
@@ -114,20 +114,20 @@ namespace DravaZo.Functions.EditorSendingBehaviours
                 switch (acknowledgementCode.ToUpper())
                 {
                     case "AA":
-                        Log.Instance.Debug("Application Accept for " + sendingApp);
+                        Log.Instance.Debug("Application Accept for " + messageControlId);
                         if (!Setting.LoadApplicationAccept) return null;
                         else return new AckMessage(responseMessage.Text.ToString(), false);
                     case "AE":
-                        Log.Instance.Debug("Application Error for " + sendingApp);
+                        Log.Instance.Debug("Application Error for " + messageControlId);
                         if (!Setting.LoadApplicationError) return null;
                         return new AckMessage(responseMessage.Text.ToString(), false);
                     case "AR":
-                        Log.Instance.Debug("Application Reject for " + sendingApp);
+                        Log.Instance.Debug("Application Reject for " + messageControlId);
                         if (!Setting.LoadApplicationReject) return null;
                         return new AckMessage(responseMessage.Text.ToString(), false);
                     // Unknown codes are treated like AE and follow LoadApplicationError.
                     default:
-                        Log.Instance.Debug("Cannot understand response from " + sendingApp);
+                        Log.Instance.Debug("Cannot understand response from " + messageControlId);
                         if (!Setting.LoadApplicationError) return null;
                         else return new AckMessage(responseMessage.Text.ToString(), false);
                 }

@@ -102,7 +102,7 @@ namespace DravaZo.Functions.EditorSendingBehaviours
             var responseMessageSegment = responseMessage.GetPart(new PathSplitter(SegmentsEnum.MSH)) as Segment;
             if (responseMessageSegment != null)
             {
-                var sendingApp = responseMessageSegment.GetPartText(new PathSplitter("MSH", 10));
+                var messageControlId = responseMessageSegment.GetPartText(new PathSplitter("MSH", 10));
                 // The MSH-10 and MSA-1 values are read but not used for the decision here.
                 var acknowledgementCode = responseMessage.GetPartText(new PathSplitter("MSA", 1));
                 

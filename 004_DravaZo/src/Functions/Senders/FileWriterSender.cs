@@ -70,7 +70,7 @@ namespace DravaZo.Functions.Senders
             MessageLog.MessageLogger.Instance.AddMessage(new MessageLog.MessageEvent(workflowInstance.Message?.Text, workflowInstance, Setting.Id, MessageLog.LogItemStatus.Processing, MessageLog.LogItemDataType.Sent));
 
             string filepath = Setting.FilePathToWriteRuntimeValue(workflowInstance);
-            string directoryTomoveinto = Setting.DirectoryToMoveIntoRuntimeValue(workflowInstance);
+            string directoryToMoveInto = Setting.DirectoryToMoveIntoRuntimeValue(workflowInstance);
 
             // checking if an used changed the file at the last possible moment
             if (Setting.MoveIntoDirectoryOnComplete && !string.IsNullOrEmpty(lastFilePath) && lastFilePath != filepath)
@@ -185,16 +185,16 @@ namespace DravaZo.Functions.Senders
                 FileInfo fileinfo = new FileInfo(file);
                 // The name stem gets a timestamp before the extension. For example, out.txt
                 // becomes out + yyyyMMddHHmmss + .txt, where HH is the 24-hour clock.
-                string filtertolookagainst = fileinfo.Name.Substring(0, fileinfo.Name.Length - fileinfo.Extension.Length) + String.Format("{0:yyyyMMddHHmmss}", DateTime.Now) + fileinfo.Extension;
+                string newFileName = fileinfo.Name.Substring(0, fileinfo.Name.Length - fileinfo.Extension.Length) + String.Format("{0:yyyyMMddHHmmss}", DateTime.Now) + fileinfo.Extension;
                 int instance = 0;
                 // On a clash, -1, -2 and so on are added after the timestamp until the name is
                 // free.
-                while (System.IO.File.Exists(Path.Combine(directory, filtertolookagainst)))
+                while (System.IO.File.Exists(Path.Combine(directory, newFileName)))
                 {
                     instance++;
-                    filtertolookagainst = fileinfo.Name.Substring(0, fileinfo.Name.Length - fileinfo.Extension.Length) + String.Format("{0:yyyyMMddHHmmss}", DateTime.Now) + "-" + instance.ToString() + fileinfo.Extension;
+                    newFileName = fileinfo.Name.Substring(0, fileinfo.Name.Length - fileinfo.Extension.Length) + String.Format("{0:yyyyMMddHHmmss}", DateTime.Now) + "-" + instance.ToString() + fileinfo.Extension;
                 }
-                System.IO.File.Move(file, Path.Combine(directory, filtertolookagainst));
+                System.IO.File.Move(file, Path.Combine(directory, newFileName));
             }
 
 

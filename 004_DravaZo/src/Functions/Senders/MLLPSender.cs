@@ -93,13 +93,13 @@ namespace DravaZo.Functions.Senders
                         // open.
                         client = new TcpClient(Setting.Server, Setting.Port);
                     }
-                    catch (SocketException sox)
+                    catch (SocketException socketException)
                     {
                         // 10048 is the Windows socket "address already in use" error. It is
                         // reported with guidance, and other socket errors are rethrown.
-                        if (sox.ErrorCode == 10048)
+                        if (socketException.ErrorCode == 10048)
                         {
-                            Errored("You have exceeded the number of simultaneous TCP connection sockets allowed by the operating system.\r\n\r\nTo Fix:\r\n- Set the TCP Receiver to NOT \"Keep TCP Connections open between messages\"\r\n\r\nor \r\n- Set the TCP Sender to keep them open.\r\n\r\nor \r\n- Don't send so fast.\r\n\r\nThis happens if you send more that 16000 messages in two minutes while keeping the connections open on the server and creating a new connection each time on the client.  \r\nSee https://tutorials.example/InAppTutorials/TCPKeepingConnectionOpen.html for details. ", sox);
+                            Errored("You have exceeded the number of simultaneous TCP connection sockets allowed by the operating system.\r\n\r\nTo Fix:\r\n- Set the TCP Receiver to NOT \"Keep TCP Connections open between messages\"\r\n\r\nor \r\n- Set the TCP Sender to keep them open.\r\n\r\nor \r\n- Don't send so fast.\r\n\r\nThis happens if you send more that 16000 messages in two minutes while keeping the connections open on the server and creating a new connection each time on the client.  \r\nSee https://tutorials.example/InAppTutorials/TCPKeepingConnectionOpen.html for details. ", socketException);
 
                             // Returns after reporting, so nothing is sent for this message.
                             return;

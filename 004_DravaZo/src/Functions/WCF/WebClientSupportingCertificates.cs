@@ -23,22 +23,22 @@ namespace DravaZo.Functions.WCF
         public bool PreAuthenticate { get; set; }
         protected override WebRequest GetWebRequest(Uri uri)
         {
-            WebRequest w = base.GetWebRequest(uri);
-            w.Timeout = TimeoutMilliseconds;
-            if (w is HttpWebRequest)
+            WebRequest request = base.GetWebRequest(uri);
+            request.Timeout = TimeoutMilliseconds;
+            if (request is HttpWebRequest)
             {
-                ((HttpWebRequest)w).ReadWriteTimeout = TimeoutMilliseconds;
-                ((HttpWebRequest)w).PreAuthenticate = PreAuthenticate;
+                ((HttpWebRequest)request).ReadWriteTimeout = TimeoutMilliseconds;
+                ((HttpWebRequest)request).PreAuthenticate = PreAuthenticate;
             }
             if (UseAuthenticationCertificate)
             {
                 X509Certificate2 cert = EnvironmentFunctions.Instance.GetCertificateFromCertificateStore(CertificateThumbPrint);
-                if (w is HttpWebRequest)
+                if (request is HttpWebRequest)
                 {
-                    (w as HttpWebRequest).ClientCertificates.Add(cert);
+                    (request as HttpWebRequest).ClientCertificates.Add(cert);
                 }
             }
-            return w;
+            return request;
         }
         public static void SetWebClientProxy(WebClient client, ProxySettings useProxy, string proxyAddress, string proxyUserName, string proxyPassword)
         {

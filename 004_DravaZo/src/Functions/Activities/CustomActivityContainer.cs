@@ -104,21 +104,21 @@ namespace DravaZo.Functions.Activities
             // The parameter values are resolved against the current workflow before the call, and
             // the same values are logged.
             Dictionary<string, string> parameters = new Dictionary<string, string>();
-            string s = "Parameters:\r\n";
+            string parametersText = "Parameters:\r\n";
 
             foreach (Settings.CustomActivityParameter cap in Setting.Parameters.Values)
             {
                 string value = Settings.CustomActivityParameter.GetTheValue(workflowInstance, cap.Value);
 
-                s += "\r\n" + cap.ParameterName + ": \"" + value + "\"";
+                parametersText += "\r\n" + cap.ParameterName + ": \"" + value + "\"";
                 parameters[cap.ParameterName] = value;
             }
 
             // Logs the parameters only when at least one was added: the header alone is 13
             // characters.
-            if (s.Length > 13) //"Parameters:\r\n" = 13 
+            if (parametersText.Length > 13) //"Parameters:\r\n" = 13 
             {
-                MessageLogger.Instance.AddMessage(new MessageEvent((workflowInstance.Message == null ? s : workflowInstance.Message.Text + "\r\n\r\n" + s)
+                MessageLogger.Instance.AddMessage(new MessageEvent((workflowInstance.Message == null ? parametersText : workflowInstance.Message.Text + "\r\n\r\n" + parametersText)
                                                                 , workflowInstance
                                                                 , this.Setting.Id
                                                                 , LogItemStatus.Processing
@@ -154,10 +154,10 @@ namespace DravaZo.Functions.Activities
             }
 
             string variablesReturned = "Variables:\r\n";
-            Dictionary<string, Settings.IVariableCreator> v = Setting.GetVariables();
-            if (v != null)
+            Dictionary<string, Settings.IVariableCreator> variables = Setting.GetVariables();
+            if (variables != null)
             {
-                foreach (KeyValuePair<string, Settings.IVariableCreator> kvp in v)
+                foreach (KeyValuePair<string, Settings.IVariableCreator> kvp in variables)
                 {
                     variablesReturned += "\r\n" + kvp.Key + ": \"" + workflowInstance.GetVariable(kvp.Key) + "\"";
                 }

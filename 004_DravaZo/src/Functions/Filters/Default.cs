@@ -14,7 +14,7 @@ namespace DravaZo.Functions.Filters
         /// Index of the transformer currently running, advanced by the shared transformer code, so
         /// after a failure it points at the failing step.
         /// </summary>
-        private int i;
+        private int currentTransformerIndex;
         private Stack<bool> ConditionResults = new Stack<bool>();
 
         public Default()
@@ -41,15 +41,15 @@ namespace DravaZo.Functions.Filters
         /// </summary>
         public string GetTransformerThatErrored()
         {
-            var transformerAction = Setting.Transformers[i];
-            if (transformerAction != null) return "'" + transformerAction.Description + "' at position " + (i+1).ToString();
+            var transformerAction = Setting.Transformers[currentTransformerIndex];
+            if (transformerAction != null) return "'" + transformerAction.Description + "' at position " + (currentTransformerIndex+1).ToString();
 
-            return "Unknown Filter Transformer at position " + (i + 1).ToString();
+            return "Unknown Filter Transformer at position " + (currentTransformerIndex + 1).ToString();
         }
 
         protected override void FunctionTransform(WorkflowInstance workflowInstance)
         {
-            Transformers.Default.FunctionTransform(workflowInstance, (Settings.ITransformerSetting)Setting, ref i, ConditionResults);
+            Transformers.Default.FunctionTransform(workflowInstance, Setting, ref currentTransformerIndex, ConditionResults);
 
         }
 

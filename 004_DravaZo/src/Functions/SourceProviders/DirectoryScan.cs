@@ -22,8 +22,8 @@ namespace DravaZo.Functions.SourceProviders
         {
             currentLocation = 0;
             Files = new List<FileInfo>();
-            DirectoryInfo d = new DirectoryInfo(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(Setting.DirectoryPath));
-            foreach (var file in d.GetFiles(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(Setting.DirectoryFilter), SearchOption.TopDirectoryOnly))
+            DirectoryInfo directory = new DirectoryInfo(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(Setting.DirectoryPath));
+            foreach (var file in directory.GetFiles(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(Setting.DirectoryFilter), SearchOption.TopDirectoryOnly))
             {
                 Files.Add(file);
             }

@@ -9,7 +9,7 @@ namespace DravaZo.Functions.Transformers
         public Default()
         {
         }
-        private int i = 0;
+        private int currentTransformerIndex = 0;
         Stack<bool> ConditionResults = new Stack<bool>();
         protected override void FunctionPrepare(WorkflowInstance workflowInstance)
         {
@@ -29,16 +29,16 @@ namespace DravaZo.Functions.Transformers
         public string GetTransformerThatErrored()
         {
             ITransformerAction transformerAction;
-            transformerAction = Setting.Transformers[i];
+            transformerAction = Setting.Transformers[currentTransformerIndex];
             if (transformerAction != null)
             {
-                return "'" + transformerAction.Description + "' at position " + (i + 1).ToString();
+                return "'" + transformerAction.Description + "' at position " + (currentTransformerIndex + 1).ToString();
             }
-            return "Unknown Transformer at position " + (i + 1).ToString();
+            return "Unknown Transformer at position " + (currentTransformerIndex + 1).ToString();
         }
         protected override void FunctionTransform(WorkflowInstance workflowInstance)
         {
-            FunctionTransform(workflowInstance, Setting, ref i, ConditionResults);
+            FunctionTransform(workflowInstance, Setting, ref currentTransformerIndex, ConditionResults);
         }
 
         public static void FunctionTransform(WorkflowInstance workflowInstance, ITransformerSetting Setting, ref int i, Stack<bool> ConditionResults)
@@ -83,19 +83,19 @@ namespace DravaZo.Functions.Transformers
                         }
                         else if (transformerAction is ForEachTransformerAction)
                         {
-                            ForEachTransformerAction forEachTransfomerAction = transformerAction as ForEachTransformerAction;
-                            if (forEachTransfomerAction.NextLocation == 0)
+                            ForEachTransformerAction forEachTransformerAction = transformerAction as ForEachTransformerAction;
+                            if (forEachTransformerAction.NextLocation == 0)
                             {
-                                FindLocationOfNext(i, forEachTransfomerAction, Setting);
+                                FindLocationOfNext(i, forEachTransformerAction, Setting);
                             }
-                            if (forEachTransfomerAction.Iterator <= -1)
+                            if (forEachTransformerAction.Iterator <= -1)
                             {
-                                if (forEachTransfomerAction.NextLocation + 1 >= Setting.Transformers.Count)
+                                if (forEachTransformerAction.NextLocation + 1 >= Setting.Transformers.Count)
                                 {
                                     // if there are no other transformers
                                     break;
                                 }
-                                i = forEachTransfomerAction.NextLocation;
+                                i = forEachTransformerAction.NextLocation;
                             }
                         }
                     }

@@ -18,9 +18,9 @@ namespace DravaZo.Functions
         /// <summary>
         /// Replaces any instance set earlier; the latest call wins.
         /// </summary>
-        public static void SetInstance(IEnvironmentFunctions windowsFunctions)
+        public static void SetInstance(IEnvironmentFunctions environmentFunctions)
         {
-            instance = windowsFunctions;
+            instance = environmentFunctions;
         }
 
         public static IEnvironmentFunctions Instance
@@ -69,14 +69,14 @@ namespace DravaZo.Functions
         public virtual X509Certificate2 GetCertificateFromCertificateStore(string certificateThumbPrint)
         {
             X509Store store = null;
-            var flavor = "Local Machine";
-            var computerUser = "Computers Certificate";
+            var storeLocationName = "Local Machine";
+            var storeName = "Computers Certificate";
             // Goes through the shared instance, so the installed implementation decides which
             // store is used, not this object.
             if (EnvironmentFunctions.Instance.IsRunningInWPF())
             {
                 store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-                flavor = "Current User";
+                storeLocationName = "Current User";
             }
             else
             {
@@ -90,7 +90,7 @@ namespace DravaZo.Functions
 
             if (certs.Count == 0)
             {
-                throw new Exception($"The certificate with thumbprint '{certificateThumbPrint}' was not found.  Certificate must be installed in the {computerUser} Store under {flavor} -> Personal");
+                throw new Exception($"The certificate with thumbprint '{certificateThumbPrint}' was not found.  Certificate must be installed in the {storeName} Store under {storeLocationName} -> Personal");
             }
 
             return certs[0];

@@ -114,8 +114,8 @@ namespace DravaZo.Functions
         {
             // For application "App" and version 1 this gives landario/App/Settings/1 (with the
             // platform separator) under ProgramDataPath.
-            string filename = string.Format("landario{0}{1}{2}Settings{3}{4}", System.IO.Path.DirectorySeparatorChar, applicationName, System.IO.Path.DirectorySeparatorChar, System.IO.Path.DirectorySeparatorChar, version.ToString());
-            return System.IO.Path.Combine(EnvironmentFunctions.Instance.ProgramDataPath, filename);
+            string relativeDirectory = string.Format("landario{0}{1}{2}Settings{3}{4}", System.IO.Path.DirectorySeparatorChar, applicationName, System.IO.Path.DirectorySeparatorChar, System.IO.Path.DirectorySeparatorChar, version.ToString());
+            return System.IO.Path.Combine(EnvironmentFunctions.Instance.ProgramDataPath, relativeDirectory);
         }
         public static string FunctionSettingsFilePath(string applicationName)
         {
@@ -203,10 +203,10 @@ namespace DravaZo.Functions
                         return null;
 
                 }
-                foreach (IReceiverSetting seb in ReceiverSettings)
+                foreach (IReceiverSetting receiverSetting in ReceiverSettings)
                 {
-                    if (seb.Id == defaultReceiver)
-                        return seb;
+                    if (receiverSetting.Id == defaultReceiver)
+                        return receiverSetting;
                 }
                 return null;
             }

@@ -62,7 +62,7 @@ namespace DravaZo.Functions
         {
             get
             {
-                return doc.OuterXml.ToString();
+                return doc.OuterXml;
             }
         }
 

@@ -116,20 +116,20 @@ namespace DravaZo.Functions.EditorSendingBehaviours
                     case "AA":
                         Log.Instance.Debug("Application Accept for " + messageControlId);
                         if (!Setting.LoadApplicationAccept) return null;
-                        else return new AckMessage(responseMessage.Text.ToString(), false);
+                        else return new AckMessage(responseMessage.Text, false);
                     case "AE":
                         Log.Instance.Debug("Application Error for " + messageControlId);
                         if (!Setting.LoadApplicationError) return null;
-                        return new AckMessage(responseMessage.Text.ToString(), false);
+                        return new AckMessage(responseMessage.Text, false);
                     case "AR":
                         Log.Instance.Debug("Application Reject for " + messageControlId);
                         if (!Setting.LoadApplicationReject) return null;
-                        return new AckMessage(responseMessage.Text.ToString(), false);
+                        return new AckMessage(responseMessage.Text, false);
                     // Unknown codes are treated like AE and follow LoadApplicationError.
                     default:
                         Log.Instance.Debug("Cannot understand response from " + messageControlId);
                         if (!Setting.LoadApplicationError) return null;
-                        else return new AckMessage(responseMessage.Text.ToString(), false);
+                        else return new AckMessage(responseMessage.Text, false);
                 }
             }
             return null;

@@ -107,7 +107,7 @@ namespace DravaZo.Functions.EditorSendingBehaviours
                 var acknowledgementCode = responseMessage.GetPartText(new PathSplitter("MSA", 1));
                 
                 if (!Setting.LoadResult) return null;
-                return new AckMessage(responseMessage.Text.ToString(), false);
+                return new AckMessage(responseMessage.Text, false);
                 
             }
             return null;

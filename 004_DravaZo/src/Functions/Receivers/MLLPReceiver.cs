@@ -133,13 +133,13 @@ public class MLLPReceiver : Receiver
 
             if (text != null)
             {
-                var index2 = text.IndexOf(new string(Setting.FrameEnd), StringComparison.Ordinal);
-                if (index2 > -1)
+                var frameEndIndex = text.IndexOf(new string(Setting.FrameEnd), StringComparison.Ordinal);
+                if (frameEndIndex > -1)
                 {
-                    if (index2 + Setting.FrameEnd.Length < text.Length)
+                    if (frameEndIndex + Setting.FrameEnd.Length < text.Length)
                     {
-                        NextMessageText = text.Substring(index2 + Setting.FrameEnd.Length);
-                        text = text.Substring(0, index2 + Setting.FrameEnd.Length);
+                        NextMessageText = text.Substring(frameEndIndex + Setting.FrameEnd.Length);
+                        text = text.Substring(0, frameEndIndex + Setting.FrameEnd.Length);
                     }
                     else
                     {

@@ -186,13 +186,13 @@ namespace DravaZo.Functions.Senders
                 // The name stem gets a timestamp before the extension. For example, out.txt
                 // becomes out + yyyyMMddHHmmss + .txt, where HH is the 24-hour clock.
                 string newFileName = fileinfo.Name.Substring(0, fileinfo.Name.Length - fileinfo.Extension.Length) + String.Format("{0:yyyyMMddHHmmss}", DateTime.Now) + fileinfo.Extension;
-                int instance = 0;
+                int suffixNumber = 0;
                 // On a clash, -1, -2 and so on are added after the timestamp until the name is
                 // free.
                 while (System.IO.File.Exists(Path.Combine(directory, newFileName)))
                 {
-                    instance++;
-                    newFileName = fileinfo.Name.Substring(0, fileinfo.Name.Length - fileinfo.Extension.Length) + String.Format("{0:yyyyMMddHHmmss}", DateTime.Now) + "-" + instance.ToString() + fileinfo.Extension;
+                    suffixNumber++;
+                    newFileName = fileinfo.Name.Substring(0, fileinfo.Name.Length - fileinfo.Extension.Length) + String.Format("{0:yyyyMMddHHmmss}", DateTime.Now) + "-" + suffixNumber.ToString() + fileinfo.Extension;
                 }
                 System.IO.File.Move(file, Path.Combine(directory, newFileName));
             }

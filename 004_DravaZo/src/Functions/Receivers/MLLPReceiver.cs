@@ -133,13 +133,13 @@ public class MLLPReceiver : Receiver
 
             if (text != null)
             {
-                var index2 = text.IndexOf(new string(Setting.FrameEnd), StringComparison.Ordinal);
-                if (index2 > -1)
+                var frameEndIndex = text.IndexOf(new string(Setting.FrameEnd), StringComparison.Ordinal);
+                if (frameEndIndex > -1)
                 {
-                    if (index2 + Setting.FrameEnd.Length < text.Length)
+                    if (frameEndIndex + Setting.FrameEnd.Length < text.Length)
                     {
-                        NextMessageText = text.Substring(index2 + Setting.FrameEnd.Length);
-                        text = text.Substring(0, index2 + Setting.FrameEnd.Length);
+                        NextMessageText = text.Substring(frameEndIndex + Setting.FrameEnd.Length);
+                        text = text.Substring(0, frameEndIndex + Setting.FrameEnd.Length);
                     }
                     else
                     {
@@ -251,12 +251,12 @@ public class MLLPReceiver : Receiver
 
             if (!Setting.ReturnNoResponse && (handler != null))
             {
-                string id = workflowInstance.ResponseMessage == null ? "" : workflowInstance.ResponseMessage.Text;
+                string responseText = workflowInstance.ResponseMessage == null ? "" : workflowInstance.ResponseMessage.Text;
                 // Echo the data back to the client.  
-                byte[] msg = Setting.MessageEncoding.GetBytes(id);
+                byte[] msg = Setting.MessageEncoding.GetBytes(responseText);
                 msg = MLLPHelpers.WrapInFrame(msg, Setting);
 
-                MessageLogger.Instance.AddMessage(new MessageEvent(id, workflowInstance, Setting.Id, LogItemStatus.Processing, LogItemDataType.Response));
+                MessageLogger.Instance.AddMessage(new MessageEvent(responseText, workflowInstance, Setting.Id, LogItemStatus.Processing, LogItemDataType.Response));
 
                 handler.Send(msg);
             }

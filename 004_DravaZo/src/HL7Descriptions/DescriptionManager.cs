@@ -39,18 +39,18 @@ namespace DravaZo.HL7Descriptions
         public DescriptionManager(string version)
         {
             var versionPath = "DravaZo.Workflow.HL7Descriptions.Xsd.";
-            var defaultVersionPath = versionPath + "_2._5._1.";
+            var resourcePrefix = versionPath + "_2._5._1.";
             if (!string.IsNullOrEmpty(version))
             {
-                var dotDotVersion = "_" + version.Replace(".", "._") + ".";
+                var versionFolder = "_" + version.Replace(".", "._") + ".";
                 var assembly = System.Reflection.Assembly.GetExecutingAssembly();
-                if (assembly.GetManifestResourceInfo(versionPath + dotDotVersion + "messages.xsd") != null)
+                if (assembly.GetManifestResourceInfo(versionPath + versionFolder + "messages.xsd") != null)
                 {
-                    defaultVersionPath = versionPath + dotDotVersion;
+                    resourcePrefix = versionPath + versionFolder;
                 }
             }
 
-            var xsdManager = new XsdManager(defaultVersionPath);
+            var xsdManager = new XsdManager(resourcePrefix);
             this.Segments = new XSegments(xsdManager);
             this.Fields = new XFields(xsdManager);
             this.MessageTypes = new XMessageTypes(xsdManager);
@@ -123,12 +123,12 @@ namespace DravaZo.HL7Descriptions
         }
         public void UpdateCurrent(Message message)
         {
-            var tmpMessageType = (XMessageType)null;
-            var tmpMessageTypeDescription = "";
+            var xMessageType = (XMessageType)null;
+            var messageTypeDescription = "";
 
-            GetMessageTypeAndDescription(message, ref tmpMessageType, ref tmpMessageTypeDescription);
-            CurrentMessageType = tmpMessageType;
-            CurrentMessageTypeDescription = tmpMessageTypeDescription;
+            GetMessageTypeAndDescription(message, ref xMessageType, ref messageTypeDescription);
+            CurrentMessageType = xMessageType;
+            CurrentMessageTypeDescription = messageTypeDescription;
 
             this.CurrentSegment = null;
             this.CurrentField = null;
@@ -157,7 +157,7 @@ namespace DravaZo.HL7Descriptions
                         var fields = Segments.GetFieldsBelongingToSegment(CurrentSegment.Name);
                         if (fields.Count > message.CurrentField.Index)
                         {
-                            CurrentField = (XField)fields[(int)message.CurrentField.Index];
+                            CurrentField = (XField)fields[message.CurrentField.Index];
                             if (CurrentField != null)
                             {
                                 CurrentFieldDescription = CurrentField.Description;
@@ -172,7 +172,7 @@ namespace DravaZo.HL7Descriptions
                                     var components = CurrentField.GetChildParts();
                                     if (components.Count > message.CurrentComponent.Index)
                                     {
-                                        CurrentComponent = (XComponent)components[(int)message.CurrentComponent.Index];
+                                        CurrentComponent = (XComponent)components[message.CurrentComponent.Index];
                                         if (CurrentComponent != null)
                                         {
                                             CurrentComponentDescription = CurrentComponent.Description;
@@ -199,7 +199,7 @@ namespace DravaZo.HL7Descriptions
                                                 var subComponents = CurrentComponent.GetChildParts();
                                                 if (subComponents.Count > message.CurrentSubComponent.Index)
                                                 {
-                                                    CurrentSubComponent = (XComponent)subComponents[(int)message.CurrentSubComponent.Index];
+                                                    CurrentSubComponent = (XComponent)subComponents[message.CurrentSubComponent.Index];
                                                     if (CurrentSubComponent != null)
                                                     {
                                                         CurrentSubComponentDescription = CurrentSubComponent.Description;
@@ -221,21 +221,21 @@ namespace DravaZo.HL7Descriptions
         }
         public string GetMessageTypeDescription(Message message)
         {
-            var tmpMessageType = (XMessageType)null;
-            var tmpMessageTypeDescription = "";
+            var xMessageType = (XMessageType)null;
+            var messageTypeDescription = "";
 
-            GetMessageTypeAndDescription(message, ref tmpMessageType, ref tmpMessageTypeDescription);
-            return tmpMessageTypeDescription;
+            GetMessageTypeAndDescription(message, ref xMessageType, ref messageTypeDescription);
+            return messageTypeDescription;
         }
-        private void GetMessageTypeAndDescription(Message message, ref XMessageType tmpMessageType, ref string tmpMessageTypeDescription)
+        private void GetMessageTypeAndDescription(Message message, ref XMessageType xMessageType, ref string messageTypeDescription)
         {
             var messageType = message.MessageType;
             if (!String.IsNullOrEmpty(messageType))
             {
-                tmpMessageType = MessageTypes.GetByName(messageType);
-                if (tmpMessageType != null)
+                xMessageType = MessageTypes.GetByName(messageType);
+                if (xMessageType != null)
                 {
-                    tmpMessageTypeDescription = tmpMessageType.Description;
+                    messageTypeDescription = xMessageType.Description;
                     return;
                 }
 
@@ -246,18 +246,18 @@ namespace DravaZo.HL7Descriptions
                 var xsdMessageType = message.GetPartNiceText(new PathSplitter("MSH", 9, 3));
                 if (xsdMessageType != "")
                 {
-                    tmpMessageType = MessageTypes.GetByName(xsdMessageType);
+                    xMessageType = MessageTypes.GetByName(xsdMessageType);
                 }
                 else
                 {
-                    xsdMessageType = GetMessageTypeMagically(structureType);
+                    xsdMessageType = GetMessageStructure(structureType);
                     if (xsdMessageType != "")
-                        tmpMessageType = MessageTypes.GetByName(xsdMessageType);
+                        xMessageType = MessageTypes.GetByName(xsdMessageType);
                 }
-                tmpMessageTypeDescription = XMessageType.GetMessageTypeDescription(structureType);
+                messageTypeDescription = XMessageType.GetMessageTypeDescription(structureType);
                 return;
             }
-            tmpMessageTypeDescription = "";
+            messageTypeDescription = "";
         }
 
         public XSegment GetSegment(Segment segment)
@@ -279,7 +279,7 @@ namespace DravaZo.HL7Descriptions
                     var fields = field.GetChildParts();
                     if (fields.Count > component.Index)
                     {
-                        return fields[(int)component.Index];
+                        return fields[component.Index];
                     }
                 }
             }
@@ -295,7 +295,7 @@ namespace DravaZo.HL7Descriptions
                     var fields = component.GetChildParts();
                     if (fields.Count > subComponent.Index)
                     {
-                        return fields[(int)subComponent.Index];
+                        return fields[subComponent.Index];
                     }
                 }
             }
@@ -438,9 +438,9 @@ namespace DravaZo.HL7Descriptions
         }
         private void SetCurrentDataTable(string id) 
         {
-            var tempDataTable = GetDataTable(id);
-            if (tempDataTable != CurrentDataTable)
-                CurrentDataTable = tempDataTable;
+            var dataTable = GetDataTable(id);
+            if (dataTable != CurrentDataTable)
+                CurrentDataTable = dataTable;
         }
         public XDataTable GetDataTable(string id)
         {
@@ -554,11 +554,11 @@ namespace DravaZo.HL7Descriptions
         }
         public event DataTableUpdatedEventHandler DataTableUpdated;
 
-        public void UpateDataTable(string Id, List<XDataTableItem> dt)
+        public void UpateDataTable(string Id, List<XDataTableItem> items)
         {
             DataTables[Id].Items = new Dictionary<string, XDataTableItem>();
             DataTables[Id].Items.Clear();
-            foreach (var item in dt)
+            foreach (var item in items)
             {
                 DataTables[Id].Items[item.Value] = item;
             }
@@ -566,7 +566,7 @@ namespace DravaZo.HL7Descriptions
             if (DataTableUpdated != null)
                 DataTableUpdated(this, null);
         }
-        private string GetMessageTypeMagically(string messageType)
+        private string GetMessageStructure(string messageType)
         {
             switch (messageType)
             {
@@ -1032,10 +1032,10 @@ namespace DravaZo.HL7Descriptions
                             if (fieldChildren != null)
                             {
                                 var i = 0;
-                                foreach (var componet in fieldChildren)
+                                foreach (var component in fieldChildren)
                                 {
                                     i++;
-                                    result.Children.Add(new SearchPathResultChild() { Path = result.Path + "." + i.ToString(), Description = componet.Description });
+                                    result.Children.Add(new SearchPathResultChild() { Path = result.Path + "." + i.ToString(), Description = component.Description });
                                 }
                             }
                             return result;

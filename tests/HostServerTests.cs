@@ -333,7 +333,7 @@ namespace DravaZo.Tests
 
                 Assert.Equal(7, MessageLogger.Instance.MaxRecords);
                 Assert.True(MessageLogger.Instance.RecordActivities);
-                Assert.True(MessageLogger.Instance.ExludeNamedActivities);
+                Assert.True(MessageLogger.Instance.ExcludeNamedActivities);
                 Assert.False(MessageLogger.Instance.OnlyProcessNamedActivities);
                 Assert.Contains(activity, MessageLogger.Instance.ActivitiesToExclude);
                 Assert.Equal(3, host.GetLogSetting(activity).MaxRecords);

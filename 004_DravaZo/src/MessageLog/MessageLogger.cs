@@ -59,7 +59,7 @@ namespace DravaZo.MessageLog
 
         private DataTable logTable = LogTableGetDefinition();
         private DataTable logActivitiesTable = LogActivitiesTableGetDefinition();
-        private DataTable logVariableTable = LogVaraiblesTableGetDefinition();
+        private DataTable logVariableTable = LogVariablesTableGetDefinition();
 
         /// <summary>
         /// This is used to determine the datatable index of each log item.
@@ -70,8 +70,8 @@ namespace DravaZo.MessageLog
 
         public void SetLogSettings(bool isEnabled, bool logToDB, int maxRecords, bool recordSource, bool recordResponse, bool recordActivities, bool recordVariables,
             int purgeDays, string connectionString, bool writeBatched, int purgeTimerSeconds, int batchTimerMilliseconds,
-            bool onlyProcessNamedActivities, bool exludeNamedActivities, List<Guid> activitiesToProcess, List<Guid> activitiesToExclude,
-            bool onlyProcessNamedVariables, bool exludeNamedVariables, List<string> variablesToProcess, List<string> variablesToExclude,
+            bool onlyProcessNamedActivities, bool excludeNamedActivities, List<Guid> activitiesToProcess, List<Guid> activitiesToExclude,
+            bool onlyProcessNamedVariables, bool excludeNamedVariables, List<string> variablesToProcess, List<string> variablesToExclude,
             int maxMessageSize, bool recordVariablesPerActivity)
         {
             StopDbPurgeTimer();
@@ -109,12 +109,12 @@ namespace DravaZo.MessageLog
             this.WriteBatched = writeBatched;
 
             this.OnlyProcessNamedActivities = onlyProcessNamedActivities;
-            this.ExludeNamedActivities = exludeNamedActivities;
+            this.ExcludeNamedActivities = excludeNamedActivities;
             this.ActivitiesToProcess = new HashSet<Guid>(activitiesToProcess);
             this.ActivitiesToExclude = new HashSet<Guid>(activitiesToExclude);
 
             this.OnlyProcessNamedVariables = onlyProcessNamedVariables;
-            this.ExludeNamedVariables = exludeNamedVariables;
+            this.ExcludeNamedVariables = excludeNamedVariables;
             this.VariablesToProcess = new HashSet<string>(variablesToProcess);
             this.VariablesToExclude = new HashSet<string>(variablesToExclude);
 
@@ -151,12 +151,12 @@ namespace DravaZo.MessageLog
         public int BatchTimerMilliseconds { get; set; }
 
         public bool OnlyProcessNamedActivities { get; set; }
-        public bool ExludeNamedActivities { get; set; }
+        public bool ExcludeNamedActivities { get; set; }
         public HashSet<Guid> ActivitiesToProcess { get; set; }
         public HashSet<Guid> ActivitiesToExclude { get; set; }
 
         public bool OnlyProcessNamedVariables { get; set; }
-        public bool ExludeNamedVariables { get; set; }
+        public bool ExcludeNamedVariables { get; set; }
         public HashSet<string> VariablesToProcess { get; set; }
         public HashSet<string> VariablesToExclude { get; set; }
 
@@ -279,7 +279,7 @@ namespace DravaZo.MessageLog
                     ActivityDataRowIndex = new Dictionary<string, int>();
 
                     cmd.Parameters.Add(new SqlParameter() { ParameterName = "@LogVariableItemTable", SqlDbType = SqlDbType.Structured, TypeName = "LogVariableItemTable", Value = logVariableTable });
-                    logVariableTable = LogVaraiblesTableGetDefinition();
+                    logVariableTable = LogVariablesTableGetDefinition();
                     VariableDataRowIndex = new Dictionary<string, int>();
 
                 }
@@ -764,16 +764,16 @@ namespace DravaZo.MessageLog
                 return false;
             }
 
-            var tempActivity = values.ElementAt(0) as ActivityLogItem;
-            if (tempActivity != null)
+            var firstActivity = values.ElementAt(0) as ActivityLogItem;
+            if (firstActivity != null)
             {
-                if (tempActivity.SourceMessage != null && tempActivity.SourceMessage.IndexOf(searchText, StringComparison.InvariantCultureIgnoreCase) > -1)
+                if (firstActivity.SourceMessage != null && firstActivity.SourceMessage.IndexOf(searchText, StringComparison.InvariantCultureIgnoreCase) > -1)
                 {
                     return true;
                 }
                 if (searchResponse)
                 {
-                    if (tempActivity.ResponseMessage != null && tempActivity.ResponseMessage.IndexOf(searchText, StringComparison.InvariantCultureIgnoreCase) > -1)
+                    if (firstActivity.ResponseMessage != null && firstActivity.ResponseMessage.IndexOf(searchText, StringComparison.InvariantCultureIgnoreCase) > -1)
                     {
                         return true;
                     }
@@ -826,8 +826,8 @@ namespace DravaZo.MessageLog
         {
             if (this.Logs.ContainsKey(id))
             {
-                ConcurrentDictionary<int, ILogItem> data2 = null;
-                this.Logs.TryRemove(id, out data2);
+                ConcurrentDictionary<int, ILogItem> removedLog = null;
+                this.Logs.TryRemove(id, out removedLog);
             }
         }
 
@@ -866,7 +866,7 @@ namespace DravaZo.MessageLog
             {
                 var functionLog = Logs.GetOrAdd(messageEvent.RootFunctionId, new ConcurrentDictionary<int, ILogItem>());
 
-                TrunctateMessageLog(functionLog, this.MaxRecords);
+                TruncateMessageLog(functionLog, this.MaxRecords);
                 var item = new LogItem();
                 var activity = new ActivityLogItem();
 
@@ -882,20 +882,20 @@ namespace DravaZo.MessageLog
                         {
                             UpdateInstanceValues(messageEvent, existingVal, item, this.MaxMessageSize);
 
-                            var tempActivity = new Dictionary<Guid, ActivityLogItem>();
+                            var activities = new Dictionary<Guid, ActivityLogItem>();
                             foreach (var kv in existingVal.Activities)
                             {
-                                tempActivity.Add(kv.Key, kv.Value);
+                                activities.Add(kv.Key, kv.Value);
                             }
 
-                            if (tempActivity.ContainsKey(messageEvent.FunctionId))
+                            if (activities.ContainsKey(messageEvent.FunctionId))
                             {
-                                activity = tempActivity[messageEvent.FunctionId];
+                                activity = activities[messageEvent.FunctionId];
                                 UpdateInstanceValues(messageEvent, activity, item, this.MaxMessageSize);
                             }
 
-                            tempActivity[messageEvent.FunctionId] = activity;
-                            existingVal.Activities = tempActivity;
+                            activities[messageEvent.FunctionId] = activity;
+                            existingVal.Activities = activities;
 
 
                             return existingVal;
@@ -909,9 +909,9 @@ namespace DravaZo.MessageLog
             }
         }
 
-        private void AddLogItemToDB(Guid workflowPattenId, int workflowInstanceId, ILogItem logItem)
+        private void AddLogItemToDB(Guid workflowPatternId, int workflowInstanceId, ILogItem logItem)
         {
-            AddLogItemRecordForBulkUpdate(workflowPattenId, workflowInstanceId, logItem);
+            AddLogItemRecordForBulkUpdate(workflowPatternId, workflowInstanceId, logItem);
 
             if (!WriteBatched)
             {
@@ -956,7 +956,7 @@ namespace DravaZo.MessageLog
             };
         }
 
-        private static DataTable LogVaraiblesTableGetDefinition()
+        private static DataTable LogVariablesTableGetDefinition()
         {
             return new DataTable
             {
@@ -970,7 +970,7 @@ namespace DravaZo.MessageLog
             };
         }
 
-        void AddLogItemRecordForBulkUpdate(Guid workflowPattenId, int workflowInstanceId, ILogItem logItem)
+        void AddLogItemRecordForBulkUpdate(Guid workflowPatternId, int workflowInstanceId, ILogItem logItem)
         {
             try
 
@@ -984,7 +984,7 @@ namespace DravaZo.MessageLog
 
                 lock (logTableLock)
                 {
-                    var logItemIndex = workflowInstanceId.ToString() + workflowPattenId.ToString();
+                    var logItemIndex = workflowInstanceId.ToString() + workflowPatternId.ToString();
                     if (LogItemDataRowIndex.ContainsKey(logItemIndex))
                     {
                         var index = LogItemDataRowIndex[logItemIndex];
@@ -1006,7 +1006,7 @@ namespace DravaZo.MessageLog
                         logTable.Rows.Add(new object[]
                                 {
                                     workflowInstanceId,
-                                    workflowPattenId,
+                                    workflowPatternId,
                                     (int)logItem.Status,
                                     logItem.StartDate,
                                     logItem.CompletedDate == DateTime.MinValue ? DBNull.Value : (object)logItem.CompletedDate,
@@ -1025,9 +1025,9 @@ namespace DravaZo.MessageLog
                         {
                             if (!OnlyProcessNamedActivities || ActivitiesToProcess.Contains(activity.Id))
                             {
-                                if (!ExludeNamedActivities || !ActivitiesToExclude.Contains(activity.Id))
+                                if (!ExcludeNamedActivities || !ActivitiesToExclude.Contains(activity.Id))
                                 {
-                                    var activityIndex = workflowInstanceId.ToString() + workflowPattenId.ToString() + activity.Id.ToString();
+                                    var activityIndex = workflowInstanceId.ToString() + workflowPatternId.ToString() + activity.Id.ToString();
                                     if (ActivityDataRowIndex.ContainsKey(activityIndex))
                                     {
                                         var index = ActivityDataRowIndex[activityIndex];
@@ -1049,7 +1049,7 @@ namespace DravaZo.MessageLog
                                         logActivitiesTable.Rows.Add(new object[]
                                         {
                                             workflowInstanceId,
-                                            workflowPattenId,
+                                            workflowPatternId,
                                             activity.Id,
                                             activity.Name,
                                             (int)activity.Status,
@@ -1074,9 +1074,9 @@ namespace DravaZo.MessageLog
                                         {
                                             if (!OnlyProcessNamedVariables || VariablesToProcess.Contains(variable.Name))
                                             {
-                                                if (!ExludeNamedVariables || !VariablesToExclude.Contains(variable.Name))
+                                                if (!ExcludeNamedVariables || !VariablesToExclude.Contains(variable.Name))
                                                 {
-                                                    var variableIndex = workflowInstanceId.ToString() + workflowPattenId.ToString() + variableSourceId.ToString() + variable.Name;
+                                                    var variableIndex = workflowInstanceId.ToString() + workflowPatternId.ToString() + variableSourceId.ToString() + variable.Name;
 
                                                     if (VariableDataRowIndex.ContainsKey(variableIndex))
                                                     {
@@ -1112,7 +1112,7 @@ namespace DravaZo.MessageLog
                                                                 logVariableTable.Rows.Add(new object[]
                                                                     {
                                                                         workflowInstanceId,
-                                                                        workflowPattenId,
+                                                                        workflowPatternId,
                                                                         variableSourceId,
                                                                         variable.Name,
                                                                         variable.Value.Substring(0,250)
@@ -1124,7 +1124,7 @@ namespace DravaZo.MessageLog
                                                                 logVariableTable.Rows.Add(new object[]
                                                               {
                                                                         workflowInstanceId,
-                                                                        workflowPattenId,
+                                                                        workflowPatternId,
                                                                         variableSourceId,
                                                                         variable.Name,
                                                                         variable.Value
@@ -1137,7 +1137,7 @@ namespace DravaZo.MessageLog
                                                             logVariableTable.Rows.Add(new object[]
                                                               {
                                                                         workflowInstanceId,
-                                                                        workflowPattenId,
+                                                                        workflowPatternId,
                                                                         variableSourceId,
                                                                         variable.Name,
                                                                         ""
@@ -1163,7 +1163,7 @@ namespace DravaZo.MessageLog
             }
         }
 
-        void AddLogItemRecordToDB(Guid workflowPattenId, int workflowInstanceId, ILogItem logItem)
+        void AddLogItemRecordToDB(Guid workflowPatternId, int workflowInstanceId, ILogItem logItem)
         {
             var conn = new SqlConnection(this.ConnectionString);
 
@@ -1175,7 +1175,7 @@ namespace DravaZo.MessageLog
             cmd.Parameters["@InstanceId"].Value = workflowInstanceId;
 
             cmd.Parameters.Add("@PatternId", System.Data.SqlDbType.UniqueIdentifier);
-            cmd.Parameters["@PatternId"].Value = workflowPattenId;
+            cmd.Parameters["@PatternId"].Value = workflowPatternId;
 
             cmd.Parameters.Add("@Status", System.Data.SqlDbType.Int);
             cmd.Parameters["@Status"].Value = (int)logItem.Status;
@@ -1208,7 +1208,7 @@ namespace DravaZo.MessageLog
             conn.Close();
         }
 
-        private static void TrunctateMessageLog(ConcurrentDictionary<int, ILogItem> FunctionLog, int maxRecords)
+        private static void TruncateMessageLog(ConcurrentDictionary<int, ILogItem> FunctionLog, int maxRecords)
         {
             while (FunctionLog.Count > maxRecords + 100) //Don't full up the dictionary until there is 100 records more than the max.  This avoids the cost of sorting the dictionary too often.
             {
@@ -2110,9 +2110,9 @@ GO
 
                 var commands = command.Split(new string[] { "GO\r\n", "GO\n", "GO " , "GO\t"}, StringSplitOptions.RemoveEmptyEntries);
 
-                foreach (var cmd1 in commands)
+                foreach (var batch in commands)
                 {
-                    cmd.CommandText = cmd1;
+                    cmd.CommandText = batch;
 
                     cmd.ExecuteNonQuery();
 

@@ -71,8 +71,7 @@ namespace DravaZo.MessageFilters
 
         public MessageFilter Clone()
         {
-            var s = (MessageFilter)this.MemberwiseClone();
-            return s;
+            return (MessageFilter)this.MemberwiseClone();
         }
 
         /// <summary>

@@ -20,10 +20,10 @@ namespace DravaZo.MessageLog
                 {
                     return Id.ToString();
                 }
-                var f = FunctionHelpers.GetSettingById(Id);
-                if (f != null)
+                var setting = FunctionHelpers.GetSettingById(Id);
+                if (setting != null)
                 {
-                    return f.Name;
+                    return setting.Name;
                 }
                 return Id.ToString();
             }

@@ -24,7 +24,7 @@ namespace DravaZo.Functions.Settings
         public int Iterator { get; set; }
         
         private List<string> SiblingValues = new List<string>();
-        public override void PrepareItteration(WorkflowInstance workflowInstance)
+        public override void PrepareIteration(WorkflowInstance workflowInstance)
         {
             Iterator = 0;
             // The ForEachIterator variable stays a 1-based count while the loop runs; zero means

@@ -21,10 +21,10 @@ namespace DravaZo.Functions.Settings
         MessageSourceDirection FromDirection { get; set; }
         DravaZo.Functions.MessageTypes FromType { get; set; }
         /// <summary>
-        /// Prepare runs once per workflow instance; PrepareItteration runs for each iteration.
+        /// Prepare runs once per workflow instance; PrepareIteration runs for each iteration.
         /// </summary>
         void Prepare(WorkflowInstance workflowInstance);
-        void PrepareItteration(WorkflowInstance workflowInstance);
+        void PrepareIteration(WorkflowInstance workflowInstance);
         string Description { get; }
         /// <summary>
         /// Display-only indentation, excluded from JSON so it is not stored with the setting.

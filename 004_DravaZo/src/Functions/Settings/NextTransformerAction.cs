@@ -22,7 +22,7 @@ namespace DravaZo.Functions.Settings
         public override string TransformerName { get { return "Next"; } }
 
         public int ForEachLocation { get; internal set; }
-        public override void PrepareItteration(WorkflowInstance workflowInstance)
+        public override void PrepareIteration(WorkflowInstance workflowInstance)
         {
             // -1 until a For Each finds this Next, so a Next without one is reported.
             ForEachLocation = -1;

@@ -74,7 +74,7 @@ namespace DravaZo.Functions.Settings
         public string Description { get { return this.ToString(); } }
 
         public abstract string TransformerName { get; }
-        public virtual void PrepareItteration(WorkflowInstance workflowInstance)
+        public virtual void PrepareIteration(WorkflowInstance workflowInstance)
         {
         }
         public virtual void Prepare(WorkflowInstance workflowInstance)

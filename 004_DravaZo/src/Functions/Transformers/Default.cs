@@ -47,7 +47,7 @@ namespace DravaZo.Functions.Transformers
             {
                 foreach (ITransformerAction transformerAction in Setting.Transformers)
                 {
-                    transformerAction.PrepareItteration(workflowInstance);
+                    transformerAction.PrepareIteration(workflowInstance);
                 }
                 // process mappings
                 for (i = 0; i < Setting.Transformers.Count; i++)

@@ -142,7 +142,7 @@ namespace DravaZo.Functions.Settings
         }
 
 
-        protected virtual bool HighlightTextValue(string path, Guid settingPath, MessageSourceDirection settingDirection, string text, MessageSourceDirection direction, Guid setting)
+        protected virtual bool HighlightTextValue(string path, Guid pathSetting, MessageSourceDirection pathDirection, string text, MessageSourceDirection direction, Guid setting)
         {
 
             if (path != null)
@@ -160,7 +160,7 @@ namespace DravaZo.Functions.Settings
                 else
                 {
 
-                    if (direction == settingDirection && setting == settingPath)
+                    if (direction == pathDirection && setting == pathSetting)
                     {
                         if (path.Equals(text, StringComparison.InvariantCultureIgnoreCase) || Regex.Match(path, "\\b" + Regex.Escape(text) + "\\b", RegexOptions.IgnoreCase).Success)
                         {
@@ -187,11 +187,11 @@ namespace DravaZo.Functions.Settings
         /// </summary>
         public static void SetIndentDepth(IList<ITransformerAction> transformers)
         {
-            int number = 5;
+            int indentStep = 5;
             int indent = 0;
             int pairId = 0;
             Stack<int> nextIds = new Stack<int>();
-            Stack<int> ids = new Stack<int>();
+            Stack<int> conditionalIds = new Stack<int>();
             foreach (var transformer in transformers)
             {
                 pairId++;
@@ -200,16 +200,16 @@ namespace DravaZo.Functions.Settings
                     // A closing step is outdented before its own depth is set, so it lines up with
                     // its opener. The depth never goes below zero, even when closers are
                     // unmatched.
-                    indent -= number;
+                    indent -= indentStep;
                     if (indent < 0)
                     {
                         indent = 0;
                     }
 
                     // An End Conditional with no open If gets PairId 0, which no opener ever uses.
-                    if (ids.Count > 0)
+                    if (conditionalIds.Count > 0)
                     {
-                        ((EndConditionalTransformerAction)transformer).PairId = ids.Pop();
+                        ((EndConditionalTransformerAction)transformer).PairId = conditionalIds.Pop();
                     }
                     else
                     {
@@ -218,7 +218,7 @@ namespace DravaZo.Functions.Settings
                 }
                 else if (transformer is NextTransformerAction)
                 {
-                    indent -= number;
+                    indent -= indentStep;
                     if (indent < 0)
                     {
                         indent = 0;
@@ -241,14 +241,14 @@ namespace DravaZo.Functions.Settings
 
                 if (transformer is BeginConditionalTransformerAction)
                 {
-                    indent += number;
+                    indent += indentStep;
                     ((BeginConditionalTransformerAction)transformer).PairId = pairId;
-                    ids.Push(pairId);
+                    conditionalIds.Push(pairId);
                     
                 }
                 else if (transformer is ForEachTransformerAction)
                 {
-                    indent += number;
+                    indent += indentStep;
                     ((ForEachTransformerAction)transformer).PairId = pairId;
                     nextIds.Push(pairId);
                     

@@ -98,9 +98,7 @@ namespace DravaZo.Functions.Settings
                 values[parameter.ParameterName] = theValue;
             }
 
-            var iWorkflowInstance = (DravaZo.Integrations.IWorkflowInstance)workflowInstance;
-
-            transformer.Transform(iWorkflowInstance, workflowInstance.CurrentActivityInstance.Message, values);
+            transformer.Transform(workflowInstance, workflowInstance.CurrentActivityInstance.Message, values);
 
         }
 
@@ -121,14 +119,14 @@ namespace DravaZo.Functions.Settings
         /// </summary>
         public void CreateParameters(Type type)
         {
-            var propertyList = new List<Attribute>(Attribute.GetCustomAttributes(type, typeof(Integrations.ParameterAttribute)));
+            var attributes = new List<Attribute>(Attribute.GetCustomAttributes(type, typeof(Integrations.ParameterAttribute)));
 
-            foreach (var attribute in propertyList)
+            foreach (var attribute in attributes)
             {
-                var varAtt = attribute as DravaZo.Integrations.ParameterAttribute;
-                if (varAtt != null)
+                var parameterAttribute = attribute as DravaZo.Integrations.ParameterAttribute;
+                if (parameterAttribute != null)
                 {
-                    Parameters[varAtt.Name] = new CreateParameterTransformerAction(varAtt);
+                    Parameters[parameterAttribute.Name] = new CreateParameterTransformerAction(parameterAttribute);
                 }
             }
         }
@@ -147,14 +145,14 @@ namespace DravaZo.Functions.Settings
             }
 
             variables = new Dictionary<string, IVariableCreator>();
-            var propertyList = new List<Attribute>(Attribute.GetCustomAttributes(GetCustomTransformerType(), typeof(Integrations.VariableAttribute)));
+            var attributes = new List<Attribute>(Attribute.GetCustomAttributes(GetCustomTransformerType(), typeof(Integrations.VariableAttribute)));
 
-            foreach (var attribute in propertyList)
+            foreach (var attribute in attributes)
             {
-                var varAtt = attribute as DravaZo.Integrations.VariableAttribute;
-                if(varAtt != null)
+                var variableAttribute = attribute as DravaZo.Integrations.VariableAttribute;
+                if(variableAttribute != null)
                 {
-                    variables[varAtt.Name] = new VariableCreator(varAtt.Name, varAtt.SampleValue, true);
+                    variables[variableAttribute.Name] = new VariableCreator(variableAttribute.Name, variableAttribute.SampleValue, true);
                 }
             }
 
@@ -170,17 +168,17 @@ namespace DravaZo.Functions.Settings
             var clone = (CustomTransformerAction)base.Clone();
             clone.parameters = new Dictionary<string, CreateParameterTransformerAction>();
 
-            foreach(var par in parameters.Values)
+            foreach(var parameter in parameters.Values)
             {
-                clone.parameters[par.ParameterName] = (CreateParameterTransformerAction)par.Clone();
+                clone.parameters[parameter.ParameterName] = (CreateParameterTransformerAction)parameter.Clone();
             }
 
             if (variables != null)
             {
                 clone.variables = new Dictionary<string, IVariableCreator>();
-                foreach (var var in variables.Values)
+                foreach (var variable in variables.Values)
                 {
-                    clone.variables[var.VariableName] = var.Clone();
+                    clone.variables[variable.VariableName] = variable.Clone();
                 }
 
             }

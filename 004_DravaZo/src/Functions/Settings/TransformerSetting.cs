@@ -48,30 +48,30 @@ namespace DravaZo.Functions.Settings
         {
             var vars = new Dictionary<string, IVariableCreator>();
             
-            foreach (var varCreate in transformers.OfType<IVariableCreator>())
+            foreach (var creator in transformers.OfType<IVariableCreator>())
             {
-                if (varCreate.VariableName != null)
+                if (creator.VariableName != null)
                 {
-                    vars[varCreate.VariableName] = varCreate;
+                    vars[creator.VariableName] = creator;
                 }
             }
-            foreach (var var in transformers.OfType<CustomTransformerAction>())
+            foreach (var customTransformer in transformers.OfType<CustomTransformerAction>())
             {
-                foreach(var v in var.GetVariables().Values)
+                foreach(var v in customTransformer.GetVariables().Values)
                 {
                     vars[v.VariableName] = v;
                 }
             }
-            foreach (var var in transformers.OfType<CodeTransformerAction>())
+            foreach (var codeTransformer in transformers.OfType<CodeTransformerAction>())
             {
-                foreach (var v in var.GetVariables().Values)
+                foreach (var v in codeTransformer.GetVariables().Values)
                 {
                     vars[v.VariableName] = v;
                 }
             }
             // One ForEachIterator entry is enough for any number of loops, so the loop stops after
             // the first.
-            foreach(var var in transformers.OfType<ForEachTransformerAction>())
+            foreach(var forEach in transformers.OfType<ForEachTransformerAction>())
             {
                 vars["ForEachIterator"] = new Dialogs.VariableCreator("ForEachIterator", "1");
                 break;

@@ -78,36 +78,36 @@ namespace DravaZo.Functions.Settings
         /// </summary>
         public List<ISetting> GetFilterInstances(Dictionary<Guid, ISetting> settingsBeingEdited)
         {
-            var i = new List<ISetting>();
+            var settings = new List<ISetting>();
 
             if (settingsBeingEdited != null && settingsBeingEdited.ContainsKey(this.Filters))
             {
-                i.Add(settingsBeingEdited[this.Filters]);
+                settings.Add(settingsBeingEdited[this.Filters]);
             }
             else
             {
-                var f = FunctionHelpers.GetFilterSettingById(filters);
-                if (f != null) i.Add(f);
+                var setting = FunctionHelpers.GetFilterSettingById(filters);
+                if (setting != null) settings.Add(setting);
             }
 
-            return i;
+            return settings;
         }
 
         public List<ISetting> GetTransformerInstances(Dictionary<Guid, ISetting> settingsBeingEdited)
         {
-            var i = new List<ISetting>();
+            var settings = new List<ISetting>();
 
             if (settingsBeingEdited != null && settingsBeingEdited.ContainsKey(this.Transformers))
             {
-                i.Add(settingsBeingEdited[this.Transformers]);
+                settings.Add(settingsBeingEdited[this.Transformers]);
             }
             else
             {
-                var f = FunctionHelpers.GetTransformerSettingById(this.Transformers);
-                if (f != null) i.Add(f);
+                var setting = FunctionHelpers.GetTransformerSettingById(this.Transformers);
+                if (setting != null) settings.Add(setting);
             }
 
-            return i;
+            return settings;
         }
 
         /// <summary>
@@ -115,11 +115,11 @@ namespace DravaZo.Functions.Settings
         /// </summary>
         public override List<ISetting> GetChildSettingInstances(Dictionary<Guid, ISetting> settingsBeingEdited)
         {
-            var i = base.GetChildSettingInstances(settingsBeingEdited);
+            var settings = base.GetChildSettingInstances(settingsBeingEdited);
 
-            i.AddRange(GetFilterInstances(settingsBeingEdited));
-            i.AddRange(GetTransformerInstances(settingsBeingEdited));
-            return i;
+            settings.AddRange(GetFilterInstances(settingsBeingEdited));
+            settings.AddRange(GetTransformerInstances(settingsBeingEdited));
+            return settings;
         }
     }
 }

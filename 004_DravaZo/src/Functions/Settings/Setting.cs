@@ -153,9 +153,9 @@ namespace DravaZo.Functions.Settings
                     if (setting is ISettingWithTransformers)
                     {
                         var settingWithTransformers = (ISettingWithTransformers)setting;
-                        var t = Functions.FunctionHelpers.GetSettingById(settingWithTransformers.Transformers);
-                        if (t != null)
-                            all.Add(t);
+                        var transformer = Functions.FunctionHelpers.GetSettingById(settingWithTransformers.Transformers);
+                        if (transformer != null)
+                            all.Add(transformer);
                     }
                 }
             }

@@ -130,10 +130,10 @@ namespace DravaZo.Functions.Settings.Activities
 
             variables = new Dictionary<string, IVariableCreator>();
 
-            List<System.Attribute> argAttributes = new List<Attribute>(System.Attribute.GetCustomAttributes(this.GetCustomActivityType(), typeof(DravaZo.Integrations.VariableAttribute)));
-            foreach (System.Attribute a in argAttributes)
+            List<System.Attribute> variableAttributes = new List<Attribute>(System.Attribute.GetCustomAttributes(this.GetCustomActivityType(), typeof(DravaZo.Integrations.VariableAttribute)));
+            foreach (System.Attribute attribute in variableAttributes)
             {
-                DravaZo.Integrations.VariableAttribute variableAttribute = a as DravaZo.Integrations.VariableAttribute;
+                DravaZo.Integrations.VariableAttribute variableAttribute = attribute as DravaZo.Integrations.VariableAttribute;
                 if (variableAttribute != null)
                 {
                     this.variables[variableAttribute.Name] = new Dialogs.VariableCreator(variableAttribute.Name, variableAttribute.SampleValue, true);
@@ -158,10 +158,10 @@ namespace DravaZo.Functions.Settings.Activities
         {
             parameters = new Dictionary<string, CustomActivityParameter>();
 
-            List<System.Attribute> argAttributes = new List<Attribute>(System.Attribute.GetCustomAttributes(type, typeof(DravaZo.Integrations.ParameterAttribute)));
-            foreach (System.Attribute a in argAttributes)
+            List<System.Attribute> parameterAttributes = new List<Attribute>(System.Attribute.GetCustomAttributes(type, typeof(DravaZo.Integrations.ParameterAttribute)));
+            foreach (System.Attribute attribute in parameterAttributes)
             {
-                DravaZo.Integrations.ParameterAttribute parameterAttribute = a as DravaZo.Integrations.ParameterAttribute;
+                DravaZo.Integrations.ParameterAttribute parameterAttribute = attribute as DravaZo.Integrations.ParameterAttribute;
                 if (parameterAttribute != null)
                 {
                     this.parameters[parameterAttribute.Name] = new CustomActivityParameter(parameterAttribute);

@@ -360,19 +360,19 @@ namespace DravaZo.Functions.Settings.Receivers
         {
             // A new dictionary is built on every call, so edits to the extraction settings show up
             // straight away. Fixed system variables go in first.
-            Dictionary<string, IVariableCreator> Variables = new Dictionary<string, IVariableCreator>();
+            Dictionary<string, IVariableCreator> variables = new Dictionary<string, IVariableCreator>();
 
             // The sample values give the UI a value to show for each variable at design time.
-            Variables["HttpMethod"] = new VariableCreator("HttpMethod", "POST", true, VariableTypes.System);
-            Variables["ClientIP"] = new VariableCreator("ClientIP", "127.0.0.1", true, VariableTypes.System);
+            variables["HttpMethod"] = new VariableCreator("HttpMethod", "POST", true, VariableTypes.System);
+            variables["ClientIP"] = new VariableCreator("ClientIP", "127.0.0.1", true, VariableTypes.System);
 
             if (ExtractParameters)
             {
                 // A query-string key named HttpMethod or ClientIP replaces the system variable of
                 // that name, because later assignments overwrite earlier ones.
-                foreach (var qsp in this.QueryStringParameters)
+                foreach (var queryStringParameter in this.QueryStringParameters)
                 {
-                    Variables[qsp.Key] = qsp.Value;
+                    variables[queryStringParameter.Key] = queryStringParameter.Value;
                 }
             }
 
@@ -382,11 +382,11 @@ namespace DravaZo.Functions.Settings.Receivers
                 // overwrite any earlier entry with the same name.
                 foreach (var urlSection in this.UrlSections)
                 {
-                    Variables[urlSection.VariableName] = urlSection;
+                    variables[urlSection.VariableName] = urlSection;
                 }
             }
 
-            return Variables;
+            return variables;
         }
     }
 }

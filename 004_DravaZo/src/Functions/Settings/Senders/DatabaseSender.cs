@@ -249,9 +249,9 @@ namespace DravaZo.Functions.Settings.Senders
             // remap from throwing.
             if (Parameters != null)
             {
-                foreach (DatabaseSettingParameter dsp in Parameters)
+                foreach (DatabaseSettingParameter parameter in Parameters)
                 {
-                    dsp.FromSetting = FunctionHelpers.ReplaceActivity(dsp.FromSetting, oldAndNewGuidDictionary);
+                    parameter.FromSetting = FunctionHelpers.ReplaceActivity(parameter.FromSetting, oldAndNewGuidDictionary);
                 }
             }
 

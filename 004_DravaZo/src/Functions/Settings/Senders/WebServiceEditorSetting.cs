@@ -294,19 +294,19 @@ namespace DravaZo.Functions.Settings.Senders
                 // Precedence of the label: the operation name comes first, then the service name,
                 // then the fixed text. Example: service "PatientService" with operation
                 // "GetPatient" shows as the spaced-out form of GetPatient, followed by "(WCF)".
-                var serviceName = "Call Web Service";
+                var details = "Call Web Service";
                 if (!string.IsNullOrEmpty(ServiceName))
                 {
-                    serviceName = Helpers.CamelCaseToText(ServiceName);
+                    details = Helpers.CamelCaseToText(ServiceName);
                     if(Operation != null)
-                        serviceName = Helpers.CamelCaseToText(Operation.Name);
+                        details = Helpers.CamelCaseToText(Operation.Name);
                 }
                 else
                 {
                     if(Operation != null)
-                        serviceName = Helpers.CamelCaseToText(Operation.Name);
+                        details = Helpers.CamelCaseToText(Operation.Name);
                 }
-                return serviceName + " (WCF)";
+                return details + " (WCF)";
             }
         }
 
@@ -389,10 +389,10 @@ namespace DravaZo.Functions.Settings.Senders
             {
                 // When the setting is not found, the list stays empty rather than holding a null
                 // entry.
-                ISetting sourceTransformerInstance = FunctionHelpers.GetTransformerSettingById(SourceProviderSettings);
-                if (sourceTransformerInstance != null)
+                ISetting sourceProviderSettingInstance = FunctionHelpers.GetTransformerSettingById(SourceProviderSettings);
+                if (sourceProviderSettingInstance != null)
                 {
-                    instances.Add(sourceTransformerInstance);
+                    instances.Add(sourceProviderSettingInstance);
                 }
             }
 

@@ -572,7 +572,7 @@ namespace DravaZo.Tests
             var engineLibraries = Path.Combine(Path.GetDirectoryName(typeof(SystemSettings).Assembly.Location), "Custom Libraries");
             var aside = engineLibraries + " aside";
             // The scan itself, as the lists that SystemSettings keeps would hold its result for later tests.
-            var scan = typeof(SystemSettings).GetMethod("GetImpletmentationsOfInterfaceFromCustomLibs", BindingFlags.NonPublic | BindingFlags.Static);
+            var scan = typeof(SystemSettings).GetMethod("GetImplementationsOfInterfaceFromCustomLibs", BindingFlags.NonPublic | BindingFlags.Static);
             if (Directory.Exists(engineLibraries))
             {
                 Directory.Move(engineLibraries, aside);

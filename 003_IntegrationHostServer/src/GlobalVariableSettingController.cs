@@ -63,7 +63,7 @@ namespace IntegrationHost.Server
                 WorkflowHost.Instance.ThrowErrorIfLicenseIsInvalid();
 
                 GlobalVariables.Instance.RemoveGlobalVariableDefinition(name);
-                SharedSettings.GlobalVaraiblesLastUpdated = DateTime.Now;
+                SharedSettings.GlobalVariablesLastUpdated = DateTime.Now;
             }
             catch (Exception exception)
             {
@@ -83,7 +83,7 @@ namespace IntegrationHost.Server
                 string content = await Request.Content.ReadAsStringAsync();
                 var setting = JsonConvert.DeserializeObject<Types.GlobalVariableSetting>(content);
                 GlobalVariables.Instance.AddOrEditGlobalVariableDefinition(name, setting.StorageLocation, setting.Cache, setting.Value);
-                SharedSettings.GlobalVaraiblesLastUpdated = DateTime.Now;
+                SharedSettings.GlobalVariablesLastUpdated = DateTime.Now;
             }
             catch (Exception exception)
             {

@@ -1539,8 +1539,8 @@ namespace IntegrationHost.Server
                 }
                 message.From = new MailAddress(alert.FromEmailAddress);
 
-                message.Subject = GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(subject);
-                message.Body = GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(alert.EmailBody);
+                message.Subject = GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVariableValues(subject);
+                message.Body = GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVariableValues(alert.EmailBody);
                 message.IsBodyHtml = alert.IsEmailBodyHTML;
                 sc.Send(message);
                 Log.Instance.Info("Alert sent successfully: " + subject);

@@ -52,7 +52,7 @@ namespace DravaZo
         /// The value is written and parsed with the current culture's date format, so a file
         /// written under one culture may fail to parse under another and give DateTime.MinValue.
         /// </summary>
-        public static DateTime GlobalVaraiblesLastUpdated { get { DateTime ret = DateTime.MinValue; var value = GetSettingFromFile("GlobalVaraiblesLastUpdated"); if (value != null) DateTime.TryParse(value, out ret); return ret; } set { SetSetting("GlobalVaraiblesLastUpdated", value.ToString()); } }
+        public static DateTime GlobalVariablesLastUpdated { get { DateTime ret = DateTime.MinValue; var value = GetSettingFromFile("GlobalVaraiblesLastUpdated"); if (value != null) DateTime.TryParse(value, out ret); return ret; } set { SetSetting("GlobalVaraiblesLastUpdated", value.ToString()); } }
 
         public static string Encoding { get { return GetSetting("Encoding"); } set { SetSetting("Encoding", value); } }
 

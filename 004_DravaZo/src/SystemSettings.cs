@@ -120,7 +120,7 @@ public sealed class SystemSettings
         else
         {
             customTransformerTypes = new List<TransformerType>();
-            foreach (var type in GetImpletmentationsOfInterfaceFromCustomLibs(typeof(ICustomTransformer)))
+            foreach (var type in GetImplementationsOfInterfaceFromCustomLibs(typeof(ICustomTransformer)))
             {
                 string name = type.Name;
                 var ctAttribute = type.GetCustomAttributes(typeof(DisplayNameAttribute), true).FirstOrDefault() as DisplayNameAttribute;
@@ -148,12 +148,12 @@ public sealed class SystemSettings
 
         else
         {
-            Instance.customActivityTypes = GetImpletmentationsOfInterfaceFromCustomLibs(typeof(ICustomActivity));
+            Instance.customActivityTypes = GetImplementationsOfInterfaceFromCustomLibs(typeof(ICustomActivity));
             return Instance.customActivityTypes;
         }
     }
 
-    static List<Type> GetImpletmentationsOfInterfaceFromCustomLibs(Type interfaceType)
+    static List<Type> GetImplementationsOfInterfaceFromCustomLibs(Type interfaceType)
     {
         var implementationTypes = new List<Type>();
         var directoryPath = CustomLibrariesDirectory;

@@ -315,7 +315,7 @@ namespace DravaZo.GlobalVariables
         /// Only placeholders of the form ${name} that are defined globals are replaced; unknown
         /// ones and null values are left as written.
         /// </summary>
-        public string ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(string value)
+        public string ReplaceVariablePlaceHoldersWithGlobalVariableValues(string value)
         {
             foreach (var globalVariable in FunctionHelpers.GetListOfVariablesInText(value))
             {

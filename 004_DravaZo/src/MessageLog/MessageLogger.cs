@@ -77,7 +77,7 @@ namespace DravaZo.MessageLog
             StopDbPurgeTimer();
             StopDBWriteTimer();
 
-            connectionString = DravaZo.GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(connectionString);
+            connectionString = DravaZo.GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVariableValues(connectionString);
 
             this.IsEnabled = isEnabled;
 
@@ -1375,7 +1375,7 @@ namespace DravaZo.MessageLog
         {
             try
             {
-                connectionString = DravaZo.GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(connectionString);
+                connectionString = DravaZo.GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVariableValues(connectionString);
 
                 using (var conn = new SqlConnection(connectionString))
                 {
@@ -1421,7 +1421,7 @@ namespace DravaZo.MessageLog
         public void CreateDatabase(string connectionString)
         {
 
-            connectionString = DravaZo.GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(connectionString);
+            connectionString = DravaZo.GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVariableValues(connectionString);
 
             using (var conn = new SqlConnection(connectionString))
             {

@@ -68,9 +68,9 @@ namespace DravaZo.Functions.Receivers
 			{
 				IOrderedEnumerable<FileInfo> files;
 				if (orderByName)
-					files = new DirectoryInfo(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(Setting.DirectoryPath)).GetFiles(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(Setting.DirectoryFilter), SearchOption.TopDirectoryOnly).OrderBy(f => f.Name);
+					files = new DirectoryInfo(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVariableValues(Setting.DirectoryPath)).GetFiles(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVariableValues(Setting.DirectoryFilter), SearchOption.TopDirectoryOnly).OrderBy(f => f.Name);
 				else
-					files = new DirectoryInfo(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(Setting.DirectoryPath)).GetFiles(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(Setting.DirectoryFilter), SearchOption.TopDirectoryOnly).OrderBy(f => f.CreationTime);
+					files = new DirectoryInfo(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVariableValues(Setting.DirectoryPath)).GetFiles(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVariableValues(Setting.DirectoryFilter), SearchOption.TopDirectoryOnly).OrderBy(f => f.CreationTime);
 				foreach (var file in files)
 				{
 					this.Files.Add(file);
@@ -138,10 +138,10 @@ namespace DravaZo.Functions.Receivers
 
 		private void Watch()
 		{
-			watcher.Path = GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(Setting.DirectoryPath);
+			watcher.Path = GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVariableValues(Setting.DirectoryPath);
 			// Only Created is subscribed, so the other notify flags add no work here.
 			watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.LastAccess;
-			watcher.Filter = GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(Setting.DirectoryFilter);
+			watcher.Filter = GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVariableValues(Setting.DirectoryFilter);
 			watcher.Created += this.OnCreated;
 			watcher.Error += this.Watcher_Error;
 

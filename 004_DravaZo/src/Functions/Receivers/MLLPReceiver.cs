@@ -31,9 +31,9 @@ public class MLLPReceiver : Receiver
         // Establish the local endpoint for the socket.  
         var hostAddress = Setting.Server;
 
-        if (!IPAddress.TryParse(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(hostAddress), out IPAddress ipAddress))
+        if (!IPAddress.TryParse(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVariableValues(hostAddress), out IPAddress ipAddress))
         {
-            var ipHostInfo = Dns.Resolve(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(hostAddress));
+            var ipHostInfo = Dns.Resolve(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVariableValues(hostAddress));
             ipAddress = ipHostInfo.AddressList[0];
         }
         IPEndPoint localEP = new IPEndPoint(ipAddress, Setting.Port);

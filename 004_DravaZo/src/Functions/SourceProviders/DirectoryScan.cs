@@ -22,8 +22,8 @@ namespace DravaZo.Functions.SourceProviders
         {
             currentLocation = 0;
             Files = new List<FileInfo>();
-            DirectoryInfo directory = new DirectoryInfo(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(Setting.DirectoryPath));
-            foreach (var file in directory.GetFiles(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(Setting.DirectoryFilter), SearchOption.TopDirectoryOnly))
+            DirectoryInfo directory = new DirectoryInfo(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVariableValues(Setting.DirectoryPath));
+            foreach (var file in directory.GetFiles(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVariableValues(Setting.DirectoryFilter), SearchOption.TopDirectoryOnly))
             {
                 Files.Add(file);
             }
@@ -49,9 +49,9 @@ namespace DravaZo.Functions.SourceProviders
         public List<FileInfo> Files { get; set; }
         private void Watch()
         {
-            watcher.Path = GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(Setting.DirectoryPath);
+            watcher.Path = GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVariableValues(Setting.DirectoryPath);
             watcher.NotifyFilter = NotifyFilters.LastAccess | NotifyFilters.LastWrite | NotifyFilters.FileName | NotifyFilters.DirectoryName;
-            watcher.Filter = GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(Setting.DirectoryFilter);
+            watcher.Filter = GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVariableValues(Setting.DirectoryFilter);
             watcher.Created += new FileSystemEventHandler(OnCreated);
             watcher.Deleted += new FileSystemEventHandler(OnDeleted);
             watcher.EnableRaisingEvents = true;
